@@ -38,7 +38,7 @@ public void Validate(bool playable=false,int players=2){Upgrade();
  // 324 is 18 squared, matching the 18-tile limit in the error message. Every resource on the map
  // must be passable, not just those near a start, and only the first players starts are checked
  // for resources and connectivity.
- for(int p=0;p<players;p++){var start=Starts[p];bool mineral=false,gas=false;foreach(var r in Resources){if(state.Impassable[Index(r.X,r.Y)])throw new ArgumentException("Ložisko leží v neprůchozím místě.");if(Rules.DistanceSquared(start.X,start.Y,r.X,r.Y)<=324&&pathing.Find(start.X,start.Y,r.X,r.Y,state.Impassable).Count>0){if(r.Kind==ResourceKind.Solids)mineral=true;else gas=true;}}
+ for(int p=0;p<players;p++){var start=Starts[p];bool mineral=false,gas=false;foreach(var r in Resources){if(state.Impassable[Index(r.X,r.Y)])throw new ArgumentException("Ložisko leží v neprůchozím místě.");if(Rules.DistanceSquared(start.X,start.Y,r.X,r.Y)<=324&&pathing.Find(start.X,start.Y,r.X,r.Y,state.Impassable).Count>0){if(r.Kind==ResourceKind.Minerals)mineral=true;else gas=true;}}
   if(!mineral||!gas)throw new ArgumentException("Každý start potřebuje dosažitelné minerály i geoplyn do 18 polí.");
   // Connectivity is checked only against the first start; since paths are undirected, reaching
   // start 0 from each start links them all.
@@ -49,7 +49,7 @@ public void Validate(bool playable=false,int players=2){Upgrade();
 public void Upgrade(){if(FormatVersion<0||FormatVersion>CurrentFormat)throw new ArgumentException("Mapa pochází z novějšího nepodporovaného formátu.");
  // Version 0 files may lack terrain, ramps and blocked arrays; they are filled only when the size
  // is in range, so a bad size still fails in Validate.
- if(FormatVersion==0){if(Width>=32&&Height>=32&&Width<=128&&Height<=128){int n=Width*Height;if(Terrain==null){Terrain=new int[n];for(int i=0;i<n;i++)Terrain[i]=(int)TerrainKind.TropicalGrass;}if(Ramps==null)Ramps=new bool[n];if(Blocked==null)Blocked=new bool[n];}FormatVersion=1;}
+ if(FormatVersion==0){if(Width>=32&&Height>=32&&Width<=128&&Height<=128){int n=Width*Height;if(Terrain==null){Terrain=new int[n];for(int i=0;i<n;i++)Terrain[i]=(int)TerrainKind.Grass;}if(Ramps==null)Ramps=new bool[n];if(Blocked==null)Blocked=new bool[n];}FormatVersion=1;}
  if(FormatVersion==1){EditorVersion="";GameVersion="";FormatVersion=2;}
  Name=Name??"";Description=Description??"";Author=Author??"";Type=Type??"";EditorVersion=EditorVersion??"";GameVersion=GameVersion??"";}
 /// <summary>
@@ -107,7 +107,7 @@ public static class MapGenerator
    {int ring=Math.Max(Math.Abs(x-map.Width/2),Math.Abs(y-map.Height/2));map.Elevation[index]=Rules.Clamp(map.HeightLevels-1-ring/6,0,map.HeightLevels-1);map.Ramps[index]=Math.Abs(x-map.Width/2)<=1||Math.Abs(y-map.Height/2)<=1;}
    // A per-tile hash mixed with the seed turns about one tile in 19 into deep water, but not on
    // impassable tiles or ramps, so the same seed always gives the same map.
-   uint hash=(uint)(x*73856093^y*19349663^setup.Seed);hash^=hash>>13;map.Terrain[index]=map.Impassable[index]?(int)TerrainKind.Lava:map.Ramps[index]?(int)TerrainKind.RockyPath:hash%19==0?(int)TerrainKind.DeepWater:map.Elevation[index]==0?(int)TerrainKind.Gravel:(int)TerrainKind.TropicalGrass;
+   uint hash=(uint)(x*73856093^y*19349663^setup.Seed);hash^=hash>>13;map.Terrain[index]=map.Impassable[index]?(int)TerrainKind.Lava:map.Ramps[index]?(int)TerrainKind.Stone:hash%19==0?(int)TerrainKind.Water:map.Elevation[index]==0?(int)TerrainKind.Soil:(int)TerrainKind.Grass;
    map.BaseBlocked[index]=map.Impassable[index];}
   // Props are tried at 22 seed-derived positions; x and y stay 4 tiles inside each edge, and
   // Math.Max guards the modulus on tiny maps.

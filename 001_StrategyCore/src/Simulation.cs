@@ -285,7 +285,7 @@ namespace Strategy.Core
                 // lava, and blocking props are named before the general terrain reason.
                 if (map.Impassable[index])
                 {
-                    byte terrain = map.Terrain[index];
+                    int terrain = map.Terrain[index];
                     if (terrain == 7) return new BuildPlacement(BuildBlock.Water, x, y);
                     if (terrain == 10) return new BuildPlacement(BuildBlock.Lava, x, y);
                     foreach (MapProp prop in map.Props) if (prop.Blocking && MapTypes.Covers(prop, x, y)) return new BuildPlacement(BuildBlock.Prop, x, y);
@@ -298,7 +298,7 @@ namespace Strategy.Core
                     // Blocked but passable cells are blamed on the live building or resource whose
                     // footprint covers them.
                     if (entity.Hp <= 0 || (!definition.IsBuilding && definition.Role != EntityRole.Resource) || x < entityX + start || x >= entityX + start + definition.Footprint || y < entityY + start || y >= entityY + start + definition.Footprint) continue;
-                    return new BuildPlacement(definition.Role == EntityRole.Resource ? BuildBlock.Resource : BuildBlock.Structure, x, y);
+                    return new BuildPlacement(definition.Role == EntityRole.Resource ? BuildBlock.Resource : BuildBlock.Building, x, y);
                 }
                 return new BuildPlacement(BuildBlock.Terrain, x, y);
             }
