@@ -31,7 +31,7 @@ public sealed class RelayServer
             NetworkMessage? hello = await peer.Receive(TimeSpan.FromSeconds(15));
             // The version and content hash must match exactly, otherwise clients would simulate
             // different rules and desync.
-            if (hello is null || hello.Version != "0.3.2" || hello.ContentHash != ContentSignature.Value)
+            if (hello is null || hello.Version != Rules.Version || hello.ContentHash != ContentSignature.Value)
             {
                 peer.Send(new NetworkMessage { Kind = "error", Error = "Incompatible game version or content." });
                 return;
@@ -152,7 +152,7 @@ internal sealed class Room
     public Room(string code, int capacity, NetworkConfig initial, MatchSetup? requested)
     {
         Code = code; this.capacity = capacity; this.initial = initial.Copy();
-        mapSetup = requested ?? MapGenerator.FourFrontiers(capacity);
+        mapSetup = requested ?? MapGenerator.FourFrontiers(capacity, Faction.Frontier);
         Simulation.ValidateSetup(mapSetup);
         // A supplied map must have exactly one slot per player.
         if (mapSetup.Players.Count != capacity) throw new ArgumentException("Map player count mismatch.");
