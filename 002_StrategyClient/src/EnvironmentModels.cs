@@ -11,7 +11,7 @@ namespace Strategy.Client
         {
             var b = new Builder();
             var rock = new Color(.55f, .54f, .51f);
-            if (kind == ResourceKind.Mineral)
+            if (kind == ResourceKind.Minerals)
             {
                 for (var i = 0; i < 7; i++)
                 {
@@ -21,7 +21,7 @@ namespace Strategy.Client
             }
             // The crystal block uses the same golden-angle spiral as the host rocks above. Radii
             // cycle over 3 values and heights over 4, so neighbouring prisms differ.
-            if (kind == ResourceKind.Mineral)
+            if (kind == ResourceKind.Minerals)
             {
                 for (var i = 0; i < 9; i++)
                 {
@@ -52,7 +52,7 @@ namespace Strategy.Client
                 }
             }
             // Only Mineral gets the vein name. Any other kind is labelled as a vent.
-            return b.Finish(kind == ResourceKind.Mineral ? "Mineral vein · fractured host rock and crystal prisms" : "Geothermal vent · basalt ring");
+            return b.Finish(kind == ResourceKind.Minerals ? "Mineral vein · fractured host rock and crystal prisms" : "Geothermal vent · basalt ring");
         }
 
         public static Mesh Prop(PropKind kind)
@@ -62,12 +62,12 @@ namespace Strategy.Client
             var wood = new Color(.36f, .28f, .19f);
             var parchment = new Color(.66f, .62f, .5f);
             // Relies on the tree kinds being ordered at or below Dry in PropKind.
-            if (kind <= PropKind.Dry)
+            if (kind <= PropKind.AlienTree)
             {
-                var willow = kind == PropKind.Willow;
-                var palm = kind == PropKind.Palm;
-                var conifer = kind == PropKind.Conifer;
-                var dry = kind == PropKind.Dry;
+                var willow = kind == PropKind.Birch;
+                var palm = kind == PropKind.DeadTree;
+                var conifer = kind == PropKind.Pine;
+                var dry = kind == PropKind.AlienTree;
                 var trunkHeight = willow ? 3.4f : conifer ? 2.9f : 2.5f;
                 var trunkTop = kind == PropKind.Oak ? .22f : .13f;
                 if (conifer) wood = new Color(.74f, .72f, .63f);
@@ -105,9 +105,9 @@ namespace Strategy.Client
                     }
                 }
             }
-            else if (kind == PropKind.SmallRock || kind == PropKind.Crate)
+            else if (kind == PropKind.Boulder || kind == PropKind.RockCluster)
             {
-                var count = kind == PropKind.SmallRock ? 4 : 10;
+                var count = kind == PropKind.Boulder ? 4 : 10;
                 for (var i = 0; i < count; i++)
                 {
                     var a = i * 2.4f;
@@ -117,7 +117,7 @@ namespace Strategy.Client
                     b.Rock(new Vector3(Mathf.Cos(a) * (i == 0 ? 0 : .55f), s * .53f, Mathf.Sin(a) * (i == 0 ? 0 : .5f)), new Vector3(s, s * .82f, s * .79f), rock, 0, 10, 17, .22f);
                 }
             }
-            else if (kind == PropKind.Snake)
+            else if (kind == PropKind.GiantSkeleton)
             {
                 for (var i = 0; i < 12; i++)
                 {
@@ -149,7 +149,7 @@ namespace Strategy.Client
                 // Short chain of small tail vertebrae continuing past the last spine segment.
                 for (var i = 0; i < 5; i++) b.Rock(new Vector3(1.45f + i * .16f, .22f, 0), new Vector3(.13f, .12f, .13f), parchment, 3, 4, 7, .07f);
             }
-            else if (kind == PropKind.Well)
+            else if (kind == PropKind.IndustrialRuins)
             {
                 b.Box(new Vector3(0, .08f, 0), new Vector3(2.2f, .16f, 2.1f), rock);
                 b.Box(new Vector3(-.7f, .6f, 0), new Vector3(.17f, 1.1f, 1.4f), new Color(.37f, .32f, .26f), 4);
@@ -168,7 +168,7 @@ namespace Strategy.Client
                     b.Box(new Vector3(x, h / 2, z), new Vector3(.33f, h, .32f), rock);
                 }
 
-                if (kind == PropKind.Hall)
+                if (kind == PropKind.BrokenArch)
                 {
                     for (var side = -1; side <= 1; side += 2)
                         for (var i = 0; i < 5; i++) b.Box(new Vector3(side * .75f, .24f + i * .4f, 0), new Vector3(.43f, .37f, .5f), rock);

@@ -266,7 +266,7 @@ public sealed class EnvironmentView : System.IDisposable
             // The prop is centred on its footprint; integer division matters, so a depth of 3 at
             // X=10 gives 10 - 1 + 1.5 = 10.5.
             float x = prop.X - depth / 2 + depth * .5f, z = prop.Y - width / 2 + width * .5f;
-            bool artwork = prop.Kind is PropKind.SpikyBush or PropKind.WoodStump or PropKind.IronRuins;
+            bool artwork = prop.Kind is PropKind.AlienTree or PropKind.DeadTree or PropKind.IndustrialRuins;
             go.transform.position = new(x, TerrainWorld.HeightAt(map, x, z), z);
             // Artwork props are turned 45 degrees on top of the quarter-turn rotation, and are
             // then scaled to fit the footprint.

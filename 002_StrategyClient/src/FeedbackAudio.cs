@@ -64,7 +64,7 @@ namespace Strategy.Client
             for (int i = 0; i < sources.Length; i++)
                 if (sources[i] != null)
                     sources[i].volume = volume * Gain(voices[i].Category) *
-                        (important && (voices[i].Category == AudioCategory.Ambient || voices[i].Category == AudioCategory.Combat) ? 0.5f : 1);
+                        (important && (voices[i].Category == AudioCategory.Harvest || voices[i].Category == AudioCategory.Combat) ? 0.5f : 1);
         }
 
         public static AudioCategory Category(AudioCue cue)
@@ -72,7 +72,7 @@ namespace Strategy.Client
             if (cue == AudioCue.Harvest) return AudioCategory.Harvest;
             // The checks rely on the enum order: the combat range, then every cue from
             // DestroyForest on, is Combat, and that test comes before the Victory test.
-            if (cue >= AudioCue.CombatMetal && cue <= AudioCue.CombatArrow || cue >= AudioCue.DestroyForest) return AudioCategory.Combat;
+            if (cue >= AudioCue.AttackHuman && cue <= AudioCue.AttackMire || cue >= AudioCue.DestroyHuman) return AudioCategory.Combat;
             if (cue >= AudioCue.Victory) return AudioCategory.Important;
             return AudioCategory.Interface;
         }
@@ -91,7 +91,7 @@ namespace Strategy.Client
             if (cue == AudioCue.Error) priority = 80;
             // Destruction cues fall in the Combat category for gain and ducking but outrank plain
             // hits, so they can take a voice already holding a hit.
-            if (cue >= AudioCue.DestroyForest) priority = 65; // Later building, unit, and resource destructions may displace hits.
+            if (cue >= AudioCue.DestroyHuman) priority = 65; // Later building, unit, and resource destructions may displace hits.
             int chosen = AudioBudget.Choose(voices, category, priority);
             if (chosen < 0 || sources[chosen] == null) return false;
             // The voice is stopped before its clip changes so the old sound never carries on under
@@ -115,10 +115,10 @@ namespace Strategy.Client
 
         public static AudioClip Synthesize(AudioCue cue)
         {
-            if (cue >= AudioCue.DestroyForest) return SynthesizeDestruction(cue);
+            if (cue >= AudioCue.DestroyHuman) return SynthesizeDestruction(cue);
             // The combat cues map in order onto GameFeedback indices from 0, with Harvest using
             // index 3.
-            if (cue >= AudioCue.CombatMetal && cue <= AudioCue.CombatArrow) return GameFeedback.Synthesize((int)cue - (int)AudioCue.CombatMetal);
+            if (cue >= AudioCue.AttackHuman && cue <= AudioCue.AttackMire) return GameFeedback.Synthesize((int)cue - (int)AudioCue.AttackHuman);
             if (cue == AudioCue.Harvest) return GameFeedback.Synthesize(3);
             bool ascending = cue >= AudioCue.Victory;
             float duration = ascending ? 0.42f : cue == AudioCue.Interface || cue == AudioCue.Camera ? 0.065f : 0.14f;

@@ -240,7 +240,7 @@ if(rewindOrReset){effect.HeardAttack=state.Tick;effect.HeardHarvest=state.Tick;}
 }
 Vector3 origin=position(entity);
 bool visible=StrategyView.Visible(state,entity,perspective);
-int flashTicks=Catalog.Get(entity.DefinitionId).Faction==Faction.Human?5:10;
+int flashTicks=Catalog.Get(entity.DefinitionId).Faction==Faction.Frontier?5:10;
 effect.Flash.SetActive(visible&&sinceAttack>=0&&sinceAttack<flashTicks);
 if(effect.Flash.activeSelf)
 {

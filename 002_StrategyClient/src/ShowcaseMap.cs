@@ -35,13 +35,13 @@ public static class ShowcaseMap
                 var wobble = Sin(x * 0.17f + y * 0.21f) * 3.0f;
                 // The first matching band wins, so its order decides overlaps. The sine wobble
                 // moves each border by up to ±3 tiles so the edges are not straight lines.
-                var kind = y > 92f + wobble && x < 66 ? TerrainKind.MeadowLush
+                var kind = y > 92f + wobble && x < 66 ? TerrainKind.DarkGrass
                     : x < 43f + wobble && y < 53 ? TerrainKind.Lava
-                    : x < 42f + wobble && y > 47 ? TerrainKind.LavaDark
-                    : x > 86f + wobble ? TerrainKind.LavaDark
-                    : y > 91f + wobble ? TerrainKind.Dirt
+                    : x < 42f + wobble && y > 47 ? TerrainKind.Snow
+                    : x > 86f + wobble ? TerrainKind.Snow
+                    : y > 91f + wobble ? TerrainKind.Soil
                     : x < 23f + wobble ? TerrainKind.Sand
-                    : TerrainKind.GrassDry;
+                    : TerrainKind.MuddyGrass;
                 // The later ellipse checks overwrite earlier ones, so their order builds nested
                 // rings. For the western lake this runs grass, then sand at radius 16.8 × 15.8,
                 // then shallow water at 15 × 14, then dirt islands.
@@ -52,56 +52,56 @@ public static class ShowcaseMap
                     kind = TerrainKind.Grass;
                 if (Ellipse(x, y, 23f, 23f, 18f, 13f)
                     < 1f + Sin(x * 0.6f + y * 0.4f) * 0.06f)
-                    kind = TerrainKind.WaterBank;
+                    kind = TerrainKind.Mud;
                 if (Ellipse(x, y, 24f, 29f, 12f, 6f)
                     < 1f + Sin(x * 0.4f - y * 0.7f) * 0.1f)
-                    kind = TerrainKind.ForestFloor;
+                    kind = TerrainKind.DarkSoil;
                 if (Ellipse(x, y, 33f, 23f, 8f, 5f)
                     < 1f + Sin(x * 0.8f + y * 0.3f) * 0.12f)
-                    kind = TerrainKind.ForestLeaves;
+                    kind = TerrainKind.Clay;
                 if (Ellipse(x, y, 41f, 39f, 10f, 7f) < 1f)
                     kind = TerrainKind.Grass;
                 if (Ellipse(x, y, 32f, 76f, 16.8f, 15.8f) < 1f)
                     kind = TerrainKind.Sand;
                 if (Ellipse(x, y, 32f, 76f, 15f, 14f)
                     < 1f + Sin(x * 0.9f + y * 0.7f) * 0.07f)
-                    kind = TerrainKind.WaterShallow;
+                    kind = TerrainKind.Water;
                 // Both islands are raised to level 1. Every tile outside the plateaus keeps the
                 // elevation the blank map gives it.
                 if (Ellipse(x, y, 31f, 76f, 3.4f, 3.1f) < 1f
                     || Ellipse(x, y, 39f, 81f, 2.2f, 2.3f) < 1f)
                 {
-                    kind = TerrainKind.Dirt;
+                    kind = TerrainKind.Soil;
                     map.Elevation[index] = 1;
                 }
                 if (Ellipse(x, y, 96f, 44f, 23f, 20f) < 1f)
-                    kind = TerrainKind.Basalt;
+                    kind = TerrainKind.Scorched;
                 if (Ellipse(x, y, 96f, 44f, 15f, 11f)
                     < 1f + Sin(x * 0.7f - y) * 0.09f)
-                    kind = TerrainKind.BasaltCracked;
+                    kind = TerrainKind.Ashes;
                 // Manhattan diamond around the map centre: distance ≤ 11 is level 2 and ≤ 20 is
                 // level 1. For example, (63, 52) has distance 0.5 + 11.5 = 12, so it is level 1.
                 if (Math.Abs(x - 63.5f) + Math.Abs(y - 63.5f) <= 20f)
                 {
                     map.Elevation[index] = Math.Abs(x - 63.5f) + Math.Abs(y - 63.5f) <= 11f ? 2 : 1;
-                    kind = TerrainKind.Dirt;
+                    kind = TerrainKind.Soil;
                     if (Ellipse(x, y, 67f, 70f, 5.2f, 3.3f) < 1f)
-                        kind = TerrainKind.WaterShallow;
+                        kind = TerrainKind.Water;
                 }
                 if (x is >= 87 and <= 109 && y is >= 74 and <= 99)
                 {
                     map.Elevation[index] = x >= 99 && y >= 86 ? 2 : 1;
-                    kind = TerrainKind.Basalt;
+                    kind = TerrainKind.Scorched;
                     if (Ellipse(x, y, 96f, 84f, 7f, 6f) < 1f
                         || Ellipse(x, y, 103f, 90f, 4f, 4f) < 1f)
-                        kind = TerrainKind.BasaltCracked;
+                        kind = TerrainKind.Ashes;
                 }
                 // Liquid tiles stay liquid in the cross bands, so the pond at (67, 70) on the
                 // central plateau survives the stone base.
                 if (x is >= 61 and <= 66 || y is >= 61 and <= 66)
                 {
                     if (!MapTypes.Liquid((int)kind))
-                        kind = TerrainKind.StoneBase;
+                        kind = TerrainKind.Asphalt;
                     // Only tiles in the six-wide central cross bands can be ramps here; on either
                     // axis the ramp spans run 42–54 and 73–85, where the band crosses the edge of
                     // each plateau (diamond radius 11 and 20).
@@ -114,7 +114,7 @@ public static class ShowcaseMap
                 {
                     map.Ramps[index] = true;
                     if (!MapTypes.Liquid((int)kind))
-                        kind = TerrainKind.Dirt;
+                        kind = TerrainKind.Soil;
                 }
                 map.Terrain[index] = (int)kind;
             }
@@ -136,11 +136,11 @@ public static class ShowcaseMap
         // PropKind values run 0 to PropNames.Length − 1.
         for (var p = 0; p < MapTypes.PropNames.Length; p++)
             Place((PropKind)p, 46 + (p % 6) * 6, 28 + (p / 6) * 7, p % 4, true);
-        Place(PropKind.DefenseTower, 55, 99, 1, true);
-        Place(PropKind.ShrineIron, 72, 80, 2, true);
-        Place(PropKind.ObservationPost, 48, 70, 0, true);
-        Place(PropKind.FieldCamp, 76, 49, 3, true);
-        Place(PropKind.Palm, 31, 76, 0, false);
+        Place(PropKind.StoneRuins, 55, 99, 1, true);
+        Place(PropKind.IndustrialRuins, 72, 80, 2, true);
+        Place(PropKind.StoneRuins, 48, 70, 0, true);
+        Place(PropKind.BrokenArch, 76, 49, 3, true);
+        Place(PropKind.DeadTree, 31, 76, 0, false);
         Place(PropKind.DeadTree, 39, 81, 1, false);
 
         // Scatter grid with a step of 6 over 8–116. The hash skips about half of the cells, and
@@ -152,12 +152,12 @@ public static class ShowcaseMap
                     || x is >= 57 and <= 70 || y is >= 57 and <= 70)
                     continue;
                 var terrain = (TerrainKind)map.Terrain[map.Index(x, y)];
-                var prop = terrain == TerrainKind.Basalt ? PropKind.DeadTree
-                    : terrain == TerrainKind.MeadowLush ? PropKind.Bush
-                    : terrain == TerrainKind.Dirt ? PropKind.Stump
-                    : terrain == TerrainKind.Sand ? PropKind.Palm
-                    : terrain == TerrainKind.LavaDark ? PropKind.Pine
-                    : (x + y) % 3 == 0 ? PropKind.Tree : PropKind.Rock;
+                var prop = terrain == TerrainKind.Scorched ? PropKind.DeadTree
+                    : terrain == TerrainKind.DarkGrass ? PropKind.Birch
+                    : terrain == TerrainKind.Soil ? PropKind.DeadTree
+                    : terrain == TerrainKind.Sand ? PropKind.DeadTree
+                    : terrain == TerrainKind.Snow ? PropKind.Pine
+                    : (x + y) % 3 == 0 ? PropKind.Oak : PropKind.Boulder;
                 Place(prop, x, y, (x + y) % 4, true);
             }
 
@@ -175,7 +175,7 @@ public static class ShowcaseMap
                 map.Elevation[index] = 0;
                 map.Ramps[index] = false;
                 if (MapTypes.Liquid(map.Terrain[index]))
-                    map.Terrain[index] = (int)TerrainKind.GrassDry;
+                    map.Terrain[index] = (int)TerrainKind.MuddyGrass;
             }
             // Minerals go 9 rows toward the nearer vertical edge. For example, a start at y = 14
             // gets a row at y = 23 of 7 patches worth 6000 each, and its gas sits at (cx + 6, 22).

@@ -63,7 +63,7 @@ namespace Strategy.Client
         {
             // Only single-building produce orders are tracked, since the target building is read
             // from EntityIds[0].
-            if (command.Kind == CommandKind.Produce && command.EntityIds.Length == 1) pending[command.Sequence] = command;
+            if (command.Kind == CommandKind.Train && command.EntityIds.Length == 1) pending[command.Sequence] = command;
         }
         public void Resolve(GameCommand command) { pending.Remove(command.Sequence); }
         /// <summary>
@@ -75,7 +75,7 @@ namespace Strategy.Client
             var player = game.Player(playerId);
             EntityDefinition unit;
             if (player == null || player.Defeated || game.State.Finished ||
-                !Catalog.TryGet(unitId, out unit) || unit.IsBuilding || unit.Role == EntityRole.Worker) return 0;
+                !Catalog.TryGet(unitId, out unit) || unit.IsBuilding || unit.Role == EntityRole.Resource) return 0;
             int resources = player.Resources, gas = player.Gas, pop = game.Population(playerId, true);
             // Each pending order reserves its cost and one population slot, as if already spent.
             foreach (var command in pending.Values)

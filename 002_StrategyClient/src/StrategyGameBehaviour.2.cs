@@ -30,7 +30,7 @@ namespace Strategy.Client
                 if(UiButton(Localization.T("Uložit replay"),menuButton,GUILayout.Height(38))) SaveReplay();
                 // Resigning is queued as a game command, like other player actions, and then the
                 // menu closes and play resumes.
-                if(!session.IsReplay&&session.Running&&UiButton(Localization.T("Vzdát se"),menuButton,GUILayout.Height(38))) Confirm(Localization.T("Opravdu se vzdát tohoto zápasu?"),()=>{session.Queue(new GameCommand{Kind=CommandKind.Resign});menuOpen=false;session.Paused=false;},"Vzdát se","Pokračovat ve hře");
+                if(!session.IsReplay&&session.Running&&UiButton(Localization.T("Vzdát se"),menuButton,GUILayout.Height(38))) Confirm(Localization.T("Opravdu se vzdát tohoto zápasu?"),()=>{session.Queue(new GameCommand{Kind=CommandKind.Surrender});menuOpen=false;session.Paused=false;},"Vzdát se","Pokračovat ve hře");
                 // Leaving replaces the session and returns to the home page with the menu still
                 // open.
                 if(UiButton(Localization.T("Opustit zápas"),menuButton,GUILayout.Height(38))) Confirm(Localization.T("Opravdu opustit zápas? Neuložený replay se ztratí."),()=>{NewSession();menuOpen=true;page=Page.Main;},"Opustit zápas","Pokračovat ve hře");
@@ -73,7 +73,7 @@ namespace Strategy.Client
             setupScroll=GUILayout.BeginScrollView(setupScroll);
             GUILayout.Label(Localization.T("Tvoje rasa"),subtitle);
             if(WideMenu) GUILayout.BeginHorizontal();
-            foreach(Faction f in Enum.GetValues(typeof(Faction))){string description=f==Faction.Humans?"Lidé a moderní technologie":f==Faction.Magical?"Magie a ochranné štíty":"Slizcí mimozemšťané";if(UiToggle(faction==f,MenuAction(Catalog.FactionName(f),description),menuChoice,GUILayout.Height(58)))faction=f;if(WideMenu&&f!=Faction.Aliens)GUILayout.Space(8);}
+            foreach(Faction f in Enum.GetValues(typeof(Faction))){string description=f==Faction.Frontier?"Lidé a moderní technologie":f==Faction.Aegis?"Magie a ochranné štíty":"Slizcí mimozemšťané";if(UiToggle(faction==f,MenuAction(Catalog.FactionName(f),description),menuChoice,GUILayout.Height(58)))faction=f;if(WideMenu&&f!=Faction.Mire)GUILayout.Space(8);}
             if(WideMenu) GUILayout.EndHorizontal();
             GUILayout.Space(14);GUILayout.BeginHorizontal();GUILayout.Label(Localization.T("Celkem hráčů"),menuLabel,GUILayout.Width(145));
             for(int i=2;i<=4;i++){if(UiToggle(playerCount==i,i.ToString(),menuChoice,GUILayout.Width(56),GUILayout.Height(34)))playerCount=i;GUILayout.Space(6);}
@@ -107,7 +107,7 @@ namespace Strategy.Client
             BuildPlacement placement=simulation.CheckBuildPlacement(player.Id,buildDefinition,Mathf.FloorToInt(point.x),Mathf.FloorToInt(point.y));
             // Any BuildBlock reason not listed here falls through to the generic "terrain not
             // buildable" text.
-            if(!placement.Allowed)return Localization.T(placement.Reason==BuildBlock.DevelopmentOutsideMap?"Půdorys přesahuje okraj mapy.":placement.Reason==BuildBlock.UnexploredDevelopment?"Nejdřív odkryj celý půdorys budovy.":placement.Reason==BuildBlock.DevelopmentOnWater?"Půdorys zasahuje do vody.":placement.Reason==BuildBlock.DevelopmentOnLava?"Půdorys zasahuje do lávy.":placement.Reason==BuildBlock.DevelopmentOnResource?"Místo zabírá ložisko surovin.":placement.Reason==BuildBlock.DevelopmentOverlap?"Půdorys se překrývá s budovou.":placement.Reason==BuildBlock.NeutralObstruction?"Místo blokuje neutrální objekt.":placement.Reason==BuildBlock.UnitObstruction?"Na půdorysu stojí jednotka. Přesuň ji stranou.":placement.Reason==BuildBlock.UneventDevelopment?"Celý půdorys musí být ve stejné výšce.":"Terén na půdorysu není zastavitelný.");
+            if(!placement.Allowed)return Localization.T(placement.Reason==BuildBlock.OutsideMap?"Půdorys přesahuje okraj mapy.":placement.Reason==BuildBlock.Unseen?"Nejdřív odkryj celý půdorys budovy.":placement.Reason==BuildBlock.Water?"Půdorys zasahuje do vody.":placement.Reason==BuildBlock.Lava?"Půdorys zasahuje do lávy.":placement.Reason==BuildBlock.Resource?"Místo zabírá ložisko surovin.":placement.Reason==BuildBlock.Building?"Půdorys se překrývá s budovou.":placement.Reason==BuildBlock.Prop?"Místo blokuje neutrální objekt.":placement.Reason==BuildBlock.Unit?"Na půdorysu stojí jednotka. Přesuň ji stranou.":placement.Reason==BuildBlock.Height?"Celý půdorys musí být ve stejné výšce.":"Terén na půdorysu není zastavitelný.");
             // The entity cap is checked only after the footprint passes, so terrain and overlap
             // messages take priority over the limit message.
             if(simulation.State.Entities.Count>=4096)return Localization.T("Byl dosažen limit objektů ve hře.");
@@ -144,7 +144,7 @@ namespace Strategy.Client
                 // Only the listed turn rates are accepted; anything else becomes 20. Player count
                 // is clamped to the 2–4 offered in match setup. An unknown faction number becomes
                 // Humans.
-                playerCount=Mathf.Clamp(p.Players,2,4);faction=Enum.IsDefined(typeof(Faction),p.Faction)?(Faction)p.Faction:Faction.Humans;botAttacks=p.BotAttacks;desiredRate=new[]{8,12,16,20,24,30,60}.Contains(p.TurnRate)?p.TurnRate:20;desiredDelay=Mathf.Clamp(p.Delay,1,8);automatic=p.Automatic;showQuickHelp=p.QuickHelp;playerName=p.Name??"Commander";if(!string.IsNullOrEmpty(p.Relay))relayUrl=p.Relay;
+                playerCount=Mathf.Clamp(p.Players,2,4);faction=Enum.IsDefined(typeof(Faction),p.Faction)?(Faction)p.Faction:Faction.Frontier;botAttacks=p.BotAttacks;desiredRate=new[]{8,12,16,20,24,30,60}.Contains(p.TurnRate)?p.TurnRate:20;desiredDelay=Mathf.Clamp(p.Delay,1,8);automatic=p.Automatic;showQuickHelp=p.QuickHelp;playerName=p.Name??"Commander";if(!string.IsNullOrEmpty(p.Relay))relayUrl=p.Relay;
                 // CameraVersion below 1 marks preferences saved before the camera options existed.
                 // Those get edge scrolling on and inverted drag off instead of the serialized
                 // false defaults.
@@ -193,7 +193,7 @@ namespace Strategy.Client
             EntityState[] factories=Enumerable.Range(0,3).Select(i=>simulation.AddEntity(0,4,(14+i*4)*256+128,14*256+128)).ToArray();
             foreach(EntityState factory in factories)selection.Add(factory.Id);
             // Six rapid clicks across three selected factories should spread to two per factory.
-            for(int click=0;click<6;click++)Train(EntityRole.Combat);
+            for(int click=0;click<6;click++)Train(EntityRole.Soldier);
             // 120 updates of 0.05 s simulate 6 seconds, so the delayed lockstep commands have time
             // to apply.
             for(int tick=0;tick<120;tick++)session.Update(.05);

@@ -61,7 +61,7 @@ namespace Strategy.Client
                 desiredRate = 24;
                 desiredDelay = 5;
                 automatic = true;
-                faction = Faction.Ignis;
+                faction = Faction.Mire;
                 playerCount = 4;
                 fourFrontiers = false;
                 useCustomMap = false;
@@ -78,13 +78,13 @@ namespace Strategy.Client
                 desiredRate = 8;
                 desiredDelay = 1;
                 automatic = false;
-                faction = Faction.Solari;
+                faction = Faction.Aegis;
                 playerCount = 2;
                 view.RemainsSeconds = view.StainSeconds = view.Audio.Volume = 0;
                 showQuickHelp = false;
                 playerName = "";
                 LoadPreferences();
-                if (desiredRate != 24 || desiredDelay != 5 || !automatic || faction != Faction.Ignis || playerCount != 4 || useCustomMap || fourFrontiers || view.RemainsSeconds != 47 || view.StainSeconds != 19 || Mathf.Abs(view.Audio.Volume - .37f) > .001f || !showQuickHelp || playerName != "Preference test") throw new Exception("Saved preferences did not survive reloading.");
+                if (desiredRate != 24 || desiredDelay != 5 || !automatic || faction != Faction.Mire || playerCount != 4 || useCustomMap || fourFrontiers || view.RemainsSeconds != 47 || view.StainSeconds != 19 || Mathf.Abs(view.Audio.Volume - .37f) > .001f || !showQuickHelp || playerName != "Preference test") throw new Exception("Saved preferences did not survive reloading.");
                 // Cleared after loading so that only a reload can bring it back to true. The setup
                 // built afterwards must then contain no bot with NoAttacks set.
                 botAttacks = false;
@@ -215,7 +215,7 @@ namespace Strategy.Client
             var game = session.Game.Simulation;
             var map = game.State.Map;
             int centerX = map.Width/2, centerY = map.Height/2;
-            var resourceMinerals = game.AddEntity(-1, 100, (centerX+8)*Coordinates.Unit+Coordinates.Half, centerY*Coordinates.Unit+Coordinates.Half), resourceGas = game.AddEntity(-1, 101, (centerX+8)*Coordinates.Unit+Coordinates.Half, (centerY+2)*Coordinates.Unit+Coordinates.Half);
+            EntityState resourceMinerals = game.AddEntity(-1, 100, (centerX+8)*Coordinates.Unit+Coordinates.Half, centerY*Coordinates.Unit+Coordinates.Half), resourceGas = game.AddEntity(-1, 101, (centerX+8)*Coordinates.Unit+Coordinates.Half, (centerY+2)*Coordinates.Unit+Coordinates.Half);
             var hiddenEnemy = game.AddEntity(1, 11, (centerX+7)*Coordinates.Unit+Coordinates.Half, centerY*Coordinates.Unit+Coordinates.Half);
             Array.Clear(map.Visible,0,map.Visible.Length);
             Array.Clear(map.Explored,0,map.Explored.Length);
@@ -328,7 +328,7 @@ namespace Strategy.Client
             // fading out.
             float timeLeft=Mathf.Clamp01((float)((Time.realtimeSinceStartupAsDouble - markerUntil + 1.5) / 1.5));
             float radius=Mathf.Lerp(4,11,timeLeft);
-            var color = markerKind == CommandKind.AttackAt || markerKind == CommandKind.AttackMove ? new Color(1, .30f, .2f) : markerKind == CommandKind.Capture ? Color.green : Color.cyan;
+            var color = markerKind == CommandKind.Attack || markerKind == CommandKind.AttackMove ? new Color(1, .30f, .2f) : markerKind == CommandKind.Gather ? Color.green : Color.cyan;
             color.a = 1 - timeLeft;
             GUI.BeginGroup(mini);
             for (int i = 0; i < 16; i++)
@@ -403,7 +403,7 @@ namespace Strategy.Client
                 if (queueSmoke)
                 {
                     var game = session.Game.Simulation;
-                    var producers = game.State.Entities.Where(e => e.Owner == 0 && (Catalog.Get(e.DefinitionId).Role == EntityRole.Mint || Catalog.Get(e.DefinitionId).Role == EntityRole.Forge)).ToArray();
+                    var producers = game.State.Entities.Where(e => e.Owner == 0 && (Catalog.Get(e.DefinitionId).Role == EntityRole.Headquarters || Catalog.Get(e.DefinitionId).Role == EntityRole.Production)).ToArray();
                     selection.Clear();
                     foreach (var producer in producers)
                     {
@@ -414,13 +414,13 @@ namespace Strategy.Client
                     }
                     // Funds are raised before queuing the five trainings below.
                     game.Player(0).Resources=10000; game.Player(0).Gas=10000;
-                    var forge = producers.First(e => Catalog.Get(e.DefinitionId).Role == EntityRole.Forge);
+                    var forge = producers.First(e => Catalog.Get(e.DefinitionId).Role == EntityRole.Production);
                     selection.Remove(forge.Id);
                     // Moves the forge to the front of the selection.
                     selection.Insert(0, forge.Id);
                     foreach (int unit in new[] { 1, 2, 1, 2, 1 })
-                        game.Apply(new GameCommand { PlayerId=0, Kind=CommandKind.QueueTrain, EntityIds=new[]{forge.Id}, DefinitionId=unit });
-                    foreach (var definition in Catalog.All.Where(d => !d.IsBuilding && d.Role != EntityRole.WorkerProducer))
+                        game.Apply(new GameCommand { PlayerId=0, Kind=CommandKind.Train, EntityIds=new[]{forge.Id}, DefinitionId=unit });
+                    foreach (var definition in Catalog.All.Where(d => !d.IsBuilding && d.Role != EntityRole.Resource))
                     {
                         if (UnitIcons.Get(definition.Id) == null) throw new Exception("Missing production icon: " + Localization.T(definition.Name));
                     }

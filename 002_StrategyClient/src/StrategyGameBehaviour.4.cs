@@ -74,7 +74,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   }
   // The feedback self-check delays the screenshot until a player-0 unit has attacked in the last 6
   // ticks and a worker is harvesting. It waits at most 5 seconds past the scheduled time.
-  bool awaitingFeedback=feedbackSmoke &&(!session.Game.Simulation.State.Entities.Any(e=>e.Owner==0&&session.Game.Simulation.State.Tick-e.LastAttackTick<6)||!session.Game.Simulation.State.Entities.Any(e=>e.Owner==0&&e.Order==OrderKind.Harvest&&e.WorkTicks>0))&&Time.realtimeSinceStartupAsDouble<=screenshotAt+5;
+  bool awaitingFeedback=feedbackSmoke &&(!session.Game.Simulation.State.Entities.Any(e=>e.Owner==0&&session.Game.Simulation.State.Tick-e.LastAttackTick<6)||!session.Game.Simulation.State.Entities.Any(e=>e.Owner==0&&e.Order==OrderKind.Gather&&e.WorkTicks>0))&&Time.realtimeSinceStartupAsDouble<=screenshotAt+5;
   if(smoke && screenshotAt>0 && Time.realtimeSinceStartupAsDouble>=screenshotAt && !awaitingFeedback) {
    // Setting screenshotAt to -1 makes this block run once per smoke run.
    CaptureWorldPreview(screenshotPath);screenshotAt=-1;if(uiSmoke!="") {
@@ -133,12 +133,12 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   var worker=simulation.State.Entities.First(e=>e.Owner==0&&e.DefinitionId==0);
   var gas=simulation.State.Entities.First(e=>e.DefinitionId==100);
   worker.X=gas.X;worker.Y=gas.Y;
-  simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Harvest,EntityIds=new[]{worker.Id},TargetId=gas.Id});
+  simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Gather,EntityIds=new[]{worker.Id},TargetId=gas.Id});
   view.SetCenter(new Vector2(11,10));
  }
  void PrepareRallySmoke() {
   var simulation=session.Game.Simulation;
-  var factory=simulation.State.Entities.First(e=>e.Owner==0&&Catalog.Get(e.DefinitionId).Role==EntityRole.Factory);
+  var factory=simulation.State.Entities.First(e=>e.Owner==0&&Catalog.Get(e.DefinitionId).Role==EntityRole.Production);
   // The first rally click replaces any existing rally and the next two append to it, giving the
   // three-point route checked below.
   selection.Clear();selection.Add(factory.Id);GroundCommand(new Vector2(14.5f,7.5f),0,false,false);GroundCommand(new Vector2(14.5f,12.5f),0,false,true);GroundCommand(new Vector2(20.5f,12.5f),0,false,true);
@@ -149,7 +149,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   // Positions are compared in 256-unit coordinates, for example 14.5*256=3712.
   if(!factory.HasRally || factory.RallyOrders.Count!=2 || factory.RallyX!=14.5f*256 || factory.RallyOrders[1].X!=20.5f*256)
    throw new System.Exception("Client input did not append rally waypoints through lockstep.");
-  simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Produce,EntityIds=new[]{factory.Id},DefinitionId=1});
+  simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Train,EntityIds=new[]{factory.Id},DefinitionId=1});
   // Zeroing the production time makes the unit spawn within the following updates.
   factory.ProductionTicks=0;
   for(int i=0;i<6;i++) session.Update(.05);
@@ -161,7 +161,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
  void PrepareResourceSmoke() {
   var simulation=session.Game.Simulation;
   var worker=simulation.State.Entities.First(e=>e.Owner==0&&Catalog.Get(e.DefinitionId).Role==EntityRole.Worker);
-  var command=simulation.State.Entities.First(e=>e.Owner==0&&Catalog.Get(e.DefinitionId).Role==EntityRole.CommandCenter);
+  var command=simulation.State.Entities.First(e=>e.Owner==0&&Catalog.Get(e.DefinitionId).Role==EntityRole.Headquarters);
   // The worker is placed 896 units (3.5 tiles) from the depot, carrying a partial load of 3 gas,
   // to test delivery of a load that is not full.
   worker.X=command.X-896;worker.Y=command.Y;worker.Cargo=3;worker.CargoKind=ResourceKind.Gas;
@@ -174,7 +174,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   for(int i=0;i<120;i++) session.Update(.05);
   // After delivery the cargo must be empty, the player's gas must rise by exactly 3, and the
   // worker must be idle.
-  if(worker.Cargo!=0||simulation.Player(0).Gas!=gas+3||worker.Order!=OrderKind.None) throw new System.Exception("Native right-click cargo delivery failed.");
+  if(worker.Cargo!=0||simulation.Player(0).Gas!=gas+3||worker.Order!=OrderKind.Idle) throw new System.Exception("Native right-click cargo delivery failed.");
   if(hotkeys.Key("ReturnCargo")==KeyCode.None) throw new System.Exception("Return cargo hotkey missing.");
   Debug.Log("STRATEGY_RESOURCE_SMOKE rightClickReturn=true partialGasDelivered=3 hotkey="+hotkeys.Key("ReturnCargo"));
   view.SetCenter(new Vector2(command.X/256f,command.Y/256f));
@@ -187,9 +187,9 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
    // The cast of i to Faction assumes factions 0 to 2 exist, one per row.
    var miner=simulation.AddEntity(0,Catalog.Id((Faction)i,EntityRole.Worker),gas.X,gas.Y-180);
    // WorkTicks of 1 puts the miner straight into the working animation state.
-   miner.Order=OrderKind.Harvest;miner.TargetId=gas.Id;miner.HarvestX=gas.X;miner.HarvestY=gas.Y;miner.WorkTicks=1;
+   miner.Order=OrderKind.Gather;miner.TargetId=gas.Id;miner.HarvestX=gas.X;miner.HarvestY=gas.Y;miner.WorkTicks=1;
    var carrier=simulation.AddEntity(0,miner.DefinitionId,4992,y);
-   carrier.Cargo=8;carrier.Order=OrderKind.Return;carrier.TargetId=gas.Id;carrier.HarvestX=gas.X;carrier.HarvestY=gas.Y;
+   carrier.Cargo=8;carrier.Order=OrderKind.ReturnCargo;carrier.TargetId=gas.Id;carrier.HarvestX=gas.X;carrier.HarvestY=gas.Y;
    selection.Add(miner.Id);selection.Add(carrier.Id);
   }
   view.SetCenter(new Vector2(14,12));view.Zoom(-2);
@@ -205,18 +205,18 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
  void LateUpdate() { if(pendingCue!=null) { view.Audio.Play(pendingCue.Value); pendingCue=null; } view.Audio.Refresh(); }
 
  static string CommandLabel(CommandKind kind) {
-  switch(kind) { case CommandKind.ReturnCargo:return Localization.T("Vrátit náklad");case CommandKind.Attack:return Localization.T("Útok");case CommandKind.AttackMove:return Localization.T("Útok za pohybu");case CommandKind.Harvest:return Localization.T("Těžba");case CommandKind.Rally:return "Rally point";case CommandKind.Move:return Localization.T("Pohyb");case CommandKind.CancelProduction:return Localization.T("Zrušení výroby");case CommandKind.Build:return "Stavba";case CommandKind.Produce:return Localization.T("Výroba");case CommandKind.Stop:return"Stop";default:return Localization.T("Vzdání se"); }
+  switch(kind) { case CommandKind.ReturnCargo:return Localization.T("Vrátit náklad");case CommandKind.Attack:return Localization.T("Útok");case CommandKind.AttackMove:return Localization.T("Útok za pohybu");case CommandKind.Gather:return Localization.T("Těžba");case CommandKind.Rally:return "Rally point";case CommandKind.Move:return Localization.T("Pohyb");case CommandKind.CancelProduction:return Localization.T("Zrušení výroby");case CommandKind.Build:return "Stavba";case CommandKind.Train:return Localization.T("Výroba");case CommandKind.Stop:return"Stop";default:return Localization.T("Vzdání se"); }
  }
  void CommandFeedback(GameCommand command) {
   // All command kinds other than produce, build and stop use the military cue.
-  var cue=command.Kind==CommandKind.Produce?AudioCue.CommandProduce:command.Kind==CommandKind.Build?AudioCue.CommandBuild:command.Kind==CommandKind.Stop?AudioCue.CommandStop:AudioCue.CommandMilitary;
+  var cue=command.Kind==CommandKind.Train?AudioCue.Train:command.Kind==CommandKind.Build?AudioCue.Build:command.Kind==CommandKind.Stop?AudioCue.Stop:AudioCue.Command;
   Vector2? point=null;var subject=command.EntityIds.Length>0?session.Game.Simulation.Find(command.EntityIds[0]):null;
   // Point commands pulse at their target coordinates, and targeted commands pulse at the target
   // entity if it still exists. Other commands pulse at the first selected unit, or nowhere.
   if(command.Kind==CommandKind.Move||command.Kind==CommandKind.AttackMove||command.Kind==CommandKind.Rally||command.Kind==CommandKind.Build) point=new Vector2(command.X/256f,command.Y/256f);
-  else if(command.Kind==CommandKind.Attack||command.Kind==CommandKind.Harvest||command.Kind==CommandKind.ReturnCargo) { var target=session.Game.Simulation.Find(command.TargetId);if(target!=null) point=new Vector2(target.X/256f,target.Y/256f); }
+  else if(command.Kind==CommandKind.Attack||command.Kind==CommandKind.Gather||command.Kind==CommandKind.ReturnCargo) { var target=session.Game.Simulation.Find(command.TargetId);if(target!=null) point=new Vector2(target.X/256f,target.Y/256f); }
   else if(subject!=null) point=new Vector2(subject.X/256f,subject.Y/256f);
-  Feedback(cue,(command.Append?Localization.T("Do fronty: "):"")+CommandLabel(command.Kind)+(command.Kind==CommandKind.Produce?" · "+Localization.T(Catalog.Get(command.DefinitionId).Name):""),point);
+  Feedback(cue,(command.Append?Localization.T("Do fronty: "):"")+CommandLabel(command.Kind)+(command.Kind==CommandKind.Train?" · "+Localization.T(Catalog.Get(command.DefinitionId).Name):""),point);
  }
  bool UiButton(string text,GUIStyle style,params GUILayoutOption[] options) { bool pressed=GUILayout.Button(text,style,options); if(pressed) Feedback(AudioCue.Interface,text); return pressed; }
  bool UiToggle(bool value,string text,params GUILayoutOption[] options) { bool next=GUILayout.Toggle(value,text,options); if(next!=value) Feedback(AudioCue.Interface,text); return next; }

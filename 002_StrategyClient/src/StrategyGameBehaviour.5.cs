@@ -30,7 +30,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
             bool allowed = PlacementAllowed(ground);
             view.ShowPlacement(buildDefinition, ground, allowed, session.Game.Simulation,
                 session.LocalPlayer);
-            cursor.Set(allowed ? CursorIntent.BuildValid : CursorIntent.BuildInvalid);
+            cursor.Set(allowed ? CursorIntent.Build : CursorIntent.Blocked);
             return;
         }
         view.ShowPlacement(-1, Vector2.zero, false);
@@ -73,7 +73,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
             return;
         }
         cursor.Set(target != null
-            ? CursorIntent.Inspect
+            ? CursorIntent.Select
             : ownUnits ? CursorIntent.Move : CursorIntent.Normal);
     }
 
@@ -106,7 +106,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
         // The branches are checked in priority order. Buildings only set a rally point, and an
         // enemy target beats force-attack. Attack-move beats returning cargo, and returning cargo
         // beats gathering. Anything left over becomes a move.
-        CommandKind kind = allBuildings ? CommandKind.SetRally
+        CommandKind kind = allBuildings ? CommandKind.Rally
             : target?.Owner >= 0 && target.Owner != session.LocalPlayer
                 ? CommandKind.Attack
                 : forceAttack ? CommandKind.AttackMove
@@ -278,7 +278,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
 
                     session.Queue(new GameCommand
                     {
-                        Kind = CommandKind.Construct, EntityIds = selection.ToArray(),
+                        Kind = CommandKind.Build, EntityIds = selection.ToArray(),
                         X = (int)(point.x * 256f),
                         Y = (int)(point.y * 256f), DefinitionId = buildDefinition
                     });
@@ -604,7 +604,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
             else
             {
                 notification = hotkeys.Bind(bindingAction, Event.current.keyCode);
-                Feedback(notification == "" ? AudioCue.Confirm : AudioCue.Error,
+                Feedback(notification == "" ? AudioCue.Ready : AudioCue.Error,
                     notification == "" ? Localization.T("Klávesa uložená") : notification);
                 if (notification == "") bindingAction = "";
             }

@@ -231,8 +231,8 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
                 // and the earlier enabled state is restored afterwards.
                 if (d.Role == EntityRole.Worker) { var returning = GUI.enabled; GUI.enabled = returning && selection.Any(id => LoadedWorker(game.Find(id))); if (UiButton(Localization.T("Vrátit náklad [") + hotkeys.Key("ReturnCargo")+ "]", button)) Issue(CommandKind.ReturnCargo); GUI.enabled = returning; }
                 if (d.Role == EntityRole.Headquarters) ActionButton(EntityRole.Worker, false);
-                if (d.Role == EntityRole.Barracks) { GUILayout.BeginHorizontal(); ActionButton(EntityRole.Soldier, false); ActionButton(EntityRole.Ranged, false); GUILayout.EndHorizontal(); }
-                if (d.Role == EntityRole.Worker) { GUILayout.BeginHorizontal(); ActionButton(EntityRole.Barracks, true); ActionButton(EntityRole.Tower, true); GUILayout.EndHorizontal(); ActionButton(EntityRole.Headquarters, true); }
+                if (d.Role == EntityRole.Production) { GUILayout.BeginHorizontal(); ActionButton(EntityRole.Soldier, false); ActionButton(EntityRole.Ranged, false); GUILayout.EndHorizontal(); }
+                if (d.Role == EntityRole.Worker) { GUILayout.BeginHorizontal(); ActionButton(EntityRole.Production, true); ActionButton(EntityRole.Tower, true); GUILayout.EndHorizontal(); ActionButton(EntityRole.Headquarters, true); }
             }
         }
         GUILayout.EndArea();
@@ -240,7 +240,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
     private void ActionButton(EntityRole role, bool build)
     {
         var player = session!.Game.Simulation.Player(session.LocalPlayer)!; var definition = Catalog.Get(Catalog.Id(player.Faction, role));
-        var hotkey = build ? (role == EntityRole.Tower ? "BuildTower" : role == EntityRole.Barracks ? "BuildProduction" : "BuildHeadquarters") : role == EntityRole.Soldier ? "TrainSoldier" : role == EntityRole.Worker ? "TrainWorker" : "TrainRanged";
+        var hotkey = build ? (role == EntityRole.Tower ? "BuildTower" : role == EntityRole.Production ? "BuildProduction" : "BuildHeadquarters") : role == EntityRole.Soldier ? "TrainSoldier" : role == EntityRole.Worker ? "TrainWorker" : "TrainRanged";
         // The button is active only if the player can pay both costs and some selected entity has
         // finished construction; for training it also needs a producer able to make this unit with
         // fewer than 5 items queued.

@@ -68,7 +68,7 @@ namespace Strategy.Client
         }
         private static string OrderLabel(OrderKind order)
         {
-            switch (order) { case OrderKind.Move: return Localization.T("Pohyb"); case OrderKind.Harvest: return Localization.T("Těžba"); case OrderKind.Deliver: return Localization.T("Doručuje suroviny"); case OrderKind.AttackMove: return Localization.T("Útok za pohybu"); case OrderKind.Attack: return Localization.T("Útok na cíl"); }
+            switch (order) { case OrderKind.Move: return Localization.T("Pohyb"); case OrderKind.Gather: return Localization.T("Těžba"); case OrderKind.ReturnCargo: return Localization.T("Doručuje suroviny"); case OrderKind.AttackMove: return Localization.T("Útok za pohybu"); case OrderKind.Attack: return Localization.T("Útok na cíl"); }
             return Localization.T("Čeká");
         }
         private string queueTooltip = "", confirmationText = "", confirmationAccept = "", confirmationCancel = "";
@@ -86,7 +86,7 @@ namespace Strategy.Client
             // Points behind the camera (z <= 0) would project mirrored, so they are skipped.
             if (point.z <= 0) return;
             var screen = new Vector2(point.x, Screen.height - point.y);
-            var color = markerKind == CommandKind.AttackMove || markerKind == CommandKind.Move ? new Color(1f, .30f, .20f) : markerKind == CommandKind.Attack ? Color.green : Color.cyan;
+            var color = markerKind == CommandKind.AttackMove || markerKind == CommandKind.Attack ? new Color(1f, .30f, .20f) : markerKind == CommandKind.Gather ? Color.green : Color.cyan;
             StrategyView.GuiLine(screen + new Vector2(-12, 0), screen + new Vector2(12, 0), color, 2);
             StrategyView.GuiLine(screen + new Vector2(0, -12), screen + new Vector2(0, 12), color, 2);
         }

@@ -28,12 +28,13 @@ namespace Strategy.Client
         Vector2 editorStrokeMouse, editorStrokeCenter;
         float editorStrokeZoom;
         int lastEditorRebuiltChunks;
+        static long CountChunks(int chunks) => chunks;
         Vector2 mapScroll;
         Page page = Page.Main;
         GUIStyle menuButton, menuPrimary, menuChoice, menuCompact, menuCard, menuLabel, menuCaption;
         MapDocument showcaseMenuMap, customMenuMap;
         string customMenuMapFile;
-        Page setupReturn = Page.Play;
+        Page setupReturn = Page.Main;
         Vector2 setupScroll, preferencesScroll, networkScroll;
         bool showQuickHelp;
         string savedPreferences;
@@ -50,7 +51,7 @@ namespace Strategy.Client
         Texture2D background;
 
         int perspective = -1;
-        Faction faction = Faction.Terran;
+        Faction faction = Faction.Frontier;
         bool menuOpen, attackMode, automatic, botAttacks = false, shiftSelectionClick;
         Vector2 licenseScroll;
         int licensePage;
@@ -356,7 +357,7 @@ namespace Strategy.Client
             if (editorStroke && !Input.GetMouseButton(0) && !Input.GetMouseButton(1))
             { editorStroke = false; if (editorStrokeChanged) Feedback(AudioCue.Build, Localization.T("Mapa upravena")); }
             view.Draw(editorState, -1, selection, 1f, false, (float)Time.realtimeSinceStartupAsDouble);
-            cursor.Set(OverUi(Input.mousePosition) ? CursorIntent.Normal : CursorIntent.Pointer);
+            cursor.Set(OverUi(Input.mousePosition) ? CursorIntent.Normal : CursorIntent.Select);
         }
 
         void PaintMap(int cx, int cy, bool erase)

@@ -127,7 +127,7 @@ namespace Strategy.Client
             // -2 can never equal a perspective, -1 included, so the first draw always rebuilds the
             // fog and minimap.
             minimapPixels = new Color[map.Width * map.Height]; lastFogTick = -1; lastPerspective = -2;
-            var command = state.Entities.Find(e => e.Owner == perspective && Catalog.Get(e.DefinitionId).Role == EntityRole.Command);
+            var command = state.Entities.Find(e => e.Owner == perspective && Catalog.Get(e.DefinitionId).Role == EntityRole.Headquarters);
             // Opens centered on the player's command building when there is one, else on the map
             // center. Entity coordinates are in 1/256 cell units.
             SetCenter(command == null ? new Vector2(map.Width / 2f, map.Height / 2f) : new Vector2(command.X / 256f, command.Y / 256f));
@@ -361,8 +361,8 @@ namespace Strategy.Client
                         var tracerObject = new GameObject("Weapon tracer"); tracerObject.transform.SetParent(instance.transform);
                         var tracer = tracerObject.AddComponent<LineRenderer>(); tracer.useWorldSpace = true; tracer.positionCount = 2;
                         tracer.startWidth = tracer.endWidth = .07f; tracer.enabled = false;
-                        tracer.sharedMaterial = Material(-30 - (int)definition.Faction, definition.Faction == Faction.Nexus
-                            ? new Color(1,.83f,.37f) : definition.Faction == Faction.Dominion ? new Color(.64f,.56f,1) : new Color(.57f,1,.3f));
+                        tracer.sharedMaterial = Material(-30 - (int)definition.Faction, definition.Faction == Faction.Frontier
+                            ? new Color(1,.83f,.37f) : definition.Faction == Faction.Aegis ? new Color(.64f,.56f,1) : new Color(.57f,1,.3f));
                         shots.Add(entity.Id, tracer);
                     }
                     // A new object starts with its previous position equal to its target, so it
@@ -411,7 +411,7 @@ namespace Strategy.Client
                     tracerRenderer.enabled = false;
                     // Tracer lifetimes are in ticks per faction. The non-negative check excludes
                     // attack ticks ahead of the drawn state.
-                    int tracerDuration = movementDefinition.Faction == Faction.Nexus ? 3 : movementDefinition.Faction == Faction.Dominion ? 9 : 5;
+                    int tracerDuration = movementDefinition.Faction == Faction.Frontier ? 3 : movementDefinition.Faction == Faction.Aegis ? 9 : 5;
                     if (instance.activeSelf && movementDefinition.Range > 1 && state.Tick - entity.LastAttackTick >= 0 && state.Tick - entity.LastAttackTick < tracerDuration)
                     {
                         var height = TerrainWorld.HeightAt(map, entity.LastAttackX / 256f, entity.LastAttackY / 256f);
@@ -437,7 +437,7 @@ namespace Strategy.Client
                     worker.Draw(entity, seconds, previous.TryGetValue(entity.Id, out var before) &&
                         (target - before).sqrMagnitude > .00001f);
                 }
-                if (movementDefinition.ResourceKind == ResourceKind.Steam && movementDefinition.Role == EntityRole.Resource)
+                if (movementDefinition.ResourceKind == ResourceKind.Gas && movementDefinition.Role == EntityRole.Resource)
                 {
                     bool visible = instance.activeSelf && CurrentVision(entity, perspective);
                     if (visible) environment.Steam(instance, entity.Id, seconds, Camera);

@@ -240,24 +240,24 @@ public static class UnitVisuals
     {
         Model m = new();
         Color metal = new(0.10F, 0.14F, 0.19F), hull = new(0.42F, 0.50F, 0.57F), rock = new(0.58F, 0.54F, 0.42F), crystal = new(0.24F, 0.95F, 0.84F), plant = new(0.23F, 0.50F, 0.34F);
-        if (d.Role == EntityRole.Mine)
+        if (d.Role == EntityRole.Resource)
         {
             m.Pillar(0, 0.07F, 0, 0.75F, 0.14F, metal); m.Crystal(-0.18F, 0.35F, 0.02F, 0.25F, crystal);
             m.Crystal(0.15F, 0.48F, 0.12F, 0.30F, new Color(0.22F, 0.72F, 0.94F)); m.Crystal(0.12F, 0.23F, -0.22F, 0.18F, crystal);
         }
-        else if (d.Faction == Faction.P1)
+        else if (d.Faction == Faction.Frontier)
         {
             if (d.IsBuilding)
             {
                 float baseSize = d.Footprint * 0.8F; m.Box(0, 0.13F, 0, baseSize, 0.26F, baseSize, metal);
-                if (d.Role == EntityRole.Command)
+                if (d.Role == EntityRole.Headquarters)
                 {
                     m.Box(0, 0.68F, 0, 1.8F, 1.1F, 1.6F, hull); m.Box(0, 1.25F, 0, 1.6F, 0.16F, 1.4F, team);
                     m.Box(0, 0.48F, -0.84F, 0.64F, 0.64F, 0.1F, metal); m.Box(-0.48F, 0.84F, -0.84F, 0.35F, 0.22F, 0.08F, crystal); m.Box(0.48F, 0.84F, -0.84F, 0.35F, 0.22F, 0.08F, crystal);
                     m.Pillar(0.68F, 1.57F, 0.5F, 0.07F, 0.8F, hull); m.Ball(0.68F, 2, 0.5F, 0.2F, 0.2F, 0.2F, team);
                     m.Box(-0.64F, 1.45F, 0.5F, 0.7F, 0.12F, 0.6F, new(0.13F, 0.28F, 0.46F), new Vector3(0, 0, 15));
                 }
-                else if (d.Role == EntityRole.Barracks)
+                else if (d.Role == EntityRole.Production)
                 {
                     m.Box(0, 0.53F, 0.15F, 1.45F, 0.8F, 1.05F, hull); m.Box(0, 0.87F, 0.15F, 1.5F, 0.2F, 1.15F, team);
                     m.Box(0, 0.42F, -0.42F, 0.85F, 0.55F, 0.1F, metal); m.Pillar(0.52F, 1.15F, 0.38F, 0.22F, 0.85F, metal); m.Box(-0.55F, 0.5F, -0.62F, 0.28F, 0.7F, 0.25F, team);
@@ -268,7 +268,7 @@ public static class UnitVisuals
                     for (int i = -1; i <= 1; i += 2) m.Box(i * 0.23F, 1.3F, -0.57F, 0.13F, 0.13F, 0.8F, metal);
                 }
             }
-            else if (d.Role == EntityRole.Harvester)
+            else if (d.Role == EntityRole.Ranged)
             {
                 m.Ball(0, 0.8F, 0, 0.62F, 0.32F, 0.75F, team); m.Box(0, 0.71F, -0.48F, 0.18F, 0.16F, 0.45F, metal);
                 for (int i = -1; i <= 1; i += 2) { m.Box(i * 0.58F, 0.8F, 0, 0.7F, 0.07F, 0.24F, hull); m.Pillar(i * 0.82F, 0.87F, 0, 0.46F, 0.06F, metal); m.Ball(i * 0.82F, 0.87F, 0, 0.14F, 0.14F, 0.14F, crystal); }
@@ -289,44 +289,44 @@ public static class UnitVisuals
                 else { m.Box(0.30F, 0.67F, -0.38F, 0.14F, 0.17F, 0.76F, metal); m.Box(-0.30F, 0.70F, 0, 0.13F, 0.35F, 0.20F, hull); }
             }
         }
-        else if (d.Faction == Faction.P2)
+        else if (d.Faction == Faction.Aegis)
         {
             if (d.IsBuilding)
             {
                 float baseSize = d.Footprint * 0.78F; m.Box(0, 0.18F, 0, baseSize, 0.36F, baseSize, rock);
-                if (d.Role == EntityRole.Command) { m.Box(0, 0.75F, 0, 1.45F, 1.1F, 1.3F, rock); m.Box(0, 1.4F, 0, 1.6F, 0.18F, 1.4F, team); for (int x = -1; x <= 1; x += 2) for (int z = -1; z <= 1; z += 2) { m.Pillar(x * 0.87F, 0.94F, z * 0.87F, 0.48F, 1.7F, rock); m.Crystal(x * 0.87F, 1.95F, z * 0.87F, 0.25F, team); } m.Crystal(0, 1.95F, 0, 0.45F, crystal); }
-                else if (d.Role == EntityRole.Barracks) { for (int i = -1; i <= 1; i += 2) { m.Pillar(i * 0.55F, 0.86F, 0, 0.28F, 1.5F, rock); m.Crystal(i * 0.55F, 1.75F, 0, 0.25F, team); } m.Box(0, 1.35F, 0, 1.35F, 0.17F, 0.35F, rock); m.Crystal(0, 0.85F, 0, 0.46F, crystal); }
+                if (d.Role == EntityRole.Headquarters) { m.Box(0, 0.75F, 0, 1.45F, 1.1F, 1.3F, rock); m.Box(0, 1.4F, 0, 1.6F, 0.18F, 1.4F, team); for (int x = -1; x <= 1; x += 2) for (int z = -1; z <= 1; z += 2) { m.Pillar(x * 0.87F, 0.94F, z * 0.87F, 0.48F, 1.7F, rock); m.Crystal(x * 0.87F, 1.95F, z * 0.87F, 0.25F, team); } m.Crystal(0, 1.95F, 0, 0.45F, crystal); }
+                else if (d.Role == EntityRole.Production) { for (int i = -1; i <= 1; i += 2) { m.Pillar(i * 0.55F, 0.86F, 0, 0.28F, 1.5F, rock); m.Crystal(i * 0.55F, 1.75F, 0, 0.25F, team); } m.Box(0, 1.35F, 0, 1.35F, 0.17F, 0.35F, rock); m.Crystal(0, 0.85F, 0, 0.46F, crystal); }
                 else { m.Pillar(0, 0.7F, 0, 0.5F, 1.1F, rock); m.Crystal(0, 1.6F, 0, 0.55F, team); m.Crystal(0, 1.78F, 0, 0.22F, crystal); }
             }
             else
             {
-                Color clothing = d.Role == EntityRole.Worker ? new(0.80F, 0.69F, 0.38F) : d.Role == EntityRole.Harvester ? new(0.40F, 0.24F, 0.60F) : hull;
+                Color clothing = d.Role == EntityRole.Worker ? new(0.80F, 0.69F, 0.38F) : d.Role == EntityRole.Ranged ? new(0.40F, 0.24F, 0.60F) : hull;
                 m.Part(PrimitiveType.Capsule, new Vector3(0, 0.48F, 0), new Vector3(0.52F, 0.42F, 0.40F), clothing); m.Ball(0, 0.99F, 0, 0.38F, 0.40F, 0.38F, team); m.Box(0, 0.98F, -0.19F, 0.19F, 0.15F, 0.06F, metal);
                 // Lancers always carry their own gear; other roles get the staff unless they are
                 // animated workers.
-                if (d.Role == EntityRole.Lancer) { m.Box(-0.36F, 0.58F, -0.12F, 0.12F, 0.65F, 0.50F, team); m.Box(0.34F, 0.79F, -0.22F, 0.08F, 0.85F, 0.09F, hull); }
-                else if (d.Role != EntityRole.Worker || !animatedWorker) { m.Pillar(0.35F, 0.69F, 0, 0.07F, 1.32F, rock); m.Crystal(0.35F, 1.48F, 0, d.Role == EntityRole.Harvester ? 0.25F : 0.15F, crystal); }
+                if (d.Role == EntityRole.Soldier) { m.Box(-0.36F, 0.58F, -0.12F, 0.12F, 0.65F, 0.50F, team); m.Box(0.34F, 0.79F, -0.22F, 0.08F, 0.85F, 0.09F, hull); }
+                else if (d.Role != EntityRole.Worker || !animatedWorker) { m.Pillar(0.35F, 0.69F, 0, 0.07F, 1.32F, rock); m.Crystal(0.35F, 1.48F, 0, d.Role == EntityRole.Ranged ? 0.25F : 0.15F, crystal); }
             }
         }
         else if (d.IsBuilding)
         {
             float baseSize = d.Footprint * 0.8F; m.Ball(0, 0.16F, 0, baseSize, 0.30F, baseSize, plant);
-            if (d.Role == EntityRole.Command) { m.Ball(0, 0.8F, 0, 1.5F, 1.6F, 1.4F, team); for (int i = 0; i < 5; i++) { float a = i * Mathf.PI * 2 / 5; m.Ball(Mathf.Cos(a) * 0.9F, 0.35F, Mathf.Sin(a) * 0.9F, 0.8F, 0.68F, 0.8F, plant); } m.Crystal(0, 1.75F, 0, 0.28F, new(0.85F, 0.73F, 0.20F)); }
-            else if (d.Role == EntityRole.Barracks) { for (int i = -1; i <= 1; i++) m.Ball(i * 0.47F, 0.65F, i == 0 ? 0.22F : -0.20F, 0.65F, 1.05F, 0.7F, i == 0 ? team : plant); m.Ball(0, 1.22F, 0.22F, 0.25F, 0.25F, 0.25F, new(0.85F, 0.73F, 0.20F)); }
+            if (d.Role == EntityRole.Headquarters) { m.Ball(0, 0.8F, 0, 1.5F, 1.6F, 1.4F, team); for (int i = 0; i < 5; i++) { float a = i * Mathf.PI * 2 / 5; m.Ball(Mathf.Cos(a) * 0.9F, 0.35F, Mathf.Sin(a) * 0.9F, 0.8F, 0.68F, 0.8F, plant); } m.Crystal(0, 1.75F, 0, 0.28F, new(0.85F, 0.73F, 0.20F)); }
+            else if (d.Role == EntityRole.Production) { for (int i = -1; i <= 1; i++) m.Ball(i * 0.47F, 0.65F, i == 0 ? 0.22F : -0.20F, 0.65F, 1.05F, 0.7F, i == 0 ? team : plant); m.Ball(0, 1.22F, 0.22F, 0.25F, 0.25F, 0.25F, new(0.85F, 0.73F, 0.20F)); }
             else { m.Ball(0, 0.8F, 0, 0.7F, 1.35F, 0.65F, plant); m.Ball(0, 1.53F, -0.18F, 0.8F, 0.7F, 0.85F, team); m.Ball(0, 1.55F, -0.58F, 0.38F, 0.35F, 0.12F, metal); }
         }
         else
         {
-            float side = d.Role == EntityRole.Lancer ? 1.3F : 0.8F;
-            m.Ball(0, 0.4F, 0, d.Role == EntityRole.Harvester ? 0.9F : 0.65F, 0.65F, side, team);
+            float side = d.Role == EntityRole.Soldier ? 1.3F : 0.8F;
+            m.Ball(0, 0.4F, 0, d.Role == EntityRole.Ranged ? 0.9F : 0.65F, 0.65F, side, team);
             // Legs are mirrored left and right, and each is turned by n times s times 20 degrees
             // so front and back pairs splay outward.
             for (int n = -1; n <= 1; n++) for (int s = -1; s <= 1; s += 2) m.Box(s * 0.40F, 0.17F, n * 0.28F, 0.38F, 0.12F, 0.13F, plant, new Vector3(0, n * s * 20, 0));
             m.Ball(0, 0.48F, -side * 0.42F, 0.48F, 0.4F, 0.4F, plant);
             for (int s = -1; s <= 1; s += 2) m.Ball(s * 0.12F, 0.60F, -side * 0.57F, 0.08F, 0.08F, 0.08F, new(1, 0.76F, 0.20F));
             if (d.Role == EntityRole.Worker) m.Ball(0, 0.75F, 0.15F, 0.48F, 0.45F, 0.45F, new(0.50F, 0.84F, 0.30F));
-            if (d.Role == EntityRole.Lancer) for (int i = 0; i < 3; i++) m.Crystal(0, 0.79F, i * 0.28F - 0.05F, 0.14F, rock);
-            if (d.Role == EntityRole.Harvester) for (int s = -1; s <= 1; s += 2) m.Ball(s * 0.30F, 0.76F, 0.20F, 0.4F, 0.46F, 0.44F, new(0.79F, 0.73F, 0.24F));
+            if (d.Role == EntityRole.Soldier) for (int i = 0; i < 3; i++) m.Crystal(0, 0.79F, i * 0.28F - 0.05F, 0.14F, rock);
+            if (d.Role == EntityRole.Ranged) for (int s = -1; s <= 1; s += 2) m.Ball(s * 0.30F, 0.76F, 0.20F, 0.4F, 0.46F, 0.44F, new(0.79F, 0.73F, 0.24F));
         }
         return m.Finish(d.Name);
     }
@@ -337,14 +337,14 @@ public static class UnitVisuals
     {
         Model m = new();
         Color metal = new(0.55F, 0.65F, 0.72F), crystal = new(0.30F, 1, 0.88F);
-        if (faction == Faction.P1)
+        if (faction == Faction.Frontier)
         {
             m.Box(0, 0, 0, 0.20F, 0.20F, 0.35F, new(1, 0.72F, 0.20F));
             m.Box(0, -0.12F, 0.08F, 0.10F, 0.22F, 0.10F, metal);
             m.Part(PrimitiveType.Cylinder, new Vector3(0, 0, -0.29F), new Vector3(0.10F, 0.17F, 0.10F), metal, new Vector3(90, 0, 0));
             m.Crystal(0, 0, -0.47F, 0.065F, crystal);
         }
-        else if (faction == Faction.P2)
+        else if (faction == Faction.Aegis)
         {
             m.Pillar(0, 0, 0, 0.075F, 1.3F, new(0.80F, 0.70F, 0.43F));
             m.Crystal(0, 0.74F, 0, 0.20F, crystal);
@@ -362,13 +362,13 @@ public static class UnitVisuals
     public static Mesh BuildWorkerCargo(Faction faction)
     {
         Model m = new(); Color crystal = new(0.22F, 0.94F, 1); Color stone = new(0.18F, 0.24F, 0.30F);
-        if (faction == Faction.P1)
+        if (faction == Faction.Frontier)
         {
             m.Box(0, 0, 0, 0.62F, 0.22F, 0.44F, stone);
             for (int i = -1; i <= 1; i += 2) m.Box(i * 0.27F, 0.02F, 0, 0.07F, 0.28F, 0.47F, new(1, 0.73F, 0.22F));
             m.Crystal(-0.14F, 0.25F, 0, 0.20F, crystal); m.Crystal(0.15F, 0.28F, 0.02F, 0.21F, new(0.45F, 1, 0.78F));
         }
-        else if (faction == Faction.P2)
+        else if (faction == Faction.Aegis)
         {
             m.Crystal(0, 0, 0, 0.35F, crystal); m.Crystal(-0.30F, 0.02F, 0, 0.11F, new(1, 0.80F, 0.30F)); m.Crystal(0.30F, 0.02F, 0, 0.11F, new(1, 0.80F, 0.30F));
         }

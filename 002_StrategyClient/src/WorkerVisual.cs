@@ -69,15 +69,15 @@ public sealed class WorkerVisual
         cargoFilter = cargo.GetComponent<MeshFilter>();
         toolRest = faction switch
         {
-            Faction.Magic => new Vector3(0.35f, 0.7f, 0f),
-            Faction.Human => new Vector3(0.35f, 0.65f, -0.24f),
+            Faction.Aegis => new Vector3(0.35f, 0.7f, 0f),
+            Faction.Frontier => new Vector3(0.35f, 0.65f, -0.24f),
             _ => new Vector3(0f, 0.43f, -0.38f),
         };
-        toolTip = faction == Faction.Magic ? new Vector3(0f, 0.74f, 0f) : new Vector3(0f, 0f, -0.48f);
+        toolTip = faction == Faction.Aegis ? new Vector3(0f, 0.74f, 0f) : new Vector3(0f, 0f, -0.48f);
         cargoRest = faction switch
         {
-            Faction.Magic => new Vector3(0f, 1.5f, 0.2f),
-            Faction.Human => new Vector3(0f, 1.18f, 0.3f),
+            Faction.Aegis => new Vector3(0f, 1.5f, 0.2f),
+            Faction.Frontier => new Vector3(0f, 1.18f, 0.3f),
             _ => new Vector3(0f, 0.86f, 0.14f),
         };
         tool.localPosition = toolRest;
@@ -103,7 +103,7 @@ public sealed class WorkerVisual
         // id 10 shifts the cycle by 1.37 seconds.
         var phase = (simulationSeconds + entity.Id * 0.137f) * Mathf.PI * 2f;
         // Wave runs from 0 to 1, so each amplitude below gives the full range of that motion.
-        var wave = 0.5f + 0.5f * Mathf.Sin(phase * (faction == Faction.Human ? 3f : 1.5f));
+        var wave = 0.5f + 0.5f * Mathf.Sin(phase * (faction == Faction.Frontier ? 3f : 1.5f));
         var swing = moving ? Mathf.Sin(phase * 2f) : 0f;
         body.localPosition = new Vector3(0f, moving ? 0.025f * Mathf.Abs(swing) : 0f, 0f);
         body.localRotation = Quaternion.Euler(working
@@ -121,13 +121,13 @@ public sealed class WorkerVisual
         tool.localScale = Vector3.one;
         if (working)
         {
-            if (faction == Faction.Human)
+            if (faction == Faction.Frontier)
             {
                 // A repeated hammer blow: quick downward thrust and snap back.
                 tool.localPosition = toolRest + new Vector3(0f, 0.015f * Mathf.Sin(phase * 12f), -0.17f * wave);
                 tool.localRotation = Quaternion.Euler(-8f * wave, 0f, 4f * Mathf.Sin(phase * 12f));
             }
-            else if (faction == Faction.Magic)
+            else if (faction == Faction.Aegis)
             {
                 tool.localRotation = Quaternion.Euler(-20f - 25f * wave, 0f, -8f);
             }
@@ -146,11 +146,11 @@ public sealed class WorkerVisual
             var amount = Mathf.Clamp01(entity.Cargo / 8f);
             cargo.localPosition = cargoRest + new Vector3(
                 0f,
-                faction == Faction.Magic ? 0.07f * Mathf.Sin(phase) : 0.025f * swing,
+                faction == Faction.Aegis ? 0.07f * Mathf.Sin(phase) : 0.025f * swing,
                 0f);
             cargo.localRotation = Quaternion.Euler(0f,
-                faction == Faction.Magic ? simulationSeconds * 35f : 0f,
-                faction == Faction.Human ? swing * 3f : 0f);
+                faction == Faction.Aegis ? simulationSeconds * 35f : 0f,
+                faction == Faction.Frontier ? swing * 3f : 0f);
             cargo.localScale = Vector3.one * (0.8f + 0.2f * amount);
         }
     }
