@@ -1,0 +1,97 @@
+// The client's host in place of the Unity player: it runs the [RuntimeInitializeOnLoadMethod]
+// bootstrap, then frame after frame calls Update, LateUpdate and OnGUI (Layout, the input event,
+// Repaint), coroutines and Invoke timers, until the script ends or the client quits. The script
+// comes on standard input, one step a line:
+//   frames N | wait SECONDS | click CAPTION | type N TEXT | key KEYCODE | move X Y |
+//   mouse BUTTON X Y | print | where NAME | quit
+// Screen points are GUI points: x right, y down from the top left.
+using System.Reflection;
+using UnityEngine;
+using Strategy.Client;
+
+string Option(string name, string fallback) => args.FirstOrDefault(a => a.StartsWith("--" + name + "=")) is string a ? a.Substring(name.Length + 3) : Environment.GetEnvironmentVariable("STRATEGY_" + name.ToUpperInvariant().Replace('-', '_')) ?? fallback;
+UnityEngine.Application.persistentDataPath = Path.GetFullPath(Option("persistent-data", Path.Combine(AppContext.BaseDirectory, "Persistent")));
+UnityEngine.Application.dataPath = Path.GetFullPath(Option("data-path", Path.Combine(AppContext.BaseDirectory, "Data")));
+
+foreach (Type type in typeof(Localization).Assembly.GetTypes())
+    foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+        if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null) method.Invoke(null, null);
+
+Event pending = null;
+var stdin = Console.IsInputRedirected ? Console.In : TextReader.Null;
+IEnumerable<MonoBehaviour> Behaviours() => GameObject.All.ToArray().SelectMany(go => go.Components.OfType<MonoBehaviour>()).Where(b => b && b.enabled && b.gameObject.activeInHierarchy).ToArray();
+
+void Frame()
+{
+    Time.frameCount++; Time.time += Time.deltaTime;
+    foreach (var b in Behaviours()) b.Tick(false);
+    foreach (var b in Behaviours()) b.Call("Update");
+    foreach (var b in Behaviours()) b.Call("LateUpdate");
+    foreach (var type in pending == null ? new[] { EventType.Layout, EventType.Repaint } : new[] { EventType.Layout, pending.type, EventType.Layout, EventType.Repaint })
+    {
+        Event.current = type == pending?.type ? pending : new Event { type = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+        GUI.BeginFrame();
+        foreach (var b in Behaviours()) b.Call("OnGUI");
+    }
+    foreach (var b in Behaviours()) b.Tick(true);
+    pending = null;
+    Input.Pressed.Clear(); Input.Held.Clear(); Input.Released.Clear(); Input.MouseDelta = Vector2.zero; Input.mouseScrollDelta = Vector2.zero;
+    for (int i = 0; i < 3; i++) { Input.ButtonsReleased[i] = Input.ButtonsPressed[i]; Input.ButtonsPressed[i] = Input.Buttons[i] = false; }
+}
+
+string Caption(string text) => System.Text.RegularExpressions.Regex.Replace(text.Split('\n')[0], "<[^>]+>", "").Trim();
+void Print() { foreach (var c in GUI.Controls) Console.WriteLine($"{c.Kind}{(c.Kind == "toggle" || c.Kind == "grid" ? c.On ? "[x]" : "[ ]" : "")} \"{Caption(c.Text)}\" at {c.Rect.center.x:0},{c.Rect.center.y:0}"); Console.WriteLine("--"); }
+void Click(Vector2 point, int button)
+{
+    Input.mousePosition = new Vector3(point.x, Screen.height - point.y, 0);
+    Input.Buttons[button] = Input.ButtonsPressed[button] = true;
+    pending = new Event { type = EventType.MouseDown, button = button, mousePosition = point };
+    Frame();
+}
+
+Frame();
+string line;
+while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != null)
+{
+    string[] word = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+    if (word.Length == 0 || word[0].StartsWith('#')) continue;
+    string rest = word.Length > 1 ? word[1] : "";
+    switch (word[0])
+    {
+        case "frames": for (int i = int.Parse(rest); i > 0 && !UnityEngine.Application.QuitRequested; i--) Frame(); break;
+        case "wait": for (var until = DateTime.UtcNow.AddSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); DateTime.UtcNow < until && !UnityEngine.Application.QuitRequested; Thread.Sleep(15)) Frame(); break;
+        case "click":
+            var control = GUI.Controls.FirstOrDefault(c => Caption(c.Text) == rest) ?? GUI.Controls.FirstOrDefault(c => c.Kind != "label" && Caption(c.Text).Contains(rest, StringComparison.OrdinalIgnoreCase));
+            if (control == null) { Console.WriteLine("no control: " + rest); break; }
+            Click(control.Rect.center, 0); break;
+        case "type":
+            string[] field = rest.Split(' ', 2);
+            GUI.Typed[int.Parse(field[0])] = field.Length > 1 ? field[1] : ""; Frame(); break;
+        case "key":
+            KeyCode key = Enum.Parse<KeyCode>(rest, true);
+            Input.Pressed.Add(key); Input.Held.Add(key);
+            pending = new Event { type = EventType.KeyDown, keyCode = key }; Frame(); break;
+        case "move":
+            string[] xy = rest.Split(' ');
+            Vector3 to = new Vector3(float.Parse(xy[0]), Screen.height - float.Parse(xy[1]), 0);
+            Input.MouseDelta = new Vector2(to.x - Input.mousePosition.x, to.y - Input.mousePosition.y) / 20; Input.mousePosition = to; Frame(); break;
+        case "mouse":
+            string[] m = rest.Split(' ');
+            Click(new Vector2(float.Parse(m[1]), float.Parse(m[2])), int.Parse(m[0])); break;
+        case "print": Print(); break;
+        case "where":
+            foreach (var go in GameObject.All.Where(g => g.name == rest))
+            {
+                Camera camera = Camera.main;
+                Vector3 s = camera == null ? Vector3.zero : camera.WorldToScreenPoint(go.transform.position);
+                Console.WriteLine($"{go.name} at {s.x:0},{Screen.height - s.y:0} depth {s.z:0.0}");
+            }
+            break;
+        case "quit": UnityEngine.Application.Quit(); break;
+        default: Console.WriteLine("unknown step: " + line); break;
+    }
+}
+// Smoke modes quit on their own timers: let them run to their end when the script is over.
+for (int i = 0; i < 60 * 600 && !UnityEngine.Application.QuitRequested && !Console.IsInputRedirected; i++) Frame();
+Print();
+foreach (var go in GameObject.All.ToArray()) UnityEngine.Object.DestroyImmediate(go);
