@@ -92,6 +92,7 @@ while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != nu
     }
 }
 // Smoke modes quit on their own timers: let them run to their end when the script is over.
-for (int i = 0; i < 60 * 600 && !UnityEngine.Application.QuitRequested && !Console.IsInputRedirected; i++) Frame();
+bool selfTest = args.Any(a => a.StartsWith("--smoke") || a.StartsWith("--ui-smoke") || a == "--screenshot");
+for (int i = 0; i < 60 * 600 && !UnityEngine.Application.QuitRequested && selfTest; i++) Frame();
 Print();
 foreach (var go in GameObject.All.ToArray()) UnityEngine.Object.DestroyImmediate(go);
