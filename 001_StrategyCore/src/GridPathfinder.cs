@@ -11,6 +11,7 @@ namespace Strategy.Core
     {
         private readonly MapState map;
         private readonly int[] cost, parent, visited;
+        private readonly PriorityQueue<int, long> open = new PriorityQueue<int, long>();
         private int generation;
 
         public GridPathfinder(MapState map)
@@ -29,7 +30,7 @@ namespace Strategy.Core
             int start = map.Index(startX, startY), goal = map.Index(goalX, goalY);
             if (start == goal || blocked[goal]) return route;
             generation++;
-            PriorityQueue<int, long> open = new PriorityQueue<int, long>();
+            open.Clear();
             cost[start] = 0; parent[start] = -1; visited[start] = generation;
             open.Enqueue(start, Key(0, start, goalX, goalY));
             while (open.TryDequeue(out int current, out long key))

@@ -93,7 +93,7 @@ namespace Strategy.Core
         private readonly Dictionary<int, InputFrame[]> frames = new Dictionary<int, InputFrame[]>();
         private readonly HashSet<int> acknowledged = new HashSet<int>();
         private NetworkConfig pending, scheduled;
-        private int commitTurn, epochStart, tickStart, versions, window;
+        private int epochStart, tickStart, versions, window;
         public NetworkConfig Config { get; private set; }
         public int NextTurn { get; private set; }
         public int ProposedVersion => pending == null ? -1 : pending.Version;
@@ -126,7 +126,7 @@ namespace Strategy.Core
         public TurnRecord TakeReady()
         {
             if (!frames.TryGetValue(NextTurn, out InputFrame[] turn) || Array.IndexOf(turn, null) >= 0) return null;
-            if (scheduled != null && NextTurn >= commitTurn) { Config = scheduled; scheduled = null; epochStart = NextTurn; }
+            if (scheduled != null) { Config = scheduled; scheduled = null; epochStart = NextTurn; }
             // Rates that do not divide 60 alternate step counts, e.g. 7 and 8 at 8 turns per second.
             int k = NextTurn - epochStart, steps = (k + 1) * Rules.TickRate / Config.TurnRate - k * Rules.TickRate / Config.TurnRate;
             TurnRecord record = new TurnRecord { Turn = NextTurn, TickStart = tickStart, Steps = steps, Config = Config.Copy() };
@@ -147,16 +147,18 @@ namespace Strategy.Core
             return pending.Copy();
         }
 
-        /// <summary>Returns the turn the pending configuration takes effect at once every player acknowledged it, else -1.</summary>
+        /// <summary>
+        /// Once every player acknowledged the pending configuration, it takes effect at the next
+        /// turn handed out, which is returned; else -1.
+        /// </summary>
         public int Acknowledge(int player, int version)
         {
             if (pending == null || version != pending.Version || player < 0 || player >= players) return -1;
             acknowledged.Add(player);
             if (acknowledged.Count < players) return -1;
             scheduled = pending; pending = null;
-            commitTurn = NextTurn;
             window = Math.Max(window, scheduled.DelayTurns);
-            return commitTurn;
+            return NextTurn;
         }
     }
 

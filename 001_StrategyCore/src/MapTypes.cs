@@ -41,7 +41,7 @@ namespace Strategy.Core
         /// <summary>An odd rotation swaps the two sides; the footprint is centred as X - width/2, Y - height/2.</summary>
         public static void Footprint(MapProp prop, out int width, out int height)
         {
-            int kind = Math.Clamp((int)prop.Kind, 0, Widths.Length - 1);
+            int kind = (int)prop.Kind;
             width = prop.Rotation % 2 == 0 ? Widths[kind] : Heights[kind];
             height = prop.Rotation % 2 == 0 ? Heights[kind] : Widths[kind];
         }
