@@ -28,7 +28,10 @@ namespace Strategy.Client
             return settings;
         }
 
-        /// <summary>Saved keys over the defaults; actions missing from the saved set keep their default.</summary>
+        /// <summary>
+        /// Saved keys over the defaults; actions missing from the saved set keep their default, and
+        /// a set that binds one key twice gives the defaults.
+        /// </summary>
         public static HotkeySettings Load()
         {
             var settings = Defaults();
@@ -38,8 +41,10 @@ namespace Strategy.Client
                 foreach (var binding in saved.Bindings)
                 {
                     var own = settings.Bindings.Find(b => b.Action == binding?.Action);
-                    if (own != null && Array.IndexOf(Reserved, (KeyCode)binding.Key) < 0 && !settings.Bindings.Exists(b => b != own && b.Key == binding.Key)) own.Key = binding.Key;
+                    if (own != null && Array.IndexOf(Reserved, (KeyCode)binding.Key) < 0) own.Key = binding.Key;
                 }
+            var keys = new HashSet<int>();
+            foreach (var binding in settings.Bindings) if (!keys.Add(binding.Key)) return Defaults();
             return settings;
         }
 

@@ -90,6 +90,11 @@ public class ClientTests
         Input.Pressed.Add(KeyCode.X);
         try { Assert.True(loaded.Down("Stop")); Assert.False(loaded.Down("AttackMove")); }
         finally { Input.Pressed.Clear(); }
+        // Keys moved between actions load back as saved.
+        Assert.Equal("", loaded.Bind("AttackMove", KeyCode.S));
+        Assert.Equal("", loaded.Bind("Stop", KeyCode.A));
+        PlayerPrefs.Reload();
+        Assert.Equal((KeyCode.A, KeyCode.S), (HotkeySettings.Load().Key("Stop"), HotkeySettings.Load().Key("AttackMove")));
         var defaults = HotkeySettings.Defaults();
         defaults.Save();
         PlayerPrefs.Reload();
