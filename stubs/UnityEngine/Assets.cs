@@ -16,21 +16,16 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = (Vector3[])value.Clone(); }
         public int[] triangles { get => (int[])triangleArray.Clone(); set { triangleArray = (int[])value.Clone(); RecalculateBounds(); } }
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector2[] uv2 { get; set; } = new Vector2[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Color32[] colors32 { get => Array.ConvertAll(colors, c => (Color32)c); set => colors = Array.ConvertAll(value, c => (Color)c); }
         public int vertexCount => vertexArray.Length;
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> values) => vertices = values.ToArray();
         public void SetNormals(List<Vector3> values) => normals = values.ToArray();
         public void SetColors(List<Color> values) => colors = values.ToArray();
-        public void SetUVs(int channel, List<Vector2> values) { if (channel == 0) uv = values.ToArray(); else uv2 = values.ToArray(); }
-        public void SetUVs(int channel, List<Vector4> values) { }
-        public void SetTangents(List<Vector4> values) => tangents = values.ToArray();
+        public void SetUVs(int channel, List<Vector2> values) => uv = values.ToArray();
         public void SetTriangles(List<int> values, int submesh) => triangles = values.ToArray();
         public void SetTriangles(int[] values, int submesh) => triangles = values;
-        public void Clear() { vertexArray = new Vector3[0]; normalArray = new Vector3[0]; triangleArray = new int[0]; uv = uv2 = new Vector2[0]; colors = new Color[0]; tangents = new Vector4[0]; bounds = default; }
+        public void Clear() { vertexArray = new Vector3[0]; normalArray = new Vector3[0]; triangleArray = new int[0]; uv = new Vector2[0]; colors = new Color[0]; bounds = default; }
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = default; return; }
@@ -51,7 +46,6 @@ namespace UnityEngine
             normalArray = result;
         }
         public void RecalculateTangents() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public sealed class Shader : Object
@@ -59,8 +53,6 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
         /// <summary>Any name gives a plain shader object; no shader code runs.</summary>
         public static Shader Find(string name) { if (!shaders.TryGetValue(name, out Shader s)) shaders[name] = s = new Shader { name = name }; return s; }
-        public static int PropertyToID(string name) => name.GetHashCode();
-        public bool isSupported => true;
     }
 
     public sealed class MaterialPropertyBlock
@@ -77,14 +69,11 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public bool enableInstancing { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source) { shader = source.shader; name = source.name; foreach (var pair in source.values) values[pair.Key] = pair.Value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => values[name] = value;
@@ -92,12 +81,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) => values[name] = (float)value;
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? v as Texture : null;
-        public void SetTextureScale(string name, Vector2 value) => values[name + "_ST"] = value;
-        public bool HasProperty(string name) => true;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
@@ -110,7 +93,6 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -124,24 +106,14 @@ namespace UnityEngine
         static Texture2D Filled(Color color) { Texture2D t = new Texture2D(4, 4); for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = color; return t; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(Mathf.Repeat(u, 1) * width), (int)(Mathf.Repeat(v, 1) * height));
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
         public void ReadPixels(Rect source, int destX, int destY) { }
         public bool LoadImage(byte[] data) => Png.Decode(data, this);
         internal void SetAll(int w, int h, Color[] colors) { width = w; height = h; pixels = colors; }
         public byte[] EncodeToPNG() => Png.Encode(this);
-    }
-
-    public static class ImageConversion
-    {
-        public static byte[] EncodeToPNG(this Texture2D texture) => texture.EncodeToPNG();
-        public static bool LoadImage(this Texture2D texture, byte[] data) => texture.LoadImage(data);
     }
 
     public enum RenderTextureFormat { ARGB32, Default, ARGBHalf = 2, Depth = 1 }
@@ -150,7 +122,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
-        public int antiAliasing { get; set; } = 1;
         public bool Create() => true;
         public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format) => new RenderTexture(width, height, depth, format);
         public static void ReleaseTemporary(RenderTexture texture) { }
@@ -175,7 +146,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
     public class TextAsset : Object

@@ -29,7 +29,6 @@ namespace UnityEngine
         }
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block.CopyFrom(properties);
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(block);
     }
 
     public class MeshRenderer : Renderer { }
@@ -40,14 +39,11 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1;
         public float endWidth { get; set; } = 1;
-        public float widthMultiplier { get; set; } = 1;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public bool loop { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, points, positions.Length); }
     }
 
     public class Collider : Component { public bool enabled { get; set; } = true; }
@@ -72,9 +68,6 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public DepthTextureMode depthTextureMode { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public bool allowHDR { get; set; }
-        public bool allowMSAA { get; set; }
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -86,7 +79,6 @@ namespace UnityEngine
             get => explicitProjection ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
             set => explicitProjection = value;
         }
-        public void ResetProjectionMatrix() => explicitProjection = null;
         public void Render() { }
         float HalfHeight(float distance) => orthographic ? orthographicSize : distance * Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
 
@@ -106,7 +98,6 @@ namespace UnityEngine
             return new Ray(transform.position, transform.rotation * new Vector3(sx * half * aspect, sy * half, 1));
         }
         public Ray ScreenPointToRay(Vector3 screen) => ViewportPointToRay(new Vector3(screen.x / pixelWidth, screen.y / pixelHeight, 0));
-        public Vector3 ScreenToWorldPoint(Vector3 screen) { Ray ray = ScreenPointToRay(screen); return ray.origin + ray.direction * (screen.z / Math.Max(1e-6f, Vector3.Dot(ray.direction, transform.forward))); }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -117,10 +108,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1;
         public float range { get; set; } = 10;
-        public float shadowStrength { get; set; } = 1;
-        public float bounceIntensity { get; set; } = 1;
-        public float shadowBias { get; set; }
-        public float shadowNormalBias { get; set; }
         public LightShadows shadows { get; set; }
     }
 
@@ -135,18 +122,12 @@ namespace UnityEngine
         public float pitch { get; set; } = 1;
         public float spatialBlend { get; set; }
         public float panStereo { get; set; }
-        public float minDistance { get; set; } = 1;
-        public float maxDistance { get; set; } = 500;
-        public float dopplerLevel { get; set; } = 1;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public int priority { get; set; } = 128;
         public float time { get => isPlaying ? (float)(Time.realtimeSinceStartupAsDouble - started) : 0; set => started = Time.realtimeSinceStartupAsDouble - value; }
         public bool isPlaying => clip != null && !double.IsNegativeInfinity(started) && (loop || Time.realtimeSinceStartupAsDouble - started < clip.length / Math.Max(.01f, Math.Abs(pitch)));
         public void Play() => started = Time.realtimeSinceStartupAsDouble;
         public void Stop() => started = double.NegativeInfinity;
-        public void Pause() => Stop();
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1) { clip ??= oneShot; Play(); }
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
         public char character { get; set; }
         public bool shift { get; set; }
         public bool control { get; set; }
-        public bool alt { get; set; }
         public Vector2 delta { get; set; }
         public void Use() => type = EventType.Used;
     }
@@ -46,7 +45,7 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; richText = other.richText; alignment = other.alignment; clipping = other.clipping;
-            fixedHeight = other.fixedHeight; fixedWidth = other.fixedWidth; stretchWidth = other.stretchWidth;
+            fixedHeight = other.fixedHeight;
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom); margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom); border = other.border;
             onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused); normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused); onNormal = Copy(other.onNormal);
         }
@@ -54,14 +53,11 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
-        public Font font { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
-        public bool stretchWidth { get; set; } = true;
         public TextAnchor alignment { get; set; }
         public TextClipping clipping { get; set; }
         public float fixedHeight { get; set; }
-        public float fixedWidth { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
@@ -89,7 +85,6 @@ namespace UnityEngine
     {
         public string text, tooltip;
         public Texture image;
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
         public static GUIContent none => new GUIContent("");
@@ -103,9 +98,7 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
     }
 
     /// <summary>One control drawn this frame, in screen coordinates (y down).</summary>
@@ -116,9 +109,7 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static readonly List<GuiControl> Controls = new List<GuiControl>();
         /// <summary>Text to type into the text field with this number on its next draw, set by the host.</summary>
@@ -144,29 +135,20 @@ namespace UnityEngine
         }
         public static void Label(Rect position, string text) => Record("label", text, position);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", content?.text, position);
         public static void Box(Rect position, string text) => Record("box", text, position);
         public static void Box(Rect position, string text, GUIStyle style) => Record("box", text, position);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", content?.text, position);
-        public static bool Button(Rect position, string text) => Clicked(Record("button", text, position));
         public static bool Button(Rect position, string text, GUIStyle style) => Clicked(Record("button", text, position));
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(Record("button", content?.text, position));
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode mode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode mode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode mode, bool alphaBlend, float aspect, Color color, float borderWidth, float borderRadius) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void BeginGroup(Rect position) => groups.Push(Offset + position.position);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
         public static void EndGroup() => groups.Pop();
     }
 
     public static class GUIUtility
     {
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
         public static void RotateAroundPivot(float angle, Vector2 pivot) { }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) { }
     }
 
     public sealed class GUILayoutOption { internal string Kind; internal float Value; }
@@ -175,7 +157,6 @@ namespace UnityEngine
     {
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUILayout.Next(width, height, options);
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUILayout.Next(style.CalcSize(content).x, style.CalcHeight(content, GUILayout.Width0), options);
-        public static Rect GetLastRect() => GUILayout.Last;
     }
 
     public static class GUILayout
@@ -189,11 +170,7 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float v) => new GUILayoutOption { Kind = "w", Value = v };
         public static GUILayoutOption Height(float v) => new GUILayoutOption { Kind = "h", Value = v };
-        public static GUILayoutOption MinWidth(float v) => new GUILayoutOption { Kind = "minw", Value = v };
-        public static GUILayoutOption MaxWidth(float v) => new GUILayoutOption { Kind = "maxw", Value = v };
-        public static GUILayoutOption MinHeight(float v) => new GUILayoutOption { Kind = "minh", Value = v };
         public static GUILayoutOption ExpandWidth(bool v) => new GUILayoutOption { Kind = "ew", Value = v ? 1 : 0 };
-        public static GUILayoutOption ExpandHeight(bool v) => new GUILayoutOption { Kind = "eh", Value = v ? 1 : 0 };
 
         /// <summary>The next rectangle in the current group, in group coordinates.</summary>
         internal static Rect Next(float width, float height, GUILayoutOption[] options)
@@ -204,7 +181,6 @@ namespace UnityEngine
             foreach (GUILayoutOption o in options ?? new GUILayoutOption[0])
             {
                 if (o.Kind == "w") w = o.Value; else if (o.Kind == "h") h = o.Value;
-                else if (o.Kind == "minw") w = Math.Max(w, o.Value); else if (o.Kind == "maxw") w = Math.Min(w, o.Value); else if (o.Kind == "minh") h = Math.Max(h, o.Value);
             }
             Rect r = g.Horizontal ? new Rect(g.Area.x + g.Cursor, g.Area.y, w, h) : new Rect(g.Area.x, g.Area.y + g.Cursor, w, h);
             g.Cursor += (g.Horizontal ? w : h) + 4;
@@ -232,7 +208,6 @@ namespace UnityEngine
             return g.Horizontal ? new Rect(g.Area.x + g.Cursor, g.Area.y, w == 0 ? g.Area.width - g.Cursor : w, h == 0 ? g.Area.height : h) : new Rect(g.Area.x, g.Area.y + g.Cursor, w, h == 0 ? g.Area.height - g.Cursor : h);
         }
         public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(Nested(options, true), true);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => BeginHorizontal(options);
         public static void EndHorizontal() => End();
         public static void BeginVertical(params GUILayoutOption[] options) => Begin(Nested(options, false), false);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => BeginVertical(options);
@@ -241,8 +216,6 @@ namespace UnityEngine
         public static void BeginArea(Rect area, GUIStyle style) => BeginArea(area);
         public static void EndArea() { groups.Pop(); GUI.EndGroup(); if (groups.Count == 0) Reset(); }
         public static Vector2 BeginScrollView(Vector2 position, params GUILayoutOption[] options) { Begin(Nested(options, false), false); return position; }
-        public static Vector2 BeginScrollView(Vector2 position, GUIStyle horizontal, GUIStyle vertical, params GUILayoutOption[] options) => BeginScrollView(position, options);
-        public static Vector2 BeginScrollView(Vector2 position, bool alwaysHorizontal, bool alwaysVertical, params GUILayoutOption[] options) => BeginScrollView(position, options);
         public static Vector2 BeginScrollView(Vector2 position, bool alwaysHorizontal, bool alwaysVertical, GUIStyle horizontal, GUIStyle vertical, params GUILayoutOption[] options) => BeginScrollView(position, options);
         public static void EndScrollView() => End();
         public static void Space(float pixels) { if (groups.Count == 0) Reset(); Current.Cursor += pixels; }
@@ -250,23 +223,15 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) => Label(text, GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record("label", text, Next(style, text, options));
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Label(content?.text, style, options);
-        public static void Label(Texture image, params GUILayoutOption[] options) => Next(32, 32, options);
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) => Next(32, 32, options);
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Record("box", text, Next(GUI.skin.box, text, options));
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record("box", text, Next(style, text, options));
         public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(GUI.Record("button", text, Next(style, text, options)));
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Button(content?.text, style, options);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(GUI.Record("toggle", text, Next(style, text, options), value)) ? !value : value;
-        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, content?.text, style, options);
         public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, GUI.skin.textField, options);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, options);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => Field("textfield", text, style, options);
         public static string TextArea(string text, params GUILayoutOption[] options) => Field("textarea", text, GUI.skin.textArea, options);
         public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => TextArea(text, options);
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => Field("textarea", text, style, options);
         static string Field(string kind, string text, GUIStyle style, GUILayoutOption[] options)
         {
             GuiControl control = GUI.Record(kind, text, Next(style, text, options));
@@ -281,7 +246,6 @@ namespace UnityEngine
             if (!GUI.enabled || e.type != EventType.MouseDown || !control.Rect.Contains(e.mousePosition)) return value;
             e.Use(); return left + (right - left) * Mathf.Clamp01((e.mousePosition.x - control.Rect.x) / Math.Max(1, r.width));
         }
-        public static int SelectionGrid(int selected, string[] texts, int columns, params GUILayoutOption[] options) => SelectionGrid(selected, texts, columns, GUI.skin.button, options);
         public static int SelectionGrid(int selected, string[] texts, int columns, GUIStyle style, params GUILayoutOption[] options)
         {
             Rect area = Next(Width0, (texts.Length + columns - 1) / Math.Max(1, columns) * 30, options);

@@ -6,13 +6,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         internal bool destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
         public static void Destroy(Object target) => DestroyImmediate(target);
         public static void Destroy(Object target, float delay) => DestroyImmediate(target);
         public static void DestroyImmediate(Object target)
@@ -20,7 +17,6 @@ namespace UnityEngine
             if (target is null || target.destroyed) return;
             target.OnDestroyed();
         }
-        public static void DontDestroyOnLoad(Object target) { }
         internal virtual void OnDestroyed() => destroyed = true;
         public static T FindAnyObjectByType<T>() where T : Object { foreach (GameObject go in GameObject.All) if (go.GetComponent<T>() is T found) return found; return null; }
         static bool Alive(Object o) => o is not null && !o.destroyed;
@@ -129,7 +125,6 @@ namespace UnityEngine
             if (worldPositionStays) { position = p; rotation = r; Vector3 ps = newParent == null ? Vector3.one : newParent.lossyScale; localScale = new Vector3(Div(s.x, ps.x), Div(s.y, ps.y), Div(s.z, ps.z)); }
         }
         static float Div(float a, float b) => b == 0 ? a : a / b;
-        public Matrix4x4 localToWorldMatrix => parentTransform == null ? Matrix4x4.TRS(localPosition, localRotation, localScale) : parentTransform.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Vector3 position
         {
             get => parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition);
@@ -142,28 +137,23 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 local = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
         public Transform Find(string childName) { foreach (Transform child in children) if (child.gameObject.name == childName) return child; return null; }
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class Coroutine
@@ -189,12 +179,7 @@ namespace UnityEngine
         internal void RunOnDestroy() => Call("OnDestroy");
         public void Call(string method) => GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(this, null);
         public Coroutine StartCoroutine(IEnumerator routine) { Coroutine c = new Coroutine(); c.Frames.Push(routine); coroutines.Add(c); Advance(c, Time.time); return c; }
-        public void StopCoroutine(Coroutine routine) => coroutines.Remove(routine);
-        public void StopAllCoroutines() => coroutines.Clear();
         public void Invoke(string method, float delay) => invokes.Add((method, Time.time + delay));
-        public void CancelInvoke() => invokes.Clear();
-        public void CancelInvoke(string method) => invokes.RemoveAll(i => i.method == method);
-        public bool IsInvoking(string method) => invokes.Exists(i => i.method == method);
 
         /// <summary>Runs due Invoke calls, then resumes coroutines; endOfFrame resumes only those waiting for the frame's end.</summary>
         public void Tick(bool endOfFrame)

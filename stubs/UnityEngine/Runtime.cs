@@ -19,41 +19,31 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 
     public enum SystemLanguage { Czech = 7, English = 10, Unknown = 42 }
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WebGLPlayer = 17 }
 
     public static class Application
     {
         /// <summary>Set by the host; default beside the program.</summary>
         public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data");
         public static string persistentDataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Persistent");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static bool isPlaying => true;
         public static bool isFocused { get; set; } = true;
-        public static bool isEditor => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.Czech;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static string version => "0.3.3";
         public static event Func<bool> wantsToQuit;
-        public static event Action quitting;
         /// <summary>True once Quit went through every wantsToQuit handler; the host then stops.</summary>
         public static bool QuitRequested { get; private set; }
         public static void Quit(int exitCode = 0)
         {
             if (wantsToQuit != null) foreach (Func<bool> handler in wantsToQuit.GetInvocationList()) if (!handler()) return;
-            quitting?.Invoke();
             QuitRequested = true;
         }
-        public static void OpenURL(string url) { }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1280;
         public static int height { get; set; } = 720;
-        public static float dpi => 96;
-        public static bool fullScreen { get; set; }
     }
 
     public static class Time
@@ -63,10 +53,7 @@ namespace UnityEngine
         public static float time { get; set; }
         public static float deltaTime { get; set; } = 1 / 60f;
         public static float unscaledDeltaTime { get => deltaTime; set => deltaTime = value; }
-        public static float unscaledTime => time;
-        public static float timeScale { get; set; } = 1;
         public static int frameCount { get; set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
     }
 
@@ -87,7 +74,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => Buttons[button];
         public static bool GetMouseButtonDown(int button) => ButtonsPressed[button];
         public static float GetAxis(string axis) => axis == "Mouse X" ? MouseDelta.x : axis == "Mouse Y" ? MouseDelta.y : 0;
-        public static string inputString { get; set; } = "";
     }
 
     public enum CursorMode { Auto, ForceSoftware }
@@ -104,7 +90,6 @@ namespace UnityEngine
         public static float shadowDistance { get; set; } = 150;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
     }
 
     public static class RenderSettings
@@ -127,14 +112,11 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 
     public static class Random
     {
         static System.Random generator = new System.Random(1);
-        public static void InitState(int seed) => generator = new System.Random(seed);
         public static float value => (float)generator.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
@@ -163,7 +145,6 @@ namespace UnityEngine
         public static string GetString(string key, string fallback = "") => Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString() : fallback;
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void Save() { Directory.CreateDirectory(Application.persistentDataPath); System.IO.File.WriteAllText(File, JsonSerializer.Serialize(Values)); }
         /// <summary>Forgets the values read so far, so the next read loads the file again.</summary>
         public static void Reload() => values = null;
@@ -184,7 +165,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static void UnloadUnusedAssets() { }
     }
 
     /// <summary>Public fields of [Serializable] classes, through System.Text.Json.</summary>
@@ -198,11 +178,6 @@ namespace UnityEngine
         {
             try { return string.IsNullOrWhiteSpace(json) ? default : JsonSerializer.Deserialize<T>(json, options); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message); }
-        }
-        public static void FromJsonOverwrite(string json, object target)
-        {
-            object read = JsonSerializer.Deserialize(json, target.GetType(), options);
-            foreach (var field in target.GetType().GetFields()) field.SetValue(target, field.GetValue(read));
         }
     }
 
