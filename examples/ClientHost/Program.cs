@@ -1,5 +1,5 @@
 // The client's host in place of the Unity player: it runs the [RuntimeInitializeOnLoadMethod]
-// bootstrap, then frame after frame calls Update, LateUpdate and OnGUI (Layout, the input event,
+// bootstrap, then frame after frame calls Update, LateUpdate, the cameras' pre-cull hook and OnGUI (Layout, the input event,
 // Repaint), coroutines and Invoke timers, until the script ends or the client quits. The script
 // comes on standard input, one step a line:
 //   frames N | wait SECONDS | click CAPTION | type N TEXT | key KEYCODE | move X Y |
@@ -27,6 +27,8 @@ void Frame()
     foreach (var b in Behaviours()) b.Tick(false);
     foreach (var b in Behaviours()) b.Call("Update");
     foreach (var b in Behaviours()) b.Call("LateUpdate");
+    // Each enabled camera renders after LateUpdate; rendering itself is not done here.
+    foreach (var camera in GameObject.All.ToArray().Select(go => go.GetComponent<Camera>()).Where(c => c && c.enabled && c.gameObject.activeInHierarchy)) Camera.RaisePreCull(camera);
     foreach (var type in pending == null ? new[] { EventType.Layout, EventType.Repaint } : new[] { EventType.Layout, pending.type, EventType.Layout, EventType.Repaint })
     {
         Event.current = type == pending?.type ? pending : new Event { type = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
