@@ -33,7 +33,7 @@ namespace Strategy.Core
             foreach (EntityState worker in workers)
             {
                 if (worker.Order != OrderKind.Idle) continue;
-                EntityState patch = NearestResource(simulation, player, worker);
+                EntityState patch = Nearest(simulation, worker, (entity, definition) => definition.Role == EntityRole.Resource && definition.ResourceKind == ResourceKind.Minerals && simulation.IsVisible(player, entity));
                 if (patch != null) commands.Add(new GameCommand { Kind = CommandKind.Gather, EntityIds = new[] { worker.Id }, TargetId = patch.Id });
             }
             EntityDefinition workerDefinition = Catalog.Get(Catalog.Id(self.Faction, EntityRole.Worker)), soldier = Catalog.Get(Catalog.Id(self.Faction, EntityRole.Soldier)), productionDefinition = Catalog.Get(Catalog.Id(self.Faction, EntityRole.Production));
@@ -66,32 +66,19 @@ namespace Strategy.Core
             {
                 List<int> idle = new List<int>();
                 foreach (EntityState unit in army) if (unit.Order == OrderKind.Idle && !unit.CombatChasing) idle.Add(unit.Id);
-                EntityState enemy = NearestEnemyHeadquarters(simulation, player, headquarters[0]);
+                EntityState enemy = Nearest(simulation, headquarters[0], (entity, definition) => entity.Owner >= 0 && entity.Owner != player && definition.Role == EntityRole.Headquarters && !simulation.Player(entity.Owner).Defeated);
                 if (enemy != null && idle.Count >= ArmyWave) commands.Add(new GameCommand { Kind = CommandKind.AttackMove, EntityIds = idle.ToArray(), X = enemy.X, Y = enemy.Y });
             }
             return commands;
         }
 
-        private static EntityState NearestResource(Simulation simulation, int player, EntityState worker)
+        private static EntityState Nearest(Simulation simulation, EntityState from, Func<EntityState, EntityDefinition, bool> wanted)
         {
             EntityState best = null; long bestDistance = long.MaxValue;
             foreach (EntityState entity in simulation.State.Entities)
             {
-                EntityDefinition definition = Catalog.Get(entity.DefinitionId);
-                if (definition.Role != EntityRole.Resource || definition.ResourceKind != ResourceKind.Minerals || entity.Hp <= 0 || !simulation.IsVisible(player, entity)) continue;
-                long distance = Rules.DistanceSquared(worker.X, worker.Y, entity.X, entity.Y);
-                if (distance < bestDistance) { bestDistance = distance; best = entity; }
-            }
-            return best;
-        }
-
-        private static EntityState NearestEnemyHeadquarters(Simulation simulation, int player, EntityState home)
-        {
-            EntityState best = null; long bestDistance = long.MaxValue;
-            foreach (EntityState entity in simulation.State.Entities)
-            {
-                if (entity.Owner < 0 || entity.Owner == player || entity.Hp <= 0 || Catalog.Get(entity.DefinitionId).Role != EntityRole.Headquarters || simulation.Player(entity.Owner).Defeated) continue;
-                long distance = Rules.DistanceSquared(home.X, home.Y, entity.X, entity.Y);
+                if (entity.Hp <= 0 || !wanted(entity, Catalog.Get(entity.DefinitionId))) continue;
+                long distance = Rules.DistanceSquared(from.X, from.Y, entity.X, entity.Y);
                 if (distance < bestDistance) { bestDistance = distance; best = entity; }
             }
             return best;
