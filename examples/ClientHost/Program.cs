@@ -95,6 +95,8 @@ while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != nu
 }
 // Smoke modes quit on their own timers: let them run to their end when the script is over.
 bool selfTest = args.Any(a => a.StartsWith("--smoke") || a.StartsWith("--ui-smoke") || a == "--screenshot");
-for (int i = 0; i < 60 * 600 && !UnityEngine.Application.QuitRequested && selfTest; i++) Frame();
+// They run at 60 frames a real second, as a player would, since their timers count real time.
+var started = DateTime.UtcNow;
+for (int i = 0; i < 60 * 600 && !UnityEngine.Application.QuitRequested && selfTest; i++) { Frame(); var due = started.AddSeconds(i / 60.0) - DateTime.UtcNow; if (due > TimeSpan.Zero) Thread.Sleep(due); }
 Print();
 foreach (var go in GameObject.All.ToArray()) UnityEngine.Object.DestroyImmediate(go);

@@ -80,22 +80,20 @@ namespace UnityEngine
             set => explicitProjection = value;
         }
         public void Render() { }
-        float HalfHeight(float distance) => orthographic ? orthographicSize : distance * Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
-
+        // Camera space looks down -z, as the projection matrix expects; local space looks down +z.
         public Vector3 WorldToViewportPoint(Vector3 world)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (world - transform.position);
-            float half = HalfHeight(local.z);
-            if (half == 0) half = 1e-6f;
-            return new Vector3(local.x / (half * aspect) * .5f + .5f, local.y / half * .5f + .5f, local.z);
+            Vector3 ndc = projectionMatrix.MultiplyPoint(new Vector3(local.x, local.y, -local.z));
+            return new Vector3(ndc.x * .5f + .5f, ndc.y * .5f + .5f, local.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 world) { Vector3 v = WorldToViewportPoint(world); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
         public Ray ViewportPointToRay(Vector3 viewport)
         {
-            float sx = (viewport.x - .5f) * 2, sy = (viewport.y - .5f) * 2;
-            if (orthographic) return new Ray(transform.position + transform.rotation * new Vector3(sx * orthographicSize * aspect, sy * orthographicSize, 0), transform.forward);
-            float half = HalfHeight(1);
-            return new Ray(transform.position, transform.rotation * new Vector3(sx * half * aspect, sy * half, 1));
+            Matrix4x4 unproject = projectionMatrix.inverse;
+            Vector3 Point(float depth) { Vector3 c = unproject.MultiplyPoint(new Vector3(viewport.x * 2 - 1, viewport.y * 2 - 1, depth)); return transform.position + transform.rotation * new Vector3(c.x, c.y, -c.z); }
+            Vector3 near = Point(-1);
+            return new Ray(near, Point(1) - near);
         }
         public Ray ScreenPointToRay(Vector3 screen) => ViewportPointToRay(new Vector3(screen.x / pixelWidth, screen.y / pixelHeight, 0));
     }

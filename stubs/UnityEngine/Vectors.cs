@@ -172,6 +172,7 @@ namespace UnityEngine
             }
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) { float[] a = Values; return new Vector3(a[0] * p.x + a[1] * p.y + a[2] * p.z + a[3], a[4] * p.x + a[5] * p.y + a[6] * p.z + a[7], a[8] * p.x + a[9] * p.y + a[10] * p.z + a[11]); }
+        public Vector3 MultiplyPoint(Vector3 p) { float[] a = Values; return MultiplyPoint3x4(p) / (a[12] * p.x + a[13] * p.y + a[14] * p.z + a[15]); }
         public Vector3 MultiplyVector(Vector3 v) { float[] a = Values; return new Vector3(a[0] * v.x + a[1] * v.y + a[2] * v.z, a[4] * v.x + a[5] * v.y + a[6] * v.z, a[8] * v.x + a[9] * v.y + a[10] * v.z); }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
