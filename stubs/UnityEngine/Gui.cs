@@ -3,6 +3,7 @@
 // rectangle, and a MouseDown inside a button or toggle clicks it, so a host can drive menus.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -73,12 +74,17 @@ namespace UnityEngine
         /// <summary>Text height at the given width, with about 0.55 em per character when wrapping.</summary>
         public float CalcHeight(GUIContent content, float width)
         {
-            string text = content?.text ?? "";
             int perLine = wordWrap ? Math.Max(1, (int)((width - padding.horizontal) / (Math.Max(fontSize, 13) * .55f))) : int.MaxValue, lines = 0;
-            foreach (string line in text.Split('\n')) lines += Math.Max(1, (line.Length + perLine - 1) / perLine);
+            foreach (string line in Lines(content)) lines += Math.Max(1, (line.Length + perLine - 1) / perLine);
             return lines * LineHeight + padding.vertical;
         }
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text ?? "").Length * Math.Max(fontSize, 13) * .55f + padding.horizontal, LineHeight + padding.vertical);
+        /// <summary>The longest line sets the width and each line adds a line's height; rich-text tags take no room.</summary>
+        public Vector2 CalcSize(GUIContent content)
+        {
+            string[] lines = Lines(content);
+            return new Vector2(lines.Max(l => l.Length) * Math.Max(fontSize, 13) * .55f + padding.horizontal, lines.Length * LineHeight + padding.vertical);
+        }
+        static string[] Lines(GUIContent content) => System.Text.RegularExpressions.Regex.Replace(content?.text ?? "", "<[^>]+>", "").Split('\n');
     }
 
     public sealed class GUIContent

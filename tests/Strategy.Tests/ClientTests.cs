@@ -109,6 +109,7 @@ public class ClientTests
         Assert.Equal("Play against bots", Localization.T("Hra s boty"));
         Assert.Equal("Attack-move", HotkeySettings.Label("AttackMove"));
         Assert.Equal("Neznámý text", Localization.T("Neznámý text"));
+        Assert.Equal("Headquarters · Frontiersmen · Lava", Localization.T(Catalog.Get(Catalog.Id(Faction.Frontier, EntityRole.Headquarters)).Name) + " · " + Localization.T(Catalog.FactionName(Faction.Frontier)) + " · " + Localization.T(MapTypes.TerrainNames[10]));
         Localization.SetChoice(LanguageChoice.Czech, false);
         Assert.Equal("Hra s boty", Localization.T("Hra s boty"));
         Assert.Equal("Skupina 3", HotkeySettings.Label("Group3"));
