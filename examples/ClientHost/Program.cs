@@ -51,6 +51,13 @@ void Click(Vector2 point, int button)
     Frame();
 }
 
+// Runs frames at 60 a real second, as a player's machine would, for the given seconds of real time.
+void RealTime(double seconds)
+{
+    var started = DateTime.UtcNow;
+    for (int i = 1; DateTime.UtcNow < started.AddSeconds(seconds) && !UnityEngine.Application.QuitRequested; i++) { Frame(); var due = started.AddSeconds(i / 60.0) - DateTime.UtcNow; if (due > TimeSpan.Zero) Thread.Sleep(due); }
+}
+
 Frame();
 string line;
 while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != null)
@@ -61,7 +68,7 @@ while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != nu
     switch (word[0])
     {
         case "frames": for (int i = int.Parse(rest); i > 0 && !UnityEngine.Application.QuitRequested; i--) Frame(); break;
-        case "wait": for (var until = DateTime.UtcNow.AddSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); DateTime.UtcNow < until && !UnityEngine.Application.QuitRequested; Thread.Sleep(15)) Frame(); break;
+        case "wait": RealTime(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
         case "click":
             var control = GUI.Controls.FirstOrDefault(c => Caption(c.Text) == rest) ?? GUI.Controls.FirstOrDefault(c => c.Kind != "label" && Caption(c.Text).Contains(rest, StringComparison.OrdinalIgnoreCase));
             if (control == null) { Console.WriteLine("no control: " + rest); break; }
@@ -95,8 +102,7 @@ while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != nu
 }
 // Smoke modes quit on their own timers: let them run to their end when the script is over.
 bool selfTest = args.Any(a => a.StartsWith("--smoke") || a.StartsWith("--ui-smoke") || a == "--screenshot");
-// They run at 60 frames a real second, as a player would, since their timers count real time.
-var started = DateTime.UtcNow;
-for (int i = 0; i < 60 * 600 && !UnityEngine.Application.QuitRequested && selfTest; i++) { Frame(); var due = started.AddSeconds(i / 60.0) - DateTime.UtcNow; if (due > TimeSpan.Zero) Thread.Sleep(due); }
+// Their timers count real time, so they run in real time, for at most ten minutes.
+if (selfTest) RealTime(600);
 Print();
 foreach (var go in GameObject.All.ToArray()) UnityEngine.Object.DestroyImmediate(go);
