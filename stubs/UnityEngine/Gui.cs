@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (not Unity). Layout is one pass: groups stack their
 // controls down or across. Every control drawn is recorded in GUI.Controls with its screen
 // rectangle, and a MouseDown inside a button or toggle clicks it, so a host can drive menus.
+// Scroll views offset their content by the scroll position and clip it; the wheel scrolls them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -108,7 +109,7 @@ namespace UnityEngine
     }
 
     /// <summary>One control drawn this frame, in screen coordinates (y down).</summary>
-    public sealed class GuiControl { public string Kind, Text; public Rect Rect; public bool On; public int Field; }
+    public sealed class GuiControl { public string Kind, Text; public Rect Rect; public bool On, Enabled; public int Field; }
 
     public static class GUI
     {
@@ -122,15 +123,18 @@ namespace UnityEngine
         public static readonly Dictionary<int, string> Typed = new Dictionary<int, string>();
         internal static int fields;
         static readonly Stack<Vector2> groups = new Stack<Vector2>();
+        internal static readonly Stack<Rect> clips = new Stack<Rect>();
         internal static Vector2 Offset => groups.Count == 0 ? Vector2.zero : groups.Peek();
         /// <summary>Called by the host before each OnGUI event.</summary>
-        public static void BeginFrame() { Controls.Clear(); groups.Clear(); fields = 0; GUILayout.Reset(); }
+        public static void BeginFrame() { Controls.Clear(); groups.Clear(); clips.Clear(); fields = GUILayout.views = 0; GUILayout.Reset(); }
 
         internal static Rect Screen(Rect r) => new Rect(r.x + Offset.x, r.y + Offset.y, r.width, r.height);
+        /// <summary>The part of a screen rectangle inside the innermost scroll view.</summary>
+        internal static Rect Clip(Rect r) => clips.Count == 0 ? r : Rect.MinMaxRect(Math.Max(r.x, clips.Peek().x), Math.Max(r.y, clips.Peek().y), Math.Min(r.xMax, clips.Peek().xMax), Math.Min(r.yMax, clips.Peek().yMax));
         internal static GuiControl Record(string kind, string text, Rect rect, bool on = false)
         {
-            GuiControl control = new GuiControl { Kind = kind, Text = text ?? "", Rect = Screen(rect), On = on };
-            if (Event.current.type != EventType.Used) Controls.Add(control);
+            GuiControl control = new GuiControl { Kind = kind, Text = text ?? "", Rect = Clip(Screen(rect)), On = on, Enabled = enabled };
+            if (Event.current.type != EventType.Used && (clips.Count == 0 || control.Rect.width > 0 && control.Rect.height > 0)) Controls.Add(control);
             return control;
         }
         internal static bool Clicked(GuiControl control)
@@ -167,8 +171,11 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        sealed class Group { public Rect Area; public bool Horizontal; public float Cursor, Extent; }
+        sealed class Group { public Rect Area; public bool Horizontal; public float Cursor, Extent; public int View; public Vector2 Scroll; }
         static readonly Stack<Group> groups = new Stack<Group>();
+        /// <summary>Scroll positions the wheel set, by scroll view in drawing order, for the next event.</summary>
+        static readonly Dictionary<int, Vector2> scrolled = new Dictionary<int, Vector2>();
+        internal static int views;
         internal static Rect Last;
         internal static float Width0 => groups.Count == 0 ? 300 : Current.Horizontal ? 120 : Current.Area.width;
         static Group Current => groups.Peek();
@@ -221,9 +228,24 @@ namespace UnityEngine
         public static void BeginArea(Rect area) { GUI.BeginGroup(area); groups.Push(new Group { Area = new Rect(0, 0, area.width, area.height) }); }
         public static void BeginArea(Rect area, GUIStyle style) => BeginArea(area);
         public static void EndArea() { groups.Pop(); GUI.EndGroup(); if (groups.Count == 0) Reset(); }
-        public static Vector2 BeginScrollView(Vector2 position, params GUILayoutOption[] options) { Begin(Nested(options, false), false); return position; }
+        public static Vector2 BeginScrollView(Vector2 position, params GUILayoutOption[] options)
+        {
+            if (scrolled.Remove(views, out Vector2 moved)) position = moved;
+            Rect view = Nested(options, false);
+            GUI.clips.Push(GUI.Clip(GUI.Screen(view)));
+            groups.Push(new Group { Area = new Rect(view.x - position.x, view.y - position.y, view.width, view.height), View = views++, Scroll = position });
+            return position;
+        }
         public static Vector2 BeginScrollView(Vector2 position, bool alwaysHorizontal, bool alwaysVertical, GUIStyle horizontal, GUIStyle vertical, params GUILayoutOption[] options) => BeginScrollView(position, options);
-        public static void EndScrollView() => End();
+        /// <summary>The wheel over the view scrolls it by 20 pixels a line, within its content; the view takes its content's height, at most its own.</summary>
+        public static void EndScrollView()
+        {
+            Group g = groups.Pop(); GUI.clips.Pop();
+            Rect view = new Rect(g.Area.position + g.Scroll, g.Area.size);
+            Event e = Event.current;
+            if (e.type == EventType.ScrollWheel && GUI.Clip(GUI.Screen(view)).Contains(e.mousePosition)) { scrolled[g.View] = new Vector2(g.Scroll.x, Mathf.Clamp(g.Scroll.y + e.delta.y * 20, 0, Math.Max(0, g.Cursor - view.height))); e.Use(); }
+            Next(view.width, Math.Min(g.Cursor, view.height), null);
+        }
         public static void Space(float pixels) { if (groups.Count == 0) Reset(); Current.Cursor += pixels; }
         public static void FlexibleSpace() { }
 
