@@ -18,11 +18,12 @@ public sealed class ReplayPlayer {
         // Picks the latest checkpoint at or before the target tick; with none usable, playback
         // restarts from the setup.
         foreach(ReplayCheckpoint c in Document.Checkpoints)if(c.State.Tick<=tick&&(best==null||c.State.Tick>best.State.Tick))best=c;
-        Game=best==null?new LockstepGame(Document.Setup):new LockstepGame(best.State,best.NextTurn);
+        LockstepGame game=best==null?new LockstepGame(Document.Setup):new LockstepGame(best.State,best.NextTurn);
         // A checkpoint is accepted only if the rebuilt state hashes to its stored hash and that
         // hash equals the StateHash recorded on the turn just before NextTurn, so a tampered
         // checkpoint cannot diverge from the recorded turns.
-        if(best!=null&&(Game.Simulation.Hash()!=best.Hash||best.NextTurn<1||best.NextTurn>Document.Turns.Count||Document.Turns[best.NextTurn-1].StateHash!=best.Hash))throw new InvalidOperationException("Invalid replay checkpoint.");
+        if(best!=null&&(game.Simulation.Hash()!=best.Hash||best.NextTurn<1||best.NextTurn>Document.Turns.Count||Document.Turns[best.NextTurn-1].StateHash!=best.Hash))throw new InvalidOperationException("Invalid replay checkpoint.");
+        Game=game;
         while(!AtEnd&&(Document.Turns[Game.NextTurn].TickStart+Document.Turns[Game.NextTurn].Steps<=tick||tick>=Document.FinalTick))Step();
     }
 }

@@ -148,7 +148,7 @@ namespace Strategy.Client
                         status = () => Localization.T(e.Message);
                         aborted = true;
                     }
-                if (!string.IsNullOrEmpty(transport.Error)) { status = () => transport.Error; aborted = true; }
+                if (!aborted && !string.IsNullOrEmpty(transport.Error)) { status = () => transport.Error; aborted = true; }
                 // Pings at most every 2 seconds of real time, independent of pause or simulation
                 // speed.
                 if (transport.Connected && Time.realtimeSinceStartupAsDouble - lastPing >= 2)

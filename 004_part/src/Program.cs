@@ -36,6 +36,8 @@ public class Program
             app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = provider });
             app.UseStaticFiles(new StaticFileOptions { FileProvider = provider, ContentTypeProvider = contentTypes });
         }
+        // Routing runs here, after the static file steps, so a web root's index.html answers "/" before the relay's banner.
+        app.UseRouting();
 
         // Must come before relay.Map so WebSocket upgrades on the relay routes are accepted.
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });

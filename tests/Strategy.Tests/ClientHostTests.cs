@@ -53,6 +53,13 @@ public class ClientHostTests
     }
 
     [Fact]
+    public void RelayRefusalShowsItsReason()
+    {
+        using var relay = new RelayProcess();
+        Assert.Contains("label \"Room not found. Create a room first.\"", Run($"click Multiplayer\ntype 0 {relay.Http.Replace("http", "ws")}/ws\ntype 2 ZZZZZZ\nclick Připojit\nwait 2\nprint\nquit\n"));
+    }
+
+    [Fact]
     public void SmokeScreenshotWritesTheImage()
     {
         string path = Path.Combine(Path.GetTempPath(), "strategy-shot-" + Guid.NewGuid().ToString("N") + ".png");

@@ -102,6 +102,8 @@ public class MapAndReplayTests
 
         document.Checkpoints[0].State.Players[0].Resources += 1000;
         Assert.Throws<InvalidOperationException>(() => player.Seek(650));
+        // The refused checkpoint leaves the game where it was.
+        Assert.Equal(document.FinalHash, player.Game.Simulation.Hash());
         document.ContentHash = "0000000000000000";
         Assert.Throws<ArgumentException>(() => new ReplayPlayer(document));
     }

@@ -14,12 +14,13 @@ public sealed class RelayProcess : IDisposable
 {
     readonly Process process;
     public readonly string Http;
-    public RelayProcess()
+    public RelayProcess() : this("") { }
+    internal RelayProcess(string arguments)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
         Http = "http://127.0.0.1:" + port;
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Strategy.Relay.dll")}\" --urls {Http}") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Strategy.Relay.dll")}\" --urls {Http} {arguments}") { RedirectStandardOutput = true, UseShellExecute = false })!;
         process.OutputDataReceived += (_, _) => { }; process.BeginOutputReadLine();
         using var http = new HttpClient();
         for (var start = DateTime.UtcNow; DateTime.UtcNow - start < TimeSpan.FromSeconds(30); Thread.Sleep(100))
@@ -31,6 +32,17 @@ public sealed class RelayProcess : IDisposable
 
 public class RelayTests(RelayProcess relay) : IClassFixture<RelayProcess>
 {
+    [Fact]
+    public async Task WebRootAnswersTheRootWithItsIndex()
+    {
+        string root = Directory.CreateTempSubdirectory("strategy-web-").FullName;
+        File.WriteAllText(Path.Combine(root, "index.html"), "<p>client</p>");
+        using var web = new RelayProcess($"--web-root \"{root}\"");
+        using var http = new HttpClient();
+        Assert.Equal("<p>client</p>", await http.GetStringAsync(web.Http + "/"));
+        Assert.StartsWith("Strategy lockstep relay", await http.GetStringAsync(relay.Http + "/"));
+    }
+
     static readonly JsonSerializerOptions Json = new() { IncludeFields = true };
 
     sealed class Client : IDisposable
