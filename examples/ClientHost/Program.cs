@@ -112,7 +112,7 @@ while (!UnityEngine.Application.QuitRequested && (line = stdin.ReadLine()) != nu
         case "wheel":
             // Input.mouseScrollDelta is positive for the wheel turned up; the GUI event's delta the other way.
             Input.mouseScrollDelta = new Vector2(0, float.Parse(rest));
-            pending = new Event { type = EventType.ScrollWheel, delta = new Vector2(0, -float.Parse(rest)), mousePosition = Pointer() }; Frame(); break;
+            pending = new Event { type = EventType.ScrollWheel, delta = -Input.mouseScrollDelta, mousePosition = Pointer() }; Frame(); break;
         case "print": Print(); break;
         case "where":
             foreach (var go in GameObject.All.Where(g => g.name == rest))
