@@ -102,7 +102,7 @@ public static class MapGenerator
    // along the diagonals, and four short bars of lava-impassable tiles sit 7–9 tiles out from the
    // centre.
    if(setup.MapId==PolypoidInspired)
-   {int distance=Math.Min(x,map.Width-1-x),distanceY=Math.Min(y,map.Height-1-y),shortest=Math.Max(distance,distanceY);map.Elevation[index]=Math.Min(map.HeightLevels-1,shortest<=16?2:shortest<=20?1:0);map.Ramps[index]=Math.Abs(distance-distanceY)<=2;int ax=Math.Abs(x-map.Width/2),ay=Math.Abs(y-map.Height/2);map.Impassable[index]=((ax>=7&&ax<=9&&ay<=2)||(ay>=7&&ay<=9&&ax<=2));}
+   {int distance=Math.Min(x,map.Width-1-x),distanceY=Math.Min(y,map.Height-1-y),shortest=Math.Min(distance,distanceY);map.Elevation[index]=Math.Min(map.HeightLevels-1,shortest<=16?2:shortest<=20?1:0);map.Ramps[index]=Math.Abs(distance-distanceY)<=2;int ax=Math.Abs(x-map.Width/2),ay=Math.Abs(y-map.Height/2);map.Impassable[index]=((ax>=7&&ax<=9&&ay<=2)||(ay>=7&&ay<=9&&ax<=2));}
    else
    {int ring=Math.Max(Math.Abs(x-map.Width/2),Math.Abs(y-map.Height/2));map.Elevation[index]=Rules.Clamp(map.HeightLevels-1-ring/6,0,map.HeightLevels-1);map.Ramps[index]=Math.Abs(x-map.Width/2)<=1||Math.Abs(y-map.Height/2)<=1;}
    // A per-tile hash mixed with the seed turns about one tile in 19 into deep water, but not on

@@ -61,6 +61,9 @@ public class MatchTests
                 Assert.Contains(game.Simulation.State.Entities, e => e.Owner == player.Id && Catalog.Get(e.DefinitionId).Role == EntityRole.Headquarters);
             Assert.Contains(game.Simulation.State.Entities, e => e.DefinitionId == 101);
         }
+        // Four Frontiers: high ground along every edge, not only in the corners; the centre is low.
+        var frontiers = MapGenerator.Generate(MapGenerator.FourFrontiers(2, Faction.Frontier));
+        Assert.Equal(new[] { 2, 2, 1, 0 }, new[] { frontiers.Index(0, 32), frontiers.Index(32, 63), frontiers.Index(32, 18), frontiers.Index(32, 32) }.Select(i => frontiers.Elevation[i]));
     }
 
     [Fact]
