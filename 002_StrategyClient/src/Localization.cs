@@ -44,10 +44,13 @@ namespace Strategy.Client
             var table = JsonUtility.FromJson<Table>(asset.text);
             foreach (var entry in table.entries)
             {
-                // An empty side or a repeated Czech key fails the whole load, so one bad entry
-                // cannot shadow another.
+                // An empty side or a repeated Czech key fails the whole load and empties the table,
+                // so one bad entry cannot shadow another and no part of the catalog stays loaded.
                 if (string.IsNullOrEmpty(entry.cs) || string.IsNullOrEmpty(entry.en) || english.ContainsKey(entry.cs))
+                {
+                    english.Clear();
                     throw new InvalidOperationException("Invalid or duplicate localization entry: " + entry.cs);
+                }
                 english.Add(entry.cs, entry.en);
             }
         }

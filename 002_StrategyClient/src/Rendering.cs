@@ -36,13 +36,14 @@ intent==CursorIntent.Gather||intent==CursorIntent.Build?new Color(0.38f,1f,0.5f)
 intent==CursorIntent.Select?Color.white:new Color(0.35f,0.82f,1f);
 void Pixel(int x,int y,Color color)
 {
-if(x<0||x>31||y<0||y>31)return;
+if(x<0||x>31||y<0||y>31||pixels[(31-y)*32+x]==ink)return;
 // Row 0 of the texture is the bottom, so y is flipped to draw with y=0 at the top.
 pixels[(31-y)*32+x]=color;
 }
 void Line(int x0,int y0,int x1,int y1)
 {
-// Bresenham line; every step first stamps a dark 3x3 outline and then the ink pixel on top.
+// Bresenham line; every step first stamps a dark 3x3 outline and then the ink pixel on top; an
+// outline never covers ink already drawn.
 int dx=Math.Abs(x1-x0),dy=-Math.Abs(y1-y0),sx=x0<x1?1:-1,sy=y0<y1?1:-1,error=dx+dy;
 while(true)
 {

@@ -43,8 +43,8 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
             return;
         }
         bool ownUnits = selection.Any(id => simulation.Find(id)?.Owner == session.LocalPlayer);
-        bool ownBuildings = ownUnits && selection.All(id => Catalog.Get(
-            simulation.Find(id).DefinitionId).IsBuilding);
+        bool ownBuildings = ownUnits && selection.All(id => simulation.Find(id) is not { } entity
+            || Catalog.Get(entity.DefinitionId).IsBuilding);
         if (ownUnits && ownBuildings)
         {
             cursor.Set(CursorIntent.Rally);

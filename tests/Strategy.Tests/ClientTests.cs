@@ -103,6 +103,15 @@ public class ClientTests
     }
 
     [Fact]
+    public void CursorLinesKeepTheIntentColour()
+    {
+        using var cursor = new GameCursor();
+        cursor.Set(CursorIntent.Move);
+        // A point midway along the move cross's vertical line (16,5)-(16,27); texture rows count from the bottom.
+        Assert.Equal(new Color(0.35f, 0.82f, 1f), Cursor.Current.GetPixel(16, 31 - 20));
+    }
+
+    [Fact]
     public void LocalizationShowsEnglishOrCzech()
     {
         Localization.SetChoice(LanguageChoice.English, false);
