@@ -113,14 +113,16 @@ internal sealed class Peer(WebSocket socket, JsonSerializerOptions json, Cancell
     {
         using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         // Each receive has its own deadline: 15 s for the hello and 90 s between later messages.
-        // When it expires, an OperationCanceledException is raised.
+        // When it expires, an OperationCanceledException is raised; only the wait is cancelled,
+        // not the receive, since cancelling a receive aborts the socket before the timeout error
+        // is sent.
         deadline.CancelAfter(timeout);
         using MemoryStream stream = new();
         byte[] buffer = new byte[8192];
         WebSocketReceiveResult result;
         do
         {
-            result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), deadline.Token);
+            result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token).WaitAsync(deadline.Token);
             // A close frame returns null, which the caller treats as a clean disconnect.
             if (result.MessageType == WebSocketMessageType.Close) return null;
             // Only text frames are accepted, and a message may total at most 2 MiB across its
@@ -293,6 +295,8 @@ internal sealed class Room
         lock (gate)
         {
             if (!peers.Remove(peer)) return;
+            // An empty room closes, so no one joins it while its code is being removed.
+            if (peers.Count == 0) ended = true;
             // Once the match has started, any departure aborts it, because lockstep needs every
             // player's input.
             if (coordinator is not null && !ended)
