@@ -7,7 +7,7 @@ public sealed class ReplayPlayer {
     public ReplayPlayer(ReplayDocument document){
         // Version and content checks come first because lockstep playback only reproduces the
         // match under identical simulation rules and content.
-        if(document==null||document.FormatVersion!=1||document.SimulationVersion!="0.3.3"||document.ContentHash!=ContentSignature.Value)throw new ArgumentException("Replay requires a compatible simulation and content version.");
+        if(document==null||document.FormatVersion!=1||document.SimulationVersion!=Rules.Version||document.ContentHash!=ContentSignature.Value)throw new ArgumentException("Replay requires a compatible simulation and content version.");
         Simulation.ValidateSetup(document.Setup);
         if(document.Turns==null||document.Checkpoints==null||document.Turns.Count>1000000)throw new ArgumentException("Invalid replay.");
         Document=document;Game=new LockstepGame(document.Setup);

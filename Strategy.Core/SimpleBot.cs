@@ -51,8 +51,8 @@ namespace Strategy.Core
                 if (FindBuildCell(simulation, player, productionDefinition.Id, home, out int cellX, out int cellY))
                 {
                     EntityState builder = workers[0];
-                    foreach (EntityState worker in workers) if (Rules.DistanceSquared(worker.X, worker.Y, cellX * 256 + 128, cellY * 256 + 128) < Rules.DistanceSquared(builder.X, builder.Y, cellX * 256 + 128, cellY * 256 + 128)) builder = worker;
-                    commands.Add(new GameCommand { Kind = CommandKind.Build, EntityIds = new[] { builder.Id }, DefinitionId = productionDefinition.Id, X = cellX * 256 + 128, Y = cellY * 256 + 128 });
+                    foreach (EntityState worker in workers) if (Rules.DistanceSquared(worker.X, worker.Y, cellX * Rules.Scale + 128, cellY * Rules.Scale + 128) < Rules.DistanceSquared(builder.X, builder.Y, cellX * Rules.Scale + 128, cellY * Rules.Scale + 128)) builder = worker;
+                    commands.Add(new GameCommand { Kind = CommandKind.Build, EntityIds = new[] { builder.Id }, DefinitionId = productionDefinition.Id, X = cellX * Rules.Scale + 128, Y = cellY * Rules.Scale + 128 });
                     resources -= productionDefinition.Cost;
                 }
             }
@@ -87,7 +87,7 @@ namespace Strategy.Core
         /// <summary>Tries cells in rings 4 to 7 around the headquarters, toward the map centre first.</summary>
         private static bool FindBuildCell(Simulation simulation, int player, int definitionId, EntityState home, out int cellX, out int cellY)
         {
-            int homeX = home.X / 256, homeY = home.Y / 256, towardX = homeX < simulation.State.Map.Width / 2 ? 1 : -1, towardY = homeY < simulation.State.Map.Height / 2 ? 1 : -1;
+            int homeX = home.X / Rules.Scale, homeY = home.Y / Rules.Scale, towardX = homeX < simulation.State.Map.Width / 2 ? 1 : -1, towardY = homeY < simulation.State.Map.Height / 2 ? 1 : -1;
             for (int ring = 4; ring <= 7; ring++)
                 for (int dy = ring; dy >= -ring; dy--)
                     for (int dx = ring; dx >= -ring; dx--)

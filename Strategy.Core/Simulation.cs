@@ -40,8 +40,8 @@ namespace Strategy.Core
             for (int i = 0; i < State.Players.Count; i++) SpawnBase(State.Players[i], i);
             // Custom resources are placed at cell centres (cell * 256 + 128), and Hp holds the
             // amount left to harvest; definition 101 is gas and 100 is the other kind.
-            if (setup.CustomMap != null) foreach (MapResource resource in setup.CustomMap.Resources) AddEntity(-1, resource.Kind == ResourceKind.Gas ? 101 : 100, resource.X * 256 + 128, resource.Y * 256 + 128).Hp = resource.Amount;
-            if (setup.MapId == "four-frontiers-v1")
+            if (setup.CustomMap != null) foreach (MapResource resource in setup.CustomMap.Resources) AddEntity(-1, resource.Kind == ResourceKind.Gas ? 101 : 100, resource.X * Rules.Scale + 128, resource.Y * Rules.Scale + 128).Hp = resource.Amount;
+            if (setup.MapId == MapGenerator.PolypoidInspired)
             {
                 // Start slots with no player still get their resource fields, so a four-slot map
                 // keeps all four.
@@ -54,7 +54,7 @@ namespace Strategy.Core
                     int centerY = Rules.Clamp(MapGenerator.ExpansionMeasurements[i, 1] * State.Map.Height / 4096, 4, State.Map.Height - 5);
                     // Each expansion gets three patches side by side that split the measured value
                     // evenly; a value of 6 gives 6 * 1500 / 3 = 3000 per patch.
-                    for (int dx = -1; dx <= 1; dx++) AddEntity(-1, 100, (centerX + dx) * 256 + 128, centerY * 256 + 128).Hp = MapGenerator.ExpansionMeasurements[i, 2] * 1500 / 3;
+                    for (int dx = -1; dx <= 1; dx++) AddEntity(-1, 100, (centerX + dx) * Rules.Scale + 128, centerY * Rules.Scale + 128).Hp = MapGenerator.ExpansionMeasurements[i, 2] * 1500 / 3;
                 }
             }
             // Visibility is computed once at construction so build checks on tick 0 see the area
@@ -90,21 +90,21 @@ namespace Strategy.Core
             // Entities are bucketed by their cell divided by 8; resources (owner -1) and dead
             // entities are left out because only live owned entities take part in combat and unit
             // collision.
-            if (entity.Owner >= 0 && entity.Hp > 0) combatCells[(entity.Y / 256 / CombatCellSize) * combatWidth + entity.X / 256 / CombatCellSize].Add(entity);
+            if (entity.Owner >= 0 && entity.Hp > 0) combatCells[(entity.Y / Rules.Scale / CombatCellSize) * combatWidth + entity.X / Rules.Scale / CombatCellSize].Add(entity);
         }
 
         public static void ValidateSetup(MatchSetup setup)
         {
             // Players must number 2 to 16, because visibility and exploration use one bit per
             // player Id.
-            if (setup == null || setup.Players == null || setup.Players.Count < 2 || setup.Players.Count > 16)
+            if (setup == null || setup.Players == null || setup.Players.Count < 2 || setup.Players.Count > Rules.MaximumPlayers)
                 throw new ArgumentException("A match needs 2–16 players.");
             if (setup.Width < 32 || setup.Height < 32 || setup.Width > 128 || setup.Height > 128 || setup.HeightLevels < 1 || setup.HeightLevels > 8)
                 throw new ArgumentException("Unsupported map dimensions or height level count.");
             var slots = new HashSet<int>();
             // Only the three listed generators are accepted; any other MapId is rejected before
             // any map data is looked at.
-            if (setup.MapId != "terraces" && setup.MapId != "four-frontiers-v1" && setup.MapId != "custom") throw new ArgumentException("Unknown map generator.");
+            if (setup.MapId != "terraces" && setup.MapId != MapGenerator.PolypoidInspired && setup.MapId != "custom") throw new ArgumentException("Unknown map generator.");
             if (setup.MapId == "custom")
             {
                 if (setup.CustomMap == null || setup.CustomMap.Width != setup.Width || setup.CustomMap.Height != setup.Height || setup.CustomMap.HeightLevels != setup.HeightLevels) throw new ArgumentException("Custom map metadata mismatch.");
@@ -121,12 +121,12 @@ namespace Strategy.Core
                 // procedural layout for starts and resources.
                 setup.CustomMap = null;
             }
-            if (setup.MapId == "four-frontiers-v1" && (setup.Width != 64 || setup.Height != 64 || setup.Players.Count > 4)) throw new ArgumentException("Four Frontiers requires 64x64 and 2–4 players.");
+            if (setup.MapId == MapGenerator.PolypoidInspired && (setup.Width != 64 || setup.Height != 64 || setup.Players.Count > 4)) throw new ArgumentException("Four Frontiers requires 64x64 and 2–4 players.");
             foreach (PlayerSetup player in setup.Players)
             {
                 // Ids are limited to 0..15 so that 1 << Id fits the visibility flags; the HashSet
                 // rejects duplicate Ids, and faction values outside 0..2 are rejected.
-                if (player == null || player.Id < 0 || player.Id >= 16 || !slots.Add(player.Id) || (int)player.Faction < 0 || (int)player.Faction > 2) throw new ArgumentException("Invalid player slots.");
+                if (player == null || player.Id < 0 || player.Id >= Rules.MaximumPlayers || !slots.Add(player.Id) || player.Faction < 0 || player.Faction > Faction.Mire) throw new ArgumentException("Invalid player slots.");
             }
         }
 
@@ -166,19 +166,19 @@ namespace Strategy.Core
                 cellX = lane == 2 ? width - inset - 1 : lane == 1 ? width - 8 : lane == 0 ? inset : 7;
                 cellY = lane == 2 ? height - 8 : lane == 1 ? inset : lane == 3 ? height - inset - 1 : 7;
             }
-            AddEntity(player.Id, Catalog.Id(player.Faction, EntityRole.Headquarters), cellX * 256 + 128, cellY * 256 + 128);
+            AddEntity(player.Id, Catalog.Id(player.Faction, EntityRole.Headquarters), cellX * Rules.Scale + 128, cellY * Rules.Scale + 128);
             // The production building sits four cells toward the map centre on the X axis.
             int productionX = cellX < width / 2 ? cellX + 4 : cellX - 4;
-            AddEntity(player.Id, Catalog.Id(player.Faction, EntityRole.Production), productionX * 256 + 128, cellY * 256 + 128);
+            AddEntity(player.Id, Catalog.Id(player.Faction, EntityRole.Production), productionX * Rules.Scale + 128, cellY * Rules.Scale + 128);
             // The four workers stand in a row three cells toward the vertical centre, from cellX -
             // 1 to cellX + 2.
-            for (int i = 0; i < 4; i++) AddEntity(player.Id, Catalog.Id(player.Faction, EntityRole.Worker), (cellX - 1 + i) * 256 + 128, (cellY + (cellY < height / 2 ? 3 : -3)) * 256 + 128);
+            for (int i = 0; i < 4; i++) AddEntity(player.Id, Catalog.Id(player.Faction, EntityRole.Worker), (cellX - 1 + i) * Rules.Scale + 128, (cellY + (cellY < height / 2 ? 3 : -3)) * Rules.Scale + 128);
             // Custom maps place their own resources, so the random starting fields are skipped.
             if (activeSetupMap != null) return;
             // Each of the three patches draws one random number, so its size is 4000 to 5999. This
             // consumes random state in spawn order.
-            for (int i = 0; i < 3; i++) AddEntity(-1, 100, (cellX - 1 + i) * 256 + 128, (cellY + (cellY < height / 2 ? 6 : -6)) * 256 + 128).Hp = 4000 + (int)(NextRandom() % 2000);
-            AddEntity(-1, 101, (cellX + 3) * 256 + 128, (cellY + (cellY < height / 2 ? 6 : -6)) * 256 + 128);
+            for (int i = 0; i < 3; i++) AddEntity(-1, 100, (cellX - 1 + i) * Rules.Scale + 128, (cellY + (cellY < height / 2 ? 6 : -6)) * Rules.Scale + 128).Hp = 4000 + (int)(NextRandom() % 2000);
+            AddEntity(-1, 101, (cellX + 3) * Rules.Scale + 128, (cellY + (cellY < height / 2 ? 6 : -6)) * Rules.Scale + 128);
         }
 
         private void SpawnStartingResources(int index)
@@ -186,15 +186,15 @@ namespace Strategy.Core
             // The rows sit at 13 and height - 14, six cells inside the corner start rows, matching
             // the offset used for starting fields in SpawnBase.
             int cellX = index == 0 || index == 3 ? 7 : State.Map.Width - 8, cellY = index == 0 || index == 2 ? 13 : State.Map.Height - 14;
-            for (int dx = -1; dx <= 1; dx++) AddEntity(-1, 100, (cellX + dx) * 256 + 128, cellY * 256 + 128).Hp = 4500;
-            AddEntity(-1, 101, (cellX + 3) * 256 + 128, cellY * 256 + 128);
+            for (int dx = -1; dx <= 1; dx++) AddEntity(-1, 100, (cellX + dx) * Rules.Scale + 128, cellY * Rules.Scale + 128).Hp = 4500;
+            AddEntity(-1, 101, (cellX + 3) * Rules.Scale + 128, cellY * Rules.Scale + 128);
         }
 
         public EntityState AddEntity(int owner, int definitionId, int x, int y)
         {
             // The 4096 cap bounds the entity list, and Build and Produce check the same cap first
             // so they fail quietly instead of reaching this throw.
-            if (State.Entities.Count >= 4096) throw new InvalidOperationException("Entity limit reached.");
+            if (State.Entities.Count >= Rules.MaximumEntities) throw new InvalidOperationException("Entity limit reached.");
             EntityDefinition definition = Catalog.Get(definitionId);
             EntityState entity = new EntityState { Id = State.NextEntityId++, Owner = owner, DefinitionId = definitionId, X = x, Y = y, GoalX = x, GoalY = y, Hp = definition.Hp, Shield = definition.Shield };
             State.Entities.Add(entity);
@@ -217,7 +217,7 @@ namespace Strategy.Core
         /// Visibility is tested against the cell that holds the entity's centre; own entities
         /// always count as visible.
         /// </summary>
-        public bool IsVisible(int playerId, EntityState entity) => entity.Owner == playerId || (State.Map.Visible[State.Map.Index(entity.X / 256, entity.Y / 256)] & (1 << playerId)) != 0;
+        public bool IsVisible(int playerId, EntityState entity) => entity.Owner == playerId || (State.Map.Visible[State.Map.Index(entity.X / Rules.Scale, entity.Y / Rules.Scale)] & (1 << playerId)) != 0;
         public int Population(int playerId, bool includeQueued = false)
         {
             int count = 0;
@@ -242,7 +242,7 @@ namespace Strategy.Core
                 if (!definition.IsBuilding && definition.Role != EntityRole.Resource) continue;
                 if (structure.Hp <= 0) continue;
                 // Footprints are centred on the cell: size 3 covers -1..1 and size 2 covers -1..0.
-                int centerX = structure.X / 256, centerY = structure.Y / 256, start = -(definition.Footprint / 2);
+                int centerX = structure.X / Rules.Scale, centerY = structure.Y / Rules.Scale, start = -(definition.Footprint / 2);
                 for (int dy = start; dy < start + definition.Footprint; dy++)
                     for (int dx = start; dx < start + definition.Footprint; dx++)
                         if (State.Map.Contains(centerX + dx, centerY + dy)) { int index = State.Map.Index(centerX + dx, centerY + dy); blocked[index] = true; if (definition.Role == EntityRole.Resource) resourceCells[index] = true; }
@@ -286,15 +286,15 @@ namespace Strategy.Core
                 if (map.Impassable[index])
                 {
                     int terrain = map.Terrain[index];
-                    if (terrain == 7) return new BuildPlacement(BuildBlock.Water, x, y);
-                    if (terrain == 10) return new BuildPlacement(BuildBlock.Lava, x, y);
+                    if (terrain == (int)TerrainKind.Water) return new BuildPlacement(BuildBlock.Water, x, y);
+                    if (terrain == (int)TerrainKind.Lava) return new BuildPlacement(BuildBlock.Lava, x, y);
                     foreach (MapProp prop in map.Props) if (prop.Blocking && MapTypes.Covers(prop, x, y)) return new BuildPlacement(BuildBlock.Prop, x, y);
                     return new BuildPlacement(BuildBlock.Terrain, x, y);
                 }
                 foreach (EntityState entity in State.Entities)
                 {
                     EntityDefinition definition = Catalog.Get(entity.DefinitionId);
-                    int start = -definition.Footprint / 2, entityX = entity.X / 256, entityY = entity.Y / 256;
+                    int start = -definition.Footprint / 2, entityX = entity.X / Rules.Scale, entityY = entity.Y / Rules.Scale;
                     // Blocked but passable cells are blamed on the live building or resource whose
                     // footprint covers them.
                     if (entity.Hp <= 0 || (!definition.IsBuilding && definition.Role != EntityRole.Resource) || x < entityX + start || x >= entityX + start + definition.Footprint || y < entityY + start || y >= entityY + start + definition.Footprint) continue;
@@ -304,7 +304,7 @@ namespace Strategy.Core
             }
             if (height >= 0 && height != map.Elevation[index]) return new BuildPlacement(BuildBlock.Height, x, y);
             // Any live entity whose centre is in the cell blocks it, whichever side it belongs to.
-            foreach (EntityState entity in State.Entities) if (entity.Hp > 0 && entity.X / 256 == x && entity.Y / 256 == y) return new BuildPlacement(BuildBlock.Unit, x, y);
+            foreach (EntityState entity in State.Entities) if (entity.Hp > 0 && entity.X / Rules.Scale == x && entity.Y / Rules.Scale == y) return new BuildPlacement(BuildBlock.Unit, x, y);
             return new BuildPlacement(BuildBlock.None, x, y);
         }
 
@@ -337,7 +337,7 @@ namespace Strategy.Core
             if (command.Kind == CommandKind.Rally)
             {
                 // Rally points must lie inside the map in fixed-point units (cell * 256).
-                if (command.X < 0 || command.Y < 0 || command.X >= State.Map.Width * 256 || command.Y >= State.Map.Height * 256) return false;
+                if (command.X < 0 || command.Y < 0 || command.X >= State.Map.Width * Rules.Scale || command.Y >= State.Map.Height * Rules.Scale) return false;
                 bool changed = false;
                 foreach (EntityState entity in owned)
                 {
@@ -391,7 +391,7 @@ namespace Strategy.Core
                 return false;
             }
 
-            if ((command.Kind == CommandKind.Move || command.Kind == CommandKind.AttackMove || command.Kind == CommandKind.Build) && (command.X < 0 || command.Y < 0 || command.X >= State.Map.Width * 256 || command.Y >= State.Map.Height * 256)) return false;
+            if ((command.Kind == CommandKind.Move || command.Kind == CommandKind.AttackMove || command.Kind == CommandKind.Build) && (command.X < 0 || command.Y < 0 || command.X >= State.Map.Width * Rules.Scale || command.Y >= State.Map.Height * Rules.Scale)) return false;
             if (command.Kind == CommandKind.Train)
             {
                 if (!Catalog.TryGet(command.DefinitionId, out EntityDefinition unit) || unit.IsBuilding || unit.Role == EntityRole.Resource) return false;
@@ -399,7 +399,7 @@ namespace Strategy.Core
                 {
                     // Train fills the first eligible building in sorted Id order and stops; queues
                     // hold at most 5, and the population check includes queued units.
-                    if (!Catalog.CanProduce(Catalog.Get(building.DefinitionId), unit) || building.ProductionQueue.Count >= 5 || issuer.Resources < unit.Cost || issuer.Gas < unit.GasCost || Population(issuer.Id, true) >= 60) continue;
+                    if (!Catalog.CanProduce(Catalog.Get(building.DefinitionId), unit) || building.ProductionQueue.Count >= 5 || issuer.Resources < unit.Cost || issuer.Gas < unit.GasCost || Population(issuer.Id, true) >= Rules.PopulationLimit) continue;
                     issuer.Resources -= unit.Cost; issuer.Spent += unit.Cost; issuer.Gas -= unit.GasCost; issuer.GasSpent += unit.GasCost;
                     building.ProductionQueue.Add(unit.Id);
                     // The timer starts only when the queue was empty; items added behind the head
@@ -412,8 +412,8 @@ namespace Strategy.Core
 
             if (command.Kind == CommandKind.Build)
             {
-                if (!Catalog.TryGet(command.DefinitionId, out EntityDefinition structure) || !structure.IsBuilding || structure.Faction != issuer.Faction || issuer.Resources < structure.Cost || State.Entities.Count >= 4096) return false;
-                int cellX = command.X / 256, cellY = command.Y / 256;
+                if (!Catalog.TryGet(command.DefinitionId, out EntityDefinition structure) || !structure.IsBuilding || structure.Faction != issuer.Faction || issuer.Resources < structure.Cost || State.Entities.Count >= Rules.MaximumEntities) return false;
+                int cellX = command.X / Rules.Scale, cellY = command.Y / Rules.Scale;
                 // Placement is checked at the cell that holds the command point, using the same
                 // rules as CheckBuildPlacement.
                 if (command.X < 0 || command.Y < 0 || !CanBuild(issuer.Id, structure.Id, cellX, cellY)) return false;
@@ -424,7 +424,7 @@ namespace Strategy.Core
                 issuer.Resources -= structure.Cost; issuer.Spent += structure.Cost; issuer.BuildingsCreated++;
                 // The building exists at once but stays inert while ConstructionTicks counts down,
                 // and it already blocks navigation.
-                AddEntity(issuer.Id, structure.Id, cellX * 256 + 128, cellY * 256 + 128).ConstructionTicks = structure.TrainTicks;
+                AddEntity(issuer.Id, structure.Id, cellX * Rules.Scale + 128, cellY * Rules.Scale + 128).ConstructionTicks = structure.TrainTicks;
                 RecordAction(issuer); return true;
             }
 
@@ -440,7 +440,7 @@ namespace Strategy.Core
 
             // Units are laid out in a grid whose column count is the integer square root of the
             // selection: 9 units give 3 columns, 10 give 3, 16 give 4.
-            int index2 = 0, columns = Math.Max(1, Rules.IntegerSqrt(owned.Count));
+            int slot = 0, columns = Math.Max(1, Rules.IntegerSqrt(owned.Count));
             foreach (EntityState entity in owned)
             {
                 EntityDefinition definition = Catalog.Get(entity.DefinitionId);
@@ -451,9 +451,9 @@ namespace Strategy.Core
                 {
                     entity.Order = OrderKind.Idle; entity.CombatChasing = false; entity.Orders.Clear(); entity.Path.Clear(); entity.TargetId = 0; entity.ReturnTargetId = 0;
                     entity.YieldTicks = entity.MoveBlockedTicks = entity.WorkTicks = 0;
-                    // Stop still counts toward index2, so a stop on its own is accepted and
+                    // Stop still counts toward slot, so a stop on its own is accepted and
                     // recorded as an action.
-                    index2++; continue;
+                    slot++; continue;
                 }
 
                 OrderKind kind = command.Kind == CommandKind.Move ? OrderKind.Move : command.Kind == CommandKind.AttackMove ? OrderKind.AttackMove : command.Kind == CommandKind.Attack ? OrderKind.Attack : command.Kind == CommandKind.ReturnCargo ? OrderKind.ReturnCargo : OrderKind.Gather;
@@ -464,12 +464,12 @@ namespace Strategy.Core
                     // The grid is centred on the command point with slots 160 units apart: for 3
                     // columns the X offsets are -160, 0 and 160. For 9 units the Y offsets run
                     // from -160 to 160.
-                    x += index2 % columns * 160 - (columns - 1) * 80;
-                    y += index2 / columns * 160 - (owned.Count / columns - 1) * 80;
+                    x += slot % columns * 160 - (columns - 1) * 80;
+                    y += slot / columns * 160 - (owned.Count / columns - 1) * 80;
                 }
                 // Goals are clamped 16 units inside the map edge so centres never lie exactly on
                 // the border.
-                QueuedOrder order = new QueuedOrder { Kind = kind, X = Rules.Clamp(x, 16, State.Map.Width * 256 - 16), Y = Rules.Clamp(y, 16, State.Map.Height * 256 - 16), TargetId = targetId };
+                QueuedOrder order = new QueuedOrder { Kind = kind, X = Rules.Clamp(x, 16, State.Map.Width * Rules.Scale - 16), Y = Rules.Clamp(y, 16, State.Map.Height * Rules.Scale - 16), TargetId = targetId };
                 // Appending only queues behind an active order; an idle unit starts the appended
                 // order straight away.
                 if (command.Append && entity.Order != OrderKind.Idle)
@@ -480,9 +480,9 @@ namespace Strategy.Core
                     entity.Orders.Add(order);
                 }
                 else { entity.Orders.Clear(); StartOrder(entity, order); }
-                index2++;
+                slot++;
             }
-            if (index2 == 0) return false;
+            if (slot == 0) return false;
             RecordAction(issuer);
             return true;
         }
@@ -518,7 +518,7 @@ namespace Strategy.Core
                 // within 4 cells is used instead.
                 if (Find(order.TargetId) is EntityState source && HarvestReservations(entity, source) > 0)
                 {
-                    EntityState free = FindHarvestPatch(entity, source.X, source.Y, 4, true);
+                    EntityState free = FindHarvestPatch(entity, source.X, source.Y, Rules.ResourceBalanceRadius, true);
                     if (free != null)
                     {
                         entity.TargetId = free.Id; entity.HarvestX = free.X; entity.HarvestY = free.Y;
@@ -555,7 +555,7 @@ namespace Strategy.Core
             int actions = player.Actions;
             // Ticks are used as the time base. For example, 10 actions over 1200 ticks give 10 *
             // 3600 / 1200 = 30.
-            int seconds = State.Tick;
+            int ticks = State.Tick;
             if (lastMinute)
             {
                 actions = 0;
@@ -563,9 +563,9 @@ namespace Strategy.Core
                 // match, so early in a match both modes agree.
                 int minimumTick = State.Tick - 3600;
                 foreach (int tick in player.ActionTicks) if (tick >= minimumTick) actions++;
-                seconds = Math.Min(seconds, 3600);
+                ticks = Math.Min(ticks, 3600);
             }
-            return (int)(actions * 60L * 60L / seconds);
+            return (int)(actions * 60L * 60L / ticks);
         }
 
         private void SetDestination(EntityState entity, int x, int y)
@@ -577,14 +577,14 @@ namespace Strategy.Core
             {
                 if (TryHarvestApproach(entity, resource, out int harvestCell, out List<int> harvestRoute))
                 {
-                    entity.GoalX = harvestCell % State.Map.Width * 256 + 128;
-                    entity.GoalY = harvestCell / State.Map.Width * 256 + 128;
+                    entity.GoalX = harvestCell % State.Map.Width * Rules.Scale + 128;
+                    entity.GoalY = harvestCell / State.Map.Width * Rules.Scale + 128;
                     entity.Path = harvestRoute; entity.PathIndex = 0;
                 }
                 else { entity.Path.Clear(); entity.PathIndex = 0; }
                 return;
             }
-            int cellX = Rules.Clamp(x / 256, 0, State.Map.Width - 1), cellY = Rules.Clamp(y / 256, 0, State.Map.Height - 1);
+            int cellX = Rules.Clamp(x / Rules.Scale, 0, State.Map.Width - 1), cellY = Rules.Clamp(y / Rules.Scale, 0, State.Map.Height - 1);
             int best = -1;
             // The search goes out to 5 rings for the nearest unblocked cell, scanning rows top to
             // bottom and left to right for a fixed tie order.
@@ -598,11 +598,11 @@ namespace Strategy.Core
             // If no open cell is found within 5 rings, the path is cleared and the unit stays put.
             if (best < 0) { entity.Path.Clear(); return; }
             cellX = best % State.Map.Width; cellY = best / State.Map.Width;
-            entity.GoalX = cellX * 256 + 128; entity.GoalY = cellY * 256 + 128;
+            entity.GoalX = cellX * Rules.Scale + 128; entity.GoalY = cellY * Rules.Scale + 128;
             // If the requested cell itself is open, the exact sub-cell point is kept as the goal
             // instead of the cell centre.
-            if (best == State.Map.Index(Rules.Clamp(x / 256, 0, State.Map.Width - 1), Rules.Clamp(y / 256, 0, State.Map.Height - 1))) { entity.GoalX = Rules.Clamp(x, 16, State.Map.Width * 256 - 16); entity.GoalY = Rules.Clamp(y, 16, State.Map.Height * 256 - 16); }
-            entity.Path = pathfinder.Find(entity.X / 256, entity.Y / 256, cellX, cellY, blocked); entity.PathIndex = 0;
+            if (best == State.Map.Index(Rules.Clamp(x / Rules.Scale, 0, State.Map.Width - 1), Rules.Clamp(y / Rules.Scale, 0, State.Map.Height - 1))) { entity.GoalX = Rules.Clamp(x, 16, State.Map.Width * Rules.Scale - 16); entity.GoalY = Rules.Clamp(y, 16, State.Map.Height * Rules.Scale - 16); }
+            entity.Path = pathfinder.Find(entity.X / Rules.Scale, entity.Y / Rules.Scale, cellX, cellY, blocked); entity.PathIndex = 0;
         }
 
         public void Step()
@@ -670,9 +670,9 @@ namespace Strategy.Core
             if (building.ProductionTicks > 0) { building.ProductionTicks--; return; }
             // A finished unit waits at the head of the queue while the entity cap or the
             // population cap of 60 is reached.
-            if (State.Entities.Count >= 4096 || Population(building.Owner, false) >= 60) return;
+            if (State.Entities.Count >= Rules.MaximumEntities || Population(building.Owner, false) >= Rules.PopulationLimit) return;
             RefreshNavigation();
-            int centerX = building.X / 256, centerY = building.Y / 256;
+            int centerX = building.X / Rules.Scale, centerY = building.Y / Rules.Scale;
             // The spawn search checks only the ring edges from 2 to 5 cells out, in a fixed scan
             // order; if every spot is taken, the unit waits for the next tick.
             for (int ring = 2; ring <= 5; ring++)
@@ -683,9 +683,9 @@ namespace Strategy.Core
                     if (!State.Map.Contains(x, y) || blocked[State.Map.Index(x, y)]) continue;
                     bool occupied = false;
                     foreach (EntityState entity in State.Entities)
-                        if (entity.Hp > 0 && Rules.DistanceSquared(entity.X, entity.Y, x * 256 + 128, y * 256 + 128) < (long)(Catalog.Get(building.ProductionQueue[0]).CollisionRadius + Catalog.Get(entity.DefinitionId).CollisionRadius) * (Catalog.Get(building.ProductionQueue[0]).CollisionRadius + Catalog.Get(entity.DefinitionId).CollisionRadius)) { occupied = true; break; }
+                        if (entity.Hp > 0 && Rules.DistanceSquared(entity.X, entity.Y, x * Rules.Scale + 128, y * Rules.Scale + 128) < (long)(Catalog.Get(building.ProductionQueue[0]).CollisionRadius + Catalog.Get(entity.DefinitionId).CollisionRadius) * (Catalog.Get(building.ProductionQueue[0]).CollisionRadius + Catalog.Get(entity.DefinitionId).CollisionRadius)) { occupied = true; break; }
                     if (occupied) continue;
-                    EntityState unit = AddEntity(building.Owner, building.ProductionQueue[0], x * 256 + 128, y * 256 + 128);
+                    EntityState unit = AddEntity(building.Owner, building.ProductionQueue[0], x * Rules.Scale + 128, y * Rules.Scale + 128);
                     if (building.HasRally) {
                         int extraOrders = building.RallyOrders == null ? 0 : building.RallyOrders.Count;
                         // Only the last rally waypoint can become a gather, so a worker harvests
@@ -715,17 +715,17 @@ namespace Strategy.Core
             long best = long.MaxValue;
             // Targets are searched for within at least 6 cells even for short ranges, so melee
             // units pick up nearby enemies and chase them.
-            int range = Math.Max(definition.Range, 6) * 256;
+            int range = Math.Max(definition.Range, 6) * Rules.Scale;
             if (target == null)
             {
-                int reach = 1, sizeX, sizeY, centerX, centerY, startX, startY, endX, endY;
+                int reach = 1, sizeX, sizeY, centerX, centerY, startX, endX;
                 // The search is widened by the fastest speed in the catalog in cells, because
                 // buckets were filled at the start of the tick and units may have moved since.
-                foreach (EntityDefinition candidate in Catalog.All) reach = Math.Max(reach, (candidate.Speed + 255) / 256);
-                sizeX = range / 256 + reach;
-                sizeY = range / 256 + reach;
-                centerX = entity.X / 256;
-                centerY = entity.Y / 256;
+                foreach (EntityDefinition candidate in Catalog.All) reach = Math.Max(reach, (candidate.Speed + Rules.Scale - 1) / Rules.Scale);
+                sizeX = range / Rules.Scale + reach;
+                sizeY = range / Rules.Scale + reach;
+                centerX = entity.X / Rules.Scale;
+                centerY = entity.Y / Rules.Scale;
                 startX = Math.Max(0, centerX - sizeX) / CombatCellSize;
                 endX = Math.Min(State.Map.Width - 1, centerX + sizeX) / CombatCellSize;
                 int startCellY = Math.Max(0, centerY - sizeY) / CombatCellSize, endCellY = Math.Min(State.Map.Height - 1, centerY + sizeY) / CombatCellSize;
@@ -745,7 +745,7 @@ namespace Strategy.Core
             best = Rules.DistanceSquared(entity.X, entity.Y, target.X, target.Y);
             // Buildings can be hit from one cell further away, because their centre is inside
             // their footprint.
-            int attackRadius = definition.Range * 256 + (Catalog.Get(target.DefinitionId).IsBuilding ? 256 : 0);
+            int attackRadius = definition.Range * Rules.Scale + (Catalog.Get(target.DefinitionId).IsBuilding ? Rules.Scale : 0);
             if (best > (long)attackRadius * attackRadius)
             {
                 if (definition.IsBuilding) return false;
@@ -810,15 +810,15 @@ namespace Strategy.Core
             }
             // Crowded workers look for a free patch every 30 ticks, at a tick set by their Id, and
             // only between trips.
-            if (entity.WorkTicks == 0 && State.Tick % 30 == entity.Id % 30 && HarvestReservations(entity, resource) > 0 && FindHarvestPatch(entity, resource.X, resource.Y, 4, true) is EntityState free && free.Id != resource.Id) { entity.TargetId = free.Id; entity.HarvestX = free.X; entity.HarvestY = free.Y; SetDestination(entity, free.X, free.Y); resource = free; }
-            if (Rules.DistanceSquared(entity.X, entity.Y, resource.X, resource.Y) > 256L * 256) { if (entity.PathIndex >= entity.Path.Count) SetDestination(entity, resource.X, resource.Y); Move(entity, definition.Speed); return; }
+            if (entity.WorkTicks == 0 && State.Tick % 30 == entity.Id % 30 && HarvestReservations(entity, resource) > 0 && FindHarvestPatch(entity, resource.X, resource.Y, Rules.ResourceBalanceRadius, true) is EntityState free && free.Id != resource.Id) { entity.TargetId = free.Id; entity.HarvestX = free.X; entity.HarvestY = free.Y; SetDestination(entity, free.X, free.Y); resource = free; }
+            if (Rules.DistanceSquared(entity.X, entity.Y, resource.X, resource.Y) > (long)Rules.Scale * Rules.Scale) { if (entity.PathIndex >= entity.Path.Count) SetDestination(entity, resource.X, resource.Y); Move(entity, definition.Speed); return; }
             // One collector works a shared patch at a time.
             if (entity.WorkTicks == 0) foreach (EntityState other in State.Entities) if (other.Id != entity.Id && other.Hp > 0 && other.Order == OrderKind.Gather && other.TargetId == resource.Id && other.WorkTicks > 0) return;
             entity.WorkTicks++;
             // One trip takes 120 ticks and yields up to 8, less when the patch runs low.
-            if (entity.WorkTicks >= 120)
+            if (entity.WorkTicks >= Rules.HarvestTicks)
             {
-                int amount = Math.Min(8, resource.Hp);
+                int amount = Math.Min(Rules.HarvestAmount, resource.Hp);
                 resource.Hp -= amount; entity.CargoKind = Catalog.Get(resource.DefinitionId).ResourceKind; entity.Cargo += amount; entity.WorkTicks = 0; entity.LastHarvestTick = State.Tick; entity.Order = OrderKind.ReturnCargo; entity.Path.Clear();
             }
         }
@@ -829,8 +829,8 @@ namespace Strategy.Core
             EntityState previous = Find(worker.TargetId);
             // When its patch is gone, a worker with queued orders goes to them; otherwise it looks
             // for a free patch within 12 cells, then any reachable patch.
-            if (previous == null || previous.Hp <= 0) { if (worker.Orders.Count > 0) { worker.Order = OrderKind.Idle; worker.Path.Clear(); return; } previous = FindHarvestPatch(worker, worker.HarvestX, worker.HarvestY, 12, true) ?? FindHarvestPatch(worker, worker.HarvestX, worker.HarvestY, 12, false); }
-            else if (HarvestReservations(worker, previous) > 0) previous = FindHarvestPatch(worker, previous.X, previous.Y, 4, true) ?? previous;
+            if (previous == null || previous.Hp <= 0) { if (worker.Orders.Count > 0) { worker.Order = OrderKind.Idle; worker.Path.Clear(); return; } previous = FindHarvestPatch(worker, worker.HarvestX, worker.HarvestY, Rules.ResourceSearchRadius, true) ?? FindHarvestPatch(worker, worker.HarvestX, worker.HarvestY, Rules.ResourceSearchRadius, false); }
+            else if (HarvestReservations(worker, previous) > 0) previous = FindHarvestPatch(worker, previous.X, previous.Y, Rules.ResourceBalanceRadius, true) ?? previous;
             worker.WorkTicks = 0;
             if (previous == null) { worker.Order = OrderKind.Idle; worker.TargetId = 0; worker.Path.Clear(); return; }
             worker.Order = OrderKind.Gather; worker.TargetId = previous.Id; worker.HarvestX = previous.X; worker.HarvestY = previous.Y; SetDestination(worker, previous.X, previous.Y);
@@ -849,12 +849,12 @@ namespace Strategy.Core
         {
             RefreshNavigation();
             List<EntityState> candidates = new List<EntityState>();
-            long maximumDistance = searchRadius * 256L;
+            long maximumDistance = searchRadius * (long)Rules.Scale;
             foreach (EntityState entity in State.Entities)
             {
                 // Only patches that are explored by this owner and of the worker's harvest kind
                 // are considered.
-                if (Catalog.Get(entity.DefinitionId).Role != EntityRole.Resource || Catalog.Get(entity.DefinitionId).ResourceKind != worker.HarvestKind || entity.Hp <= 0 || (State.Map.Explored[State.Map.Index(entity.X / 256, entity.Y / 256)] & (1 << worker.Owner)) == 0 || Rules.DistanceSquared(originX, originY, entity.X, entity.Y) > maximumDistance * maximumDistance) continue;
+                if (Catalog.Get(entity.DefinitionId).Role != EntityRole.Resource || Catalog.Get(entity.DefinitionId).ResourceKind != worker.HarvestKind || entity.Hp <= 0 || (State.Map.Explored[State.Map.Index(entity.X / Rules.Scale, entity.Y / Rules.Scale)] & (1 << worker.Owner)) == 0 || Rules.DistanceSquared(originX, originY, entity.X, entity.Y) > maximumDistance * maximumDistance) continue;
                 if (!freeOnly || HarvestReservations(worker, entity) == 0) candidates.Add(entity);
             }
             // Candidates are tried nearest first with the Id breaking ties; the first one that can
@@ -867,7 +867,7 @@ namespace Strategy.Core
         private bool TryHarvestApproach(EntityState worker, EntityState resource, out int best, out List<int> route)
         {
             best = -1; route = null;
-            int resourceX = resource.X / 256, resourceY = resource.Y / 256, resourceIndex = State.Map.Index(resourceX, resourceY);
+            int resourceX = resource.X / Rules.Scale, resourceY = resource.Y / Rules.Scale, resourceIndex = State.Map.Index(resourceX, resourceY);
             // A resource on impassable terrain cannot be approached from the side.
             if (State.Map.Impassable[resourceIndex]) return false;
             long bestCost = long.MaxValue;
@@ -877,12 +877,12 @@ namespace Strategy.Core
                 if (!State.Map.Contains(sideX, sideY)) continue;
                 int sideIndex = State.Map.Index(sideX, sideY);
                 if (!pathfinder.CanCross(resourceIndex, sideIndex, blocked)) continue;
-                List<int> sideRoute = pathfinder.Find(worker.X / 256, worker.Y / 256, sideX, sideY, blocked);
+                List<int> sideRoute = pathfinder.Find(worker.X / Rules.Scale, worker.Y / Rules.Scale, sideX, sideY, blocked);
                 // An empty route is acceptable when the worker already stands on that side cell.
-                if (sideRoute.Count == 0 && (worker.X / 256 != sideX || worker.Y / 256 != sideY)) continue;
+                if (sideRoute.Count == 0 && (worker.X / Rules.Scale != sideX || worker.Y / Rules.Scale != sideY)) continue;
                 // The cost is dominated by path length in cells; the straight-line distance only
                 // breaks ties between equal routes.
-                long cost = sideRoute.Count * 256L * 256L + Rules.DistanceSquared(worker.X, worker.Y, sideX * 256 + 128, sideY * 256 + 128);
+                long cost = sideRoute.Count * (long)Rules.Scale * Rules.Scale + Rules.DistanceSquared(worker.X, worker.Y, sideX * Rules.Scale + 128, sideY * Rules.Scale + 128);
                 if (cost < bestCost) { bestCost = cost; best = sideIndex; route = sideRoute; }
             }
             return best >= 0;
@@ -895,7 +895,7 @@ namespace Strategy.Core
                 if (entity.Owner < 0 || entity.Hp <= 0 || Player(entity.Owner).Defeated) continue;
                 // Buildings see 9 cells and units 7, within a circle. Explored bits are never
                 // cleared.
-                int sight = Catalog.Get(entity.DefinitionId).IsBuilding ? 9 : 7, cellX = entity.X / 256, cellY = entity.Y / 256, flag = 1 << entity.Owner;
+                int sight = Catalog.Get(entity.DefinitionId).IsBuilding ? 9 : 7, cellX = entity.X / Rules.Scale, cellY = entity.Y / Rules.Scale, flag = 1 << entity.Owner;
                 for (int dy = -sight; dy <= sight; dy++) for (int dx = -sight; dx <= sight; dx++)
                     {
                         if (dx * dx + dy * dy > sight * sight || !map.Contains(cellX + dx, cellY + dy)) continue;
@@ -923,7 +923,7 @@ namespace Strategy.Core
         {
             // The order of fields is part of the hash, and the -1 markers end each variable-length
             // list so neighbouring lists cannot run together.
-            StateHasher hasher = new StateHasher(); hasher.Add("0.3.3"); hasher.Add(State.Tick); hasher.Add(State.NextEntityId); hasher.Add(State.RandomState); hasher.Add(State.Finished); hasher.Add(State.Winner);
+            StateHasher hasher = new StateHasher(); hasher.Add(Rules.Version); hasher.Add(State.Tick); hasher.Add(State.NextEntityId); hasher.Add(State.RandomState); hasher.Add(State.Finished); hasher.Add(State.Winner);
             hasher.Add(State.Map.Width); hasher.Add(State.Map.Height); hasher.Add(State.Map.HeightLevels);
             for (int i = 0; i < State.Map.Elevation.Length; i++) { hasher.Add(State.Map.Elevation[i]); hasher.Add(State.Map.Terrain[i]); hasher.Add(State.Map.BaseBlocked[i]); hasher.Add(State.Map.Ramps[i]); hasher.Add(State.Map.Impassable[i]); hasher.Add(State.Map.Visible[i]); hasher.Add(State.Map.Explored[i]); }
             foreach (MapProp prop in State.Map.Props) { hasher.Add((int)prop.Kind); hasher.Add(prop.X); hasher.Add(prop.Y); hasher.Add(prop.Rotation); hasher.Add(prop.Blocking); }
@@ -955,15 +955,15 @@ namespace Strategy.Core
         {
             int radius = Catalog.Get(unit.DefinitionId).CollisionRadius;
             // The whole collision square must stay inside the map.
-            if (x - radius < 0 || y - radius < 0 || x + radius >= State.Map.Width * 256 || y + radius >= State.Map.Height * 256) return false;
-            int from = State.Map.Index(unit.X / 256, unit.Y / 256), to = State.Map.Index(x / 256, y / 256);
+            if (x - radius < 0 || y - radius < 0 || x + radius >= State.Map.Width * Rules.Scale || y + radius >= State.Map.Height * Rules.Scale) return false;
+            int from = State.Map.Index(unit.X / Rules.Scale, unit.Y / Rules.Scale), to = State.Map.Index(x / Rules.Scale, y / Rules.Scale);
             // A unit overlapping a resource cell may always move away from its centre, so units
             // pushed onto a patch are not stuck.
             if (!EscapingResource(unit, x, y, to) && !pathfinder.CanCross(from, to, blocked)) return false;
             for (int corner = 0; corner < 4; corner++)
             {
                 int cornerX = x + ((corner & 1) == 0 ? -radius : radius), cornerY = y + ((corner & 2) == 0 ? -radius : radius);
-                int cornerCell = State.Map.Index(cornerX / 256, cornerY / 256);
+                int cornerCell = State.Map.Index(cornerX / Rules.Scale, cornerY / Rules.Scale);
                 if (!EscapingResource(unit, x, y, cornerCell) && !pathfinder.CanOccupy(to, cornerCell, blocked)) return false;
             }
             return true;
@@ -971,8 +971,8 @@ namespace Strategy.Core
         private bool EscapingResource(EntityState unit, int x, int y, int cell)
         {
             if (!resourceCells[cell] || State.Map.Impassable[cell]) return false;
-            int radius = Catalog.Get(unit.DefinitionId).CollisionRadius, cellMinimumX = cell % State.Map.Width * 256, cellMinimumY = cell / State.Map.Width * 256;
-            if (unit.X + radius <= cellMinimumX || unit.X - radius >= cellMinimumX + 256 || unit.Y + radius <= cellMinimumY || unit.Y - radius >= cellMinimumY + 256) return false;
+            int radius = Catalog.Get(unit.DefinitionId).CollisionRadius, cellMinimumX = cell % State.Map.Width * Rules.Scale, cellMinimumY = cell / State.Map.Width * Rules.Scale;
+            if (unit.X + radius <= cellMinimumX || unit.X - radius >= cellMinimumX + Rules.Scale || unit.Y + radius <= cellMinimumY || unit.Y - radius >= cellMinimumY + Rules.Scale) return false;
             // This counts as escaping only if the new point is farther from the resource cell
             // centre than the current one.
             return Rules.DistanceSquared(x, y, cellMinimumX + 128, cellMinimumY + 128) > Rules.DistanceSquared(unit.X, unit.Y, cellMinimumX + 128, cellMinimumY + 128);
@@ -982,8 +982,8 @@ namespace Strategy.Core
             int radius = Catalog.Get(unit.DefinitionId).CollisionRadius;
             // Only buckets within one cell of the target are searched, which assumes collision
             // radii stay below one cell.
-            int startCellX = Math.Max(0, x / 256 - 1) / CombatCellSize, endCellX = Math.Min(State.Map.Width - 1, x / 256 + 1) / CombatCellSize;
-            int startCellY = Math.Max(0, y / 256 - 1) / CombatCellSize, endCellY = Math.Min(State.Map.Height - 1, y / 256 + 1) / CombatCellSize;
+            int startCellX = Math.Max(0, x / Rules.Scale - 1) / CombatCellSize, endCellX = Math.Min(State.Map.Width - 1, x / Rules.Scale + 1) / CombatCellSize;
+            int startCellY = Math.Max(0, y / Rules.Scale - 1) / CombatCellSize, endCellY = Math.Min(State.Map.Height - 1, y / Rules.Scale + 1) / CombatCellSize;
             for (int cellY = startCellY; cellY <= endCellY; cellY++)
                 for (int cellX = startCellX; cellX <= endCellX; cellX++) foreach (EntityState entity in combatCells[cellY * combatWidth + cellX])
             {
@@ -1018,7 +1018,7 @@ namespace Strategy.Core
             int step = Math.Min(speed, distance), targetX = unit.X + (int)((long)dx * step / distance), targetY = unit.Y + (int)((long)dy * step / distance);
             if (!TerrainFree(unit, targetX, targetY) || !UnitsFree(unit, targetX, targetY)) return false;
 
-            int oldCell = (unit.Y / 256 / CombatCellSize) * combatWidth + unit.X / 256 / CombatCellSize, newCell = (targetY / 256 / CombatCellSize) * combatWidth + targetX / 256 / CombatCellSize;
+            int oldCell = (unit.Y / Rules.Scale / CombatCellSize) * combatWidth + unit.X / Rules.Scale / CombatCellSize, newCell = (targetY / Rules.Scale / CombatCellSize) * combatWidth + targetX / Rules.Scale / CombatCellSize;
             // The unit's combat bucket is updated here, so later checks in the same tick see where
             // it is now.
             if (oldCell != newCell) { combatCells[oldCell].Remove(unit); combatCells[newCell].Add(unit); }
@@ -1051,28 +1051,28 @@ namespace Strategy.Core
             {
                 int index = unit.Path[unit.PathIndex];
                 bool isLast = unit.PathIndex == unit.Path.Count - 1;
-                int cellTargetX = isLast ? unit.GoalX : index % State.Map.Width * 256 + 128, cellTargetY = isLast ? unit.GoalY : index / State.Map.Width * 256 + 128;
+                int cellTargetX = isLast ? unit.GoalX : index % State.Map.Width * Rules.Scale + 128, cellTargetY = isLast ? unit.GoalY : index / State.Map.Width * Rules.Scale + 128;
                 // A path cell that has become blocked forces a fresh path to the same goal.
                 if (blocked[index]) { SetDestination(unit, unit.GoalX, unit.GoalY); return; }
                 long distance = Rules.DistanceSquared(unit.X, unit.Y, cellTargetX, cellTargetY);
                 if (distance <= 96L * 96) { unit.PathIndex++; continue; }
                 // A crowded waypoint within 192 units is skipped when the line to the one after it
                 // is clear.
-                if (distance <= 192L * 192 && !UnitsFree(unit, cellTargetX, cellTargetY) && TerrainLineFree(unit, unit.PathIndex + 1 < unit.Path.Count ? unit.Path[unit.PathIndex + 1] % State.Map.Width * 256 + 128 : unit.GoalX, unit.PathIndex + 1 < unit.Path.Count ? unit.Path[unit.PathIndex + 1] / State.Map.Width * 256 + 128 : unit.GoalY)) { unit.PathIndex++; continue; }
+                if (distance <= 192L * 192 && !UnitsFree(unit, cellTargetX, cellTargetY) && TerrainLineFree(unit, unit.PathIndex + 1 < unit.Path.Count ? unit.Path[unit.PathIndex + 1] % State.Map.Width * Rules.Scale + 128 : unit.GoalX, unit.PathIndex + 1 < unit.Path.Count ? unit.Path[unit.PathIndex + 1] / State.Map.Width * Rules.Scale + 128 : unit.GoalY)) { unit.PathIndex++; continue; }
                 break;
             }
             int goalX = unit.GoalX, goalY = unit.GoalY;
-            if (unit.PathIndex < unit.Path.Count - 1) { int next = unit.Path[unit.PathIndex]; goalX = next % State.Map.Width * 256 + 128; goalY = next / State.Map.Width * 256 + 128; }
-            else if (unit.Path.Count == 0 && (unit.X / 256 != goalX / 256 || unit.Y / 256 != goalY / 256)) { int arrival = Catalog.Get(unit.DefinitionId).CollisionRadius + 96; if (Rules.DistanceSquared(unit.X, unit.Y, goalX, goalY) > (long)arrival * arrival) return; }
+            if (unit.PathIndex < unit.Path.Count - 1) { int next = unit.Path[unit.PathIndex]; goalX = next % State.Map.Width * Rules.Scale + 128; goalY = next / State.Map.Width * Rules.Scale + 128; }
+            else if (unit.Path.Count == 0 && (unit.X / Rules.Scale != goalX / Rules.Scale || unit.Y / Rules.Scale != goalY / Rules.Scale)) { int arrival = Catalog.Get(unit.DefinitionId).CollisionRadius + 96; if (Rules.DistanceSquared(unit.X, unit.Y, goalX, goalY) > (long)arrival * arrival) return; }
             int dx = goalX - unit.X, dy = goalY - unit.Y;
             bool moved = TryStep(unit, dx, dy, speed);
-            bool canceledDiagonal = moved;
+            bool movedDirectly = moved;
             // When the direct step fails, the unit tries the two 45-degree turns, then the two
             // perpendicular directions, then the four axis directions.
             if (!moved) moved = Steer(dx - dy, dy + dx) || Steer(dx + dy, dy - dx);
             if (!moved) moved = Steer(-dy, dx) || Steer(dy, -dx);
             if (!moved) moved = Steer(0, speed) || Steer(speed, 0) || Steer(0, -speed) || Steer(-speed, 0);
-            unit.MoveBlockedTicks = canceledDiagonal ? 0 : unit.MoveBlockedTicks + 1;
+            unit.MoveBlockedTicks = movedDirectly ? 0 : unit.MoveBlockedTicks + 1;
         }
 
         /// <summary>A blocked mover close to its final slot settles where it is when it touches an idle unit of its own side.</summary>
@@ -1122,14 +1122,14 @@ namespace Strategy.Core
             // Idle units are treated as walls on a private copy of the grid; the unit's own cell
             // and a free goal cell are left open.
             bool[] temporaryBlocked = (bool[])blocked.Clone();
-            int ownCell = State.Map.Index(unit.X / 256, unit.Y / 256);
+            int ownCell = State.Map.Index(unit.X / Rules.Scale, unit.Y / Rules.Scale);
             foreach (EntityState other in State.Entities)
                 if (other.Id != unit.Id && other.Hp > 0 && other.Order == OrderKind.Idle && !other.CombatChasing && Catalog.Get(other.DefinitionId).CollisionRadius > 0)
-                    temporaryBlocked[State.Map.Index(other.X / 256, other.Y / 256)] = true;
+                    temporaryBlocked[State.Map.Index(other.X / Rules.Scale, other.Y / Rules.Scale)] = true;
             temporaryBlocked[ownCell] = blocked[ownCell];
-            int goalCell = State.Map.Index(unit.GoalX / 256, unit.GoalY / 256);
+            int goalCell = State.Map.Index(unit.GoalX / Rules.Scale, unit.GoalY / Rules.Scale);
             if (UnitsFree(unit, unit.GoalX, unit.GoalY)) temporaryBlocked[goalCell] = blocked[goalCell];
-            List<int> route = pathfinder.Find(unit.X / 256, unit.Y / 256, unit.GoalX / 256, unit.GoalY / 256, temporaryBlocked);
+            List<int> route = pathfinder.Find(unit.X / Rules.Scale, unit.Y / Rules.Scale, unit.GoalX / Rules.Scale, unit.GoalY / Rules.Scale, temporaryBlocked);
             if (route.Count > 0) { unit.Path = route; unit.PathIndex = 0; unit.MoveBlockedTicks = 0; return; }
             if (unit.Order != OrderKind.Move && unit.Order != OrderKind.AttackMove) return;
             // The exact arrival slot may be occupied by a passive unit even though a nearby slot is practical.
@@ -1141,7 +1141,7 @@ namespace Strategy.Core
                     int candidateX = unit.AttackGoalX + (step == 0 || step == 1 || step == 7 ? spacing : step >= 3 && step <= 5 ? -spacing : 0);
                     int candidateY = unit.AttackGoalY + (step >= 1 && step <= 3 ? spacing : step >= 5 && step <= 7 ? -spacing : 0);
                     if (!TerrainFree(unit, candidateX, candidateY) || !UnitsFree(unit, candidateX, candidateY)) continue;
-                    route = pathfinder.Find(unit.X / 256, unit.Y / 256, candidateX / 256, candidateY / 256, temporaryBlocked);
+                    route = pathfinder.Find(unit.X / Rules.Scale, unit.Y / Rules.Scale, candidateX / Rules.Scale, candidateY / Rules.Scale, temporaryBlocked);
                     if (route.Count == 0) continue;
                     unit.GoalX = candidateX; unit.GoalY = candidateY; unit.Path = route; unit.PathIndex = 0; unit.MoveBlockedTicks = 0; return;
                 }
@@ -1150,9 +1150,9 @@ namespace Strategy.Core
 
         private bool SettledAtGoal(EntityState unit)
         {
-            int minimumCellX = unit.GoalX / 256 / CombatCellSize, minimumCellY = unit.GoalY / 256 / CombatCellSize;
-            for (int cellY = Math.Max(0, minimumCellY - 1); cellY <= Math.Min((State.Map.Height - 1) / CombatCellSize, minimumCellY + 1); cellY++)
-                for (int cellX = Math.Max(0, minimumCellX - 1); cellX <= Math.Min(combatWidth - 1, minimumCellX + 1); cellX++) foreach (EntityState other in combatCells[cellY * combatWidth + cellX])
+            int goalCellX = unit.GoalX / Rules.Scale / CombatCellSize, goalCellY = unit.GoalY / Rules.Scale / CombatCellSize;
+            for (int cellY = Math.Max(0, goalCellY - 1); cellY <= Math.Min((State.Map.Height - 1) / CombatCellSize, goalCellY + 1); cellY++)
+                for (int cellX = Math.Max(0, goalCellX - 1); cellX <= Math.Min(combatWidth - 1, goalCellX + 1); cellX++) foreach (EntityState other in combatCells[cellY * combatWidth + cellX])
                 {
                     if (other.Id == unit.Id || other.Owner != unit.Owner || other.Hp <= 0 || other.Order != OrderKind.Idle || other.CombatChasing || Catalog.Get(other.DefinitionId).CollisionRadius == 0) continue;
                     int margin = Catalog.Get(unit.DefinitionId).CollisionRadius + Catalog.Get(other.DefinitionId).CollisionRadius;
@@ -1164,7 +1164,7 @@ namespace Strategy.Core
         private bool YieldToTraffic(EntityState unit, int speed)
         {
             EntityState yielding = null; long bestDistance = long.MaxValue;
-            int searchCellX = unit.X / 256 / CombatCellSize, searchCellY = unit.Y / 256 / CombatCellSize;
+            int searchCellX = unit.X / Rules.Scale / CombatCellSize, searchCellY = unit.Y / Rules.Scale / CombatCellSize;
             for (int cellY = Math.Max(0, searchCellY - 1); cellY <= Math.Min((State.Map.Height - 1) / CombatCellSize, searchCellY + 1); cellY++)
                 for (int cellX = Math.Max(0, searchCellX - 1); cellX <= Math.Min(combatWidth - 1, searchCellX + 1); cellX++) foreach (EntityState other in combatCells[cellY * combatWidth + cellX])
                 {

@@ -40,7 +40,7 @@ namespace Strategy.Core
 
             Add(text.Length);
             foreach (char item in text)
-                Add((int)item);
+                Add(item);
         }
     }
 }
