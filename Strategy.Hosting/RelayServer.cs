@@ -169,7 +169,7 @@ internal sealed class Room
         {
             // Joining is closed once the coordinator exists, that is once the room has filled.
             if (ended || coordinator is not null || peers.Count >= capacity) throw new ArgumentException("Room is full or already started.");
-            if (hello.Faction < 0 || (int)hello.Faction > 2) throw new ArgumentException("Invalid faction.");
+            if (hello.Faction < 0 || hello.Faction > Faction.Mire) throw new ArgumentException("Invalid faction.");
             string name = string.IsNullOrWhiteSpace(hello.Name) ? "Player " + (peers.Count + 1) : hello.Name.Trim();
             if (name.Length > 32) name = name[..32];
             peer.Player = new PlayerSetup { Id = peers.Count, Name = name, Faction = hello.Faction };
@@ -231,14 +231,14 @@ internal sealed class Room
                 // A checksum is accepted for any turn up to the next turn and must be exactly 16
                 // characters.
                 if (message.Number < 0 || message.Number > coordinator.NextTurn || message.Hash is not { Length: 16 }) throw new ArgumentException("Invalid checksum.");
-                if (!hashes.TryGetValue(message.Number, out Dictionary<int, string>? by)) hashes[message.Number] = by = [];
-                by[peer.Player.Id] = message.Hash;
+                if (!hashes.TryGetValue(message.Number, out Dictionary<int, string>? byPlayer)) hashes[message.Number] = byPlayer = [];
+                byPlayer[peer.Player.Id] = message.Hash;
                 // Compared only once every player has reported this turn; one differing value ends
                 // the match for everyone.
-                if (by.Count == capacity)
+                if (byPlayer.Count == capacity)
                 {
                     string? first = null; bool mismatch = false;
-                    foreach (string value in by.Values) { first ??= value; if (first != value) mismatch = true; }
+                    foreach (string value in byPlayer.Values) { first ??= value; if (first != value) mismatch = true; }
                     if (mismatch) { ended = true; Broadcast(new NetworkMessage { Kind = "abort", Error = "Desync detected at turn " + message.Number + ". Save the replay for diagnosis." }); }
                     hashes.Remove(message.Number);
                 }
