@@ -12,17 +12,17 @@ public class Program
 {
     private static void Main(string[] args)
     {
-        WebApplicationBuilder argsBuilder = WebApplication.CreateBuilder(args);
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
         // A "urls" setting from the command line or environment wins; otherwise listen on all IPv6
         // and IPv4 addresses.
-        if (argsBuilder.Configuration["urls"] == null)
+        if (builder.Configuration["urls"] == null)
         {
-            argsBuilder.WebHost.UseUrls("http://[::]:17840");
+            builder.WebHost.UseUrls("http://[::]:17840");
         }
-        WebApplication app = argsBuilder.Build();
+        WebApplication app = builder.Build();
 
         // Serve the WebAssembly game client from Web/
-        string webRoot = Path.GetFullPath(argsBuilder.Configuration["web-root"] ?? Path.Combine(AppContext.BaseDirectory, "../Web"));
+        string webRoot = Path.GetFullPath(builder.Configuration["web-root"] ?? Path.Combine(AppContext.BaseDirectory, "../Web"));
         if (Directory.Exists(webRoot))
         {
             PhysicalFileProvider provider = new PhysicalFileProvider(webRoot);
@@ -45,7 +45,7 @@ public class Program
         RelayServer relay = new RelayServer();
         relay.Map(app);
 
-        app.MapGet("/health", () => Results.Json(new { status = "ok", version = "0.3.3", contentSignature = ContentSignature.Value, rooms = relay.RoomCount }));
+        app.MapGet("/health", () => Results.Json(new { status = "ok", version = Rules.Version, contentSignature = ContentSignature.Value, rooms = relay.RoomCount }));
         app.MapGet("/", () => Results.Text("Strategy lockstep relay. Connect a game client to /ws. No unit simulation runs here."));
         app.Run();
     }
