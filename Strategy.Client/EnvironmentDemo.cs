@@ -15,7 +15,7 @@ public static class EnvironmentDemo { public static MapDocument Create(int playe
   if(((x-31)*(x-31))/42f+((y-27)*(y-27))/23f<1+Mathf.Sin(x*1.4f+y)*.08f)map.Terrain[i]=(int)TerrainKind.Lava;else if(((x-31)*(x-31))/58f+((y-27)*(y-27))/34f<1)map.Terrain[i]=(int)TerrainKind.Water;
   if(((x-46)*(x-46))/17f+((y-38)*(y-38))/22f<1+Mathf.Sin(y)*.1f)map.Terrain[i]=(int)TerrainKind.Scorched;
   // Two-level plateau with one accessible incline.
-  if(x>=28&&x<=41&&y>=37&&y<=45){map.Elevation[i]=(x>=30&&x<=40&&y>=39&&y<=44)?(byte)2:(byte)1;map.Terrain[i]=(int)TerrainKind.Stone;}
+  if(x>=28&&x<=41&&y>=37&&y<=45){map.Elevation[i]=(x>=30&&x<=40&&y>=39&&y<=44)?2:1;map.Terrain[i]=(int)TerrainKind.Stone;}
   // The ramp strip crosses the plateau's southern edge at y 36..40, giving its only way up.
   if(x>=32&&x<=34&&y>=36&&y<=40){map.Ramps[i]=true;map.Terrain[i]=(int)TerrainKind.Mud;}
  }

@@ -10,11 +10,11 @@ namespace Strategy.Client
     {
         public const int Subdivisions = 8;
 
-        public static bool IsFluid(int kind) { return kind == 7 || kind == 10; }
+        public static bool IsFluid(int kind) { return kind == (int)TerrainKind.Water || kind == (int)TerrainKind.Lava; }
 
         public static float SurfaceHeight(MapState map, int cell)
         {
-            return map.Elevation[cell] * 1.05f - (map.Terrain[cell] == 7 ? 0.45f : 0.08f);
+            return map.Elevation[cell] * 1.05f - (map.Terrain[cell] == (int)TerrainKind.Water ? 0.45f : 0.08f);
         }
 
         /// <summary>
@@ -41,16 +41,16 @@ namespace Strategy.Client
             if (Connected(cx, cy)) for (int sx = -1; sx <= 1; sx += 2) for (int sy = -1; sy <= 1; sy += 2)
             if (!Connected(cx + sx, cy) && !Connected(cx, cy + sy))
             {
-                float corner_x = cx + (sx > 0 ? 1 : 0), corner_y = cy + (sy > 0 ? 1 : 0);
-                float radius = (kind == 10 ? 1.08f : 0.55f) + 0.11f * Mathf.Sin(corner_x * 7.17f + corner_y * 13.31f) + 0.045f * Mathf.Sin(corner_y * 4.73f - corner_x * 2.61f);
+                float cornerX = cx + (sx > 0 ? 1 : 0), cornerY = cy + (sy > 0 ? 1 : 0);
+                float radius = (kind == (int)TerrainKind.Lava ? 1.08f : 0.55f) + 0.11f * Mathf.Sin(cornerX * 7.17f + cornerY * 13.31f) + 0.045f * Mathf.Sin(cornerY * 4.73f - cornerX * 2.61f);
                 float a = sx < 0 ? x - cx : cx + 1 - x, b = sy < 0 ? y - cy : cy + 1 - y;
                 if (a < 0 || b < 0 || a > radius || b > radius) continue;
-                float outside_x = Mathf.Max(0, radius - a), outside_y = Mathf.Max(0, radius - b);
+                float outsideX = Mathf.Max(0, radius - a), outsideY = Mathf.Max(0, radius - b);
                 // Inside the corner square the distance to the arc replaces the cell-edge
                 // distance, which pulls the shore into a rounded curve.
-                distance = Mathf.Min(distance, radius - Mathf.Sqrt(outside_x * outside_x + outside_y * outside_y));
+                distance = Mathf.Min(distance, radius - Mathf.Sqrt(outsideX * outsideX + outsideY * outsideY));
             }
-            if (kind == 10) for (int fy = by; fy <= by + 1; fy++) for (int fx = bx; fx <= bx + 1; fx++)
+            if (kind == (int)TerrainKind.Lava) for (int fy = by; fy <= by + 1; fy++) for (int fx = bx; fx <= bx + 1; fx++)
             {
                 int active = (Connected(fx - 1, fy - 1) ? 1 : 0) + (Connected(fx, fy - 1) ? 1 : 0) + (Connected(fx - 1, fy) ? 1 : 0) + (Connected(fx, fy) ? 1 : 0);
                 // Three filled cells out of four mark a concave inner corner. Only lava gets a
@@ -67,7 +67,7 @@ namespace Strategy.Client
         {
             int kind = map.Terrain[cell], level = map.Elevation[cell];
             float contour = ShoreDistance(map, cell, x, y);
-            bool lava = kind == 10;
+            bool lava = kind == (int)TerrainKind.Lava;
             // Contour-space waves avoid unit-space aliases; the shoreline reads as gentle surface motion, not a terrain lattice.
             float waviness = 0.035f + (lava ? 0.018f : 0.028f) * Mathf.Sin(x * 9.3f + Mathf.Sin(y * 6.1f))
                 + (lava ? 0.012f : 0.018f) * Mathf.Sin(y * 14.7f - x * 3.2f);
@@ -75,7 +75,7 @@ namespace Strategy.Client
             // offset, then smoothstep flattens both ends.
             float shore = Mathf.Clamp01((contour - waviness) / 0.48f);
             shore = shore * shore * (3 - 2 * shore);
-            float slope = kind == 7 ? 1.3f : 0.72f;
+            float slope = kind == (int)TerrainKind.Water ? 1.3f : 0.72f;
             float shorePotential = 0.035f * Mathf.Sin(x * 12 + y * 7) * Mathf.Sin(y * 11 - x * 4) * shore;
             // sin(pi * t) squared reaches its peak halfway through the range and falls back to
             // zero, so the extra depth stays in a band near the shore rather than the centre.
@@ -132,7 +132,7 @@ namespace Strategy.Client
                         (BedHeight(map, cell, px, py - h) - BedHeight(map, cell, px, py + h)) / (2 * h)).normalized;
                 }
                 if (!IsFluid(map.Terrain[cell])) continue;
-                bool isWater = map.Terrain[cell] == 7;
+                bool isWater = map.Terrain[cell] == (int)TerrainKind.Water;
                 float surface = SurfaceHeight(map, cell);
                 Color rockColor = isWater ? new Color(.48f, .47f, .4f, .25f) : new Color(.2f, .16f, .13f, .25f);
                 // Lava uses a finer grid of 16 segments per side, which gives 512 bed triangles

@@ -35,10 +35,10 @@ namespace Strategy.Client
             pennant.AddComponent<MeshFilter>().sharedMesh = cloth;
             pennant.AddComponent<MeshRenderer>().sharedMaterial = material;
             var pole = new GameObject("Flagpole"); pole.transform.SetParent(root.transform, false);
-            var pole_renderer = pole.AddComponent<LineRenderer>();
-            pole_renderer.sharedMaterial = material; pole_renderer.useWorldSpace = false;
-            pole_renderer.positionCount = 2; pole_renderer.SetPosition(0, Vector3.zero);
-            pole_renderer.SetPosition(1, Vector3.up * 1.65f); pole_renderer.startWidth = pole_renderer.endWidth = .065f;
+            var poleRenderer = pole.AddComponent<LineRenderer>();
+            poleRenderer.sharedMaterial = material; poleRenderer.useWorldSpace = false;
+            poleRenderer.positionCount = 2; poleRenderer.SetPosition(0, Vector3.zero);
+            poleRenderer.SetPosition(1, Vector3.up * 1.65f); poleRenderer.startWidth = poleRenderer.endWidth = .065f;
             var ground = new GameObject("Rally ground marker"); ground.transform.SetParent(root.transform, false);
             var ring = ground.AddComponent<LineRenderer>();
             ring.sharedMaterial = material; ring.useWorldSpace = false; ring.positionCount = 25;

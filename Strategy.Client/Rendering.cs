@@ -268,7 +268,7 @@ if(entity.LastAttackTick>effect.HeardAttack)
 Vector3 impact=Ground(state,entity.LastAttackX,entity.LastAttackY);
 // Attack coordinates are in 1/256 cell units; they are divided and clamped to the map so an
 // out-of-range impact still indexes a valid cell.
-int impactCell=state.Map.Index(Rules.Clamp(entity.LastAttackX/256,0,state.Map.Width-1),Rules.Clamp(entity.LastAttackY/256,0,state.Map.Height-1));
+int impactCell=state.Map.Index(Rules.Clamp(entity.LastAttackX/Coordinates.Unit,0,state.Map.Width-1),Rules.Clamp(entity.LastAttackY/Coordinates.Unit,0,state.Map.Height-1));
 // Visible holds one bit per player; a negative perspective sees every impact.
 bool impactVisible=perspective<0||(state.Map.Visible[impactCell]&(1<<perspective))!=0;
 if(!rewindOrReset&&sinceAttack>=0&&sinceAttack<18&&impactVisible)

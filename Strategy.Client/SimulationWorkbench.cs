@@ -81,11 +81,11 @@ namespace Strategy.Client
             foreach (var command in pending.Values)
                 if (command.PlayerId == playerId)
                 {
-                    var cost = Catalog.Get(command.DefinitionId);
-                    resources -= cost.Cost; gas -= cost.GasCost; pop++;
+                    var queued = Catalog.Get(command.DefinitionId);
+                    resources -= queued.Cost; gas -= queued.GasCost; pop++;
                 }
-            // 60 is the population cap checked here; pop counts pending orders too.
-            if (resources < unit.Cost || gas < unit.GasCost || pop >= 60) return 0;
+            // pop counts pending orders too.
+            if (resources < unit.Cost || gas < unit.GasCost || pop >= Rules.PopulationLimit) return 0;
             int best = 0; long bestFinish = long.MaxValue;
             foreach (int id in selection)
             {

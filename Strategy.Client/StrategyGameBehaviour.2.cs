@@ -52,7 +52,7 @@ namespace Strategy.Client
             if(UiButton(Localization.T("Nastavení"),menuButton,GUILayout.Height(44))) page=Page.Settings;GUILayout.EndHorizontal();
             if(active&&UiButton(Localization.T("Multiplayer"),menuButton,GUILayout.Height(36))) page=Page.Network;
             GUILayout.Space(20);DrawCompactLanguage();GUILayout.Space(8);GUILayout.BeginHorizontal();
-            GUILayout.Label(Localization.T("Prototyp")+" · 0.3.3",menuCaption);GUILayout.FlexibleSpace();
+            GUILayout.Label(Localization.T("Prototyp")+" · "+Rules.Version,menuCaption);GUILayout.FlexibleSpace();
             if(UiButton(Localization.T("Licence a poděkování"),menuButton,GUILayout.Height(34))) page=Page.Licenses;GUILayout.Space(8);
             if(UiButton(Localization.T("Ukončit hru"),menuButton,GUILayout.Height(34))) ConfirmQuit();GUILayout.EndHorizontal();
             if(notification!=""){GUILayout.Space(8);GUILayout.Label(notification,menuCaption);}GUILayout.EndScrollView();
@@ -81,14 +81,14 @@ namespace Strategy.Client
             botAttacks=UiToggle(botAttacks,Localization.T("Povolit útoky AI soupeřů"));GUILayout.Label(Localization.T(botAttacks?"AI zahájí první výpad nejdřív ve 2:00.":"AI těží a vyrábí, ale její jednotky ani věže neútočí. Platí pro nový lokální zápas."),menuCaption);
             GUILayout.Space(14);GUILayout.Label(Localization.T("Mapa"),subtitle);GUILayout.Label(MenuMapName+" · "+MenuMapSize,menuLabel);GUILayout.Space(6);
             if(WideMenu) GUILayout.BeginHorizontal();
-            // Map choices are compared by reference through object casts. The showcase map is
+            // Map choices are compared by reference. The showcase map is
             // built once and reused, so its identity matches on later frames and when saving.
-            if(UiToggle(useCustomMap&& (object)selectedMap==(object)showcaseMenuMap,MenuAction("World showcase","128 × 128 · všechny terény a objekty"),menuChoice,GUILayout.Height(58))){showcaseMenuMap= showcaseMenuMap ?? ShowcaseMap.Create();selectedMap=showcaseMenuMap;useCustomMap=true;mapFile="world-showcase-128.map.json";}if(WideMenu)GUILayout.Space(8);
+            if(UiToggle(useCustomMap&&selectedMap==showcaseMenuMap,MenuAction("World showcase","128 × 128 · všechny terény a objekty"),menuChoice,GUILayout.Height(58))){showcaseMenuMap= showcaseMenuMap ?? ShowcaseMap.Create();selectedMap=showcaseMenuMap;useCustomMap=true;mapFile="world-showcase-128.map.json";}if(WideMenu)GUILayout.Space(8);
             if(UiToggle(!useCustomMap&&fourFrontiers,MenuAction("Four Frontiers","64 × 64 · čtyři rohové základny"),menuChoice,GUILayout.Height(58))){fourFrontiers=true;useCustomMap=false;}if(WideMenu)GUILayout.Space(8);
             if(UiToggle(!useCustomMap&&!fourFrontiers,MenuAction("Terraces","48 × 48 · jednoduchá testovací mapa"),menuChoice,GUILayout.Height(58))){fourFrontiers=false;useCustomMap=false;}
             if(WideMenu) GUILayout.EndHorizontal();
             // The editor map entry appears only after a custom map has been remembered.
-            if(customMenuMap!=null&&UiToggle(useCustomMap&& (object)selectedMap==(object)customMenuMap,Localization.T("Mapa z editoru: ")+customMenuMap.Name,menuChoice,GUILayout.Height(38))){selectedMap=customMenuMap;mapFile=customMenuMapFile;useCustomMap=true;}
+            if(customMenuMap!=null&&UiToggle(useCustomMap&&selectedMap==customMenuMap,Localization.T("Mapa z editoru: ")+customMenuMap.Name,menuChoice,GUILayout.Height(38))){selectedMap=customMenuMap;mapFile=customMenuMapFile;useCustomMap=true;}
             GUILayout.Space(10);showQuickHelp=UiToggle(showQuickHelp,Localization.T("Základní ovládání"));
             if(showQuickHelp){
                 GUILayout.Label(Localization.T("LMB výběr / box · Ctrl + klik nebo dvojklik vybere stejný typ · RMB pohyb, útok, těžba nebo rally · A + LMB útok za pohybu\nShift řadí rozkazy. Ctrl + číslo uloží skupinu, Shift + číslo přidává, dvojí číslo centruje.\nShift + F5–F8 uloží kameru, F5–F8 ji vyvolá. Okraje nebo šipky posouvají, prostřední tlačítko táhne, kolečko přibližuje."),menuCaption);
@@ -110,14 +110,14 @@ namespace Strategy.Client
             if(!placement.Allowed)return Localization.T(placement.Reason==BuildBlock.OutsideMap?"Půdorys přesahuje okraj mapy.":placement.Reason==BuildBlock.Unseen?"Nejdřív odkryj celý půdorys budovy.":placement.Reason==BuildBlock.Water?"Půdorys zasahuje do vody.":placement.Reason==BuildBlock.Lava?"Půdorys zasahuje do lávy.":placement.Reason==BuildBlock.Resource?"Místo zabírá ložisko surovin.":placement.Reason==BuildBlock.Building?"Půdorys se překrývá s budovou.":placement.Reason==BuildBlock.Prop?"Místo blokuje neutrální objekt.":placement.Reason==BuildBlock.Unit?"Na půdorysu stojí jednotka. Přesuň ji stranou.":placement.Reason==BuildBlock.Height?"Celý půdorys musí být ve stejné výšce.":"Terén na půdorysu není zastavitelný.");
             // The entity cap is checked only after the footprint passes, so terrain and overlap
             // messages take priority over the limit message.
-            if(simulation.State.Entities.Count>=4096)return Localization.T("Byl dosažen limit objektů ve hře.");
+            if(simulation.State.Entities.Count>=Rules.MaximumEntities)return Localization.T("Byl dosažen limit objektů ve hře.");
             if(player.Resources<Catalog.Get(buildDefinition).Cost)return Localization.T("Na stavbu chybí minerály.");
             bool workerAvailable=false;bool buildRange=false;
             // Positions are fixed point with 256 units per tile, so the cursor point is scaled by
             // 256 before comparing. The range limit is 8 tiles squared in those units: 8*8*256*256
             // = 4,194,304. The 8L keeps the product in long arithmetic. Any one qualifying
             // selected worker within range is enough.
-            foreach(int id in selection){EntityState worker=simulation.Find(id);if(worker==null||worker.Hp<=0||worker.Owner!=player.Id||worker.ConstructionTicks!=0||Catalog.Get(worker.DefinitionId).Role!=EntityRole.Worker)continue;workerAvailable=true;if(Rules.DistanceSquared(worker.X,worker.Y,(int)(point.x*256),(int)(point.y*256))<=8L*8*256*256)buildRange=true;}
+            foreach(int id in selection){EntityState worker=simulation.Find(id);if(worker==null||worker.Hp<=0||worker.Owner!=player.Id||worker.ConstructionTicks!=0||Catalog.Get(worker.DefinitionId).Role!=EntityRole.Worker)continue;workerAvailable=true;if(Rules.DistanceSquared(worker.X,worker.Y,(int)(point.x*Coordinates.Unit),(int)(point.y*Coordinates.Unit))<=8L*8*Coordinates.Unit*Coordinates.Unit)buildRange=true;}
             if(!workerAvailable)return Localization.T("Pro stavbu vyber dělníka");if(!buildRange)return Localization.T("Stavitel je příliš daleko. Přibliž ho na nejvýše 8 polí.");return"";
         }
         void DrawPlacementHint()
@@ -143,7 +143,7 @@ namespace Strategy.Client
             try{Preferences p=JsonUtility.FromJson<Preferences>(PlayerPrefs.GetString("Strategy.Preferences.v1",""));if(p==null)return;
                 // Only the listed turn rates are accepted; anything else becomes 20. Player count
                 // is clamped to the 2–4 offered in match setup. An unknown faction number becomes
-                // Humans.
+                // Frontier.
                 playerCount=Mathf.Clamp(p.Players,2,4);faction=Enum.IsDefined(typeof(Faction),p.Faction)?(Faction)p.Faction:Faction.Frontier;botAttacks=p.BotAttacks;desiredRate=new[]{8,12,16,20,24,30,60}.Contains(p.TurnRate)?p.TurnRate:20;desiredDelay=Mathf.Clamp(p.Delay,1,8);automatic=p.Automatic;showQuickHelp=p.QuickHelp;playerName=p.Name??"Commander";if(!string.IsNullOrEmpty(p.Relay))relayUrl=p.Relay;
                 // CameraVersion below 1 marks preferences saved before the camera options existed.
                 // Those get edge scrolling on and inverted drag off instead of the serialized
@@ -159,12 +159,12 @@ namespace Strategy.Client
             // The smoke run and a missing view never write preferences, so test settings do not
             // overwrite the player's.
             if(smoke||view==null)return;
-            string value=JsonUtility.ToJson(new Preferences{Players=playerCount,Faction=(int)faction,TurnRate=desiredRate,Delay=desiredDelay,Automatic=automatic,QuickHelp=showQuickHelp,Map=useCustomMap? (object)selectedMap==(object)showcaseMenuMap?"showcase":"custom":fourFrontiers?"frontiers":"terraces",MapFile=mapFile,Name=playerName,Relay=relayUrl,RemainsSeconds=view.RemainsSeconds,StainSeconds=view.StainSeconds,Volume=view.Audio.Volume,CameraVersion=1,EdgeScroll=edgeScroll,InvertMouseDrag=invertMouseDrag,BotAttacks=botAttacks});
+            string value=JsonUtility.ToJson(new Preferences{Players=playerCount,Faction=(int)faction,TurnRate=desiredRate,Delay=desiredDelay,Automatic=automatic,QuickHelp=showQuickHelp,Map=useCustomMap?selectedMap==showcaseMenuMap?"showcase":"custom":fourFrontiers?"frontiers":"terraces",MapFile=mapFile,Name=playerName,Relay=relayUrl,RemainsSeconds=view.RemainsSeconds,StainSeconds=view.StainSeconds,Volume=view.Audio.Volume,CameraVersion=1,EdgeScroll=edgeScroll,InvertMouseDrag=invertMouseDrag,BotAttacks=botAttacks});
             // PlayerPrefs is written only when the serialized preferences change, or when a
             // different custom map object is selected. Map selection is compared by reference, so
             // an edited map is stored again even if the preference JSON is identical. The showcase
             // map is never stored because it can be rebuilt.
-            if(savedPreferences!=value||(useCustomMap&& (object)selectedMap!=(object)showcaseMenuMap&& (object)savedCustomMap!=(object)selectedMap)){PlayerPrefs.SetString("Strategy.Preferences.v1",value);PlayerPrefs.SetString("Strategy.Name",playerName);PlayerPrefs.SetString("Strategy.Relay",relayUrl);PlayerPrefs.SetFloat("Strategy.AudioVolume",view.Audio.Volume);if(useCustomMap&& (object)selectedMap!=(object)showcaseMenuMap&& (object)selectedMap!=null&& (object)savedCustomMap!=(object)selectedMap){PlayerPrefs.SetString("Strategy.LastCustomMap.v1",JsonUtility.ToJson(selectedMap));savedCustomMap=selectedMap;}savedPreferences=value;preferencesDirtyAt=Time.realtimeSinceStartupAsDouble;}
+            if(savedPreferences!=value||(useCustomMap&&selectedMap!=showcaseMenuMap&&savedCustomMap!=selectedMap)){PlayerPrefs.SetString("Strategy.Preferences.v1",value);PlayerPrefs.SetString("Strategy.Name",playerName);PlayerPrefs.SetString("Strategy.Relay",relayUrl);PlayerPrefs.SetFloat("Strategy.AudioVolume",view.Audio.Volume);if(useCustomMap&&selectedMap!=showcaseMenuMap&&selectedMap!=null&&savedCustomMap!=selectedMap){PlayerPrefs.SetString("Strategy.LastCustomMap.v1",JsonUtility.ToJson(selectedMap));savedCustomMap=selectedMap;}savedPreferences=value;preferencesDirtyAt=Time.realtimeSinceStartupAsDouble;}
             // preferencesDirtyAt is -1 when nothing is pending. With flush false, the disk write
             // waits until 0.5 s after the last change, which keeps frequent calls from saving
             // every frame.
@@ -190,7 +190,7 @@ namespace Strategy.Client
             Simulation simulation=session.Game.Simulation;simulation.Player(0).Resources=10000;simulation.Player(0).Gas=10000;selection.Clear();
             // Three factories are placed at the centres of tiles 14, 18 and 22 on row 14
             // (tile*256+128).
-            EntityState[] factories=Enumerable.Range(0,3).Select(i=>simulation.AddEntity(0,4,(14+i*4)*256+128,14*256+128)).ToArray();
+            EntityState[] factories=Enumerable.Range(0,3).Select(i=>simulation.AddEntity(0,4,(14+i*4)*Coordinates.Unit+Coordinates.Half,14*Coordinates.Unit+Coordinates.Half)).ToArray();
             foreach(EntityState factory in factories)selection.Add(factory.Id);
             // Six rapid clicks across three selected factories should spread to two per factory.
             for(int click=0;click<6;click++)Train(EntityRole.Soldier);

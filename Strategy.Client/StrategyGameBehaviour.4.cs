@@ -124,8 +124,8 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   for(int i=0;i<3;i++) {
    // Coordinates use 256 sub-units per tile; (9+i*2)*256+128 is the centre of tile row 9, 11 or
    // 13. Each row gets a different attacker definition.
-   var attacker=simulation.AddEntity(0,i==1?12:i==0?1:22,3456,(9+i*2)*256+128);
-   var target=simulation.AddEntity(1,10,4480,(9+i*2)*256+128);
+   var attacker=simulation.AddEntity(0,i==1?12:i==0?1:22,3456,(9+i*2)*Coordinates.Unit+Coordinates.Half);
+   var target=simulation.AddEntity(1,10,4480,(9+i*2)*Coordinates.Unit+Coordinates.Half);
    // The large HP keeps the targets alive, so the attacks stay in progress until the screenshot.
    target.Hp=10000;target.Shield=0;target.ConstructionTicks=10000;
    simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Attack,EntityIds=new[]{attacker.Id},TargetId=target.Id});
@@ -147,7 +147,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   for(int i=0;i<30;i++) session.Update(.05);
   // The first point is stored in RallyX, so RallyOrders holds only the two appended points.
   // Positions are compared in 256-unit coordinates, for example 14.5*256=3712.
-  if(!factory.HasRally || factory.RallyOrders.Count!=2 || factory.RallyX!=14.5f*256 || factory.RallyOrders[1].X!=20.5f*256)
+  if(!factory.HasRally || factory.RallyOrders.Count!=2 || factory.RallyX!=14.5f*Coordinates.Unit || factory.RallyOrders[1].X!=20.5f*Coordinates.Unit)
    throw new System.Exception("Client input did not append rally waypoints through lockstep.");
   simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Train,EntityIds=new[]{factory.Id},DefinitionId=1});
   // Zeroing the production time makes the unit spawn within the following updates.
@@ -182,7 +182,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
  void PrepareWorkerSmoke() {
   var simulation=session.Game.Simulation;selection.Clear();
   for(int i=0;i<3;i++) {
-   int y=(9+i*3)*256+128;
+   int y=(9+i*3)*Coordinates.Unit+Coordinates.Half;
    var gas=simulation.AddEntity(-1,100,3968,y);
    // The cast of i to Faction assumes factions 0 to 2 exist, one per row.
    var miner=simulation.AddEntity(0,Catalog.Id((Faction)i,EntityRole.Worker),gas.X,gas.Y-180);

@@ -124,8 +124,8 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
             Kind = kind,
             EntityIds = own,
             TargetId = targetId,
-            X = (int)(point.x * 256f),
-            Y = (int)(point.y * 256f),
+            X = (int)(point.x * Coordinates.Unit),
+            Y = (int)(point.y * Coordinates.Unit),
             Append = append
         });
         commandMarker = point;
@@ -279,8 +279,8 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
                     session.Queue(new GameCommand
                     {
                         Kind = CommandKind.Build, EntityIds = selection.ToArray(),
-                        X = (int)(point.x * 256f),
-                        Y = (int)(point.y * 256f), DefinitionId = buildDefinition
+                        X = (int)(point.x * Coordinates.Unit),
+                        Y = (int)(point.y * Coordinates.Unit), DefinitionId = buildDefinition
                     });
                     // Build mode ends after one successful placement.
                     buildDefinition = -1;

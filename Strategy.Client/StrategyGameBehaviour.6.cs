@@ -212,7 +212,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
                 else GUILayout.Label(Localization.T("Výrobní fronta je prázdná"), small);
                 // Rally coordinates are divided by 256 for display, and the count includes the
                 // primary rally point plus any queued rally orders.
-                if (d.Role != EntityRole.Tower) { GUILayout.Label(e.HasRally ? "Rally point: " + (e.RallyX / 256) + ", " + e.RallyY / 256 + " · " + (1 + (e.RallyOrders?.Count ?? 0)) + Localization.T(" bodů") : Localization.T("Pravý klik na zem / suroviny nastaví rally point."), small); GUILayout.Label(Localization.T("Shift + pravý klik přidá bod rally trasy."), small); }
+                if (d.Role != EntityRole.Tower) { GUILayout.Label(e.HasRally ? "Rally point: " + (e.RallyX / Coordinates.Unit) + ", " + e.RallyY / Coordinates.Unit + " · " + (1 + (e.RallyOrders?.Count ?? 0)) + Localization.T(" bodů") : Localization.T("Pravý klik na zem / suroviny nastaví rally point."), small); GUILayout.Label(Localization.T("Shift + pravý klik přidá bod rally trasy."), small); }
             } else GUILayout.Label(Localization.T("Rozkaz: ") + OrderLabel(e.Order) + (e.Orders.Count > 0 ? Localization.T(" · dalších ve frontě ") + e.Orders.Count : ""), body);
         }
         GUILayout.Label(attackMode ? Localization.T("Klikni na cíl útoku za pohybu") : buildDefinition >= 0 ? Localization.T("Klikni pro umístění: ") + Localization.T(Catalog.Get(buildDefinition).Name) : notification.Length > 0 ? notification : session.Status, small);

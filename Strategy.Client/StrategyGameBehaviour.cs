@@ -179,7 +179,7 @@ namespace Strategy.Client
             // The resource ID comes from the cell index and kind: 1 + index*2 + kind. Minerals and
             // gas on the same cell therefore get distinct IDs, and IDs stay stable when other
             // resources are removed. The position is in 1/256 cell units, centred on the cell.
-            foreach (MapResource resource in editMap.Resources) editorState.Entities.Add(new EntityState { Id = 1 + editMap.Index(resource.X, resource.Y) * 2 + (int)resource.Kind, Owner = -1, DefinitionId = resource.Kind == ResourceKind.Gas ? 101 : 100, X = resource.X * 256 + 128, Y = resource.Y * 256 + 128, Hp = resource.Amount });
+            foreach (MapResource resource in editMap.Resources) editorState.Entities.Add(new EntityState { Id = 1 + editMap.Index(resource.X, resource.Y) * 2 + (int)resource.Kind, Owner = -1, DefinitionId = resource.Kind == ResourceKind.Gas ? 101 : 100, X = resource.X * Coordinates.Unit + Coordinates.Half, Y = resource.Y * Coordinates.Unit + Coordinates.Half, Hp = resource.Amount });
             // After a full rebuild the chunk count is the number of 4x4 chunks, rounded up. A
             // 64x64 map gives 16*16 = 256.
             if (sizeChanged) { view.Begin(editorState, -1, true); lastEditorRebuiltChunks = ((editMap.Width + 3) / 4) * ((editMap.Height + 3) / 4); }
@@ -416,8 +416,8 @@ namespace Strategy.Client
             try
             {
                 editMap.Validate(false, 2);
-                editMap.EditorVersion = "0.3.3";
-                editMap.GameVersion = "0.3.3";
+                editMap.EditorVersion = Rules.Version;
+                editMap.GameVersion = Rules.Version;
                 string json = JsonUtility.ToJson(editMap, !compressMaps);
                 // The file name is adjusted to match the compression setting and then remembered
                 // for later saves.

@@ -140,7 +140,7 @@ namespace Strategy.Client
         }
         public Vector3 Position(EntityState entity)
         {
-            var x = Rules.Clamp(entity.X / 256, 0, map.Width - 1); var y = Rules.Clamp(entity.Y / 256, 0, map.Height - 1);
+            var x = Rules.Clamp(entity.X / Coordinates.Unit, 0, map.Width - 1); var y = Rules.Clamp(entity.Y / Coordinates.Unit, 0, map.Height - 1);
             var height = TerrainWorld.HeightAt(map, entity.X / 256f, entity.Y / 256f);
             var definition = Catalog.Get(entity.DefinitionId);
             // Even-footprint buildings have their anchor on a cell corner. Shifting by half a cell
@@ -264,7 +264,7 @@ namespace Strategy.Client
         }
         public static bool Visible(GameState state, EntityState entity, int perspective)
         {
-            int cell = state.Map.Index(entity.X / 256, entity.Y / 256);
+            int cell = state.Map.Index(entity.X / Coordinates.Unit, entity.Y / Coordinates.Unit);
             // Visibility and exploration are per-player bit masks. A negative perspective sees
             // everything. Resources also stay visible on explored cells, so they can show
             // remembered amounts.
@@ -273,12 +273,12 @@ namespace Strategy.Client
         }
         bool CurrentVision(EntityState entity, int perspective)
         {
-            return perspective < 0 || (map.Visible[map.Index(entity.X / 256, entity.Y / 256)] & 1 << perspective) != 0;
+            return perspective < 0 || (map.Visible[map.Index(entity.X / Coordinates.Unit, entity.Y / Coordinates.Unit)] & 1 << perspective) != 0;
         }
         void TintResource(int id, EntityState entity)
         {
             resourceVisibility.SetFloat("_Visibility",
-                environment.FogLight(map.Index(entity.X / 256, entity.Y / 256)));
+                environment.FogLight(map.Index(entity.X / Coordinates.Unit, entity.Y / Coordinates.Unit)));
             objects[id].GetComponent<MeshRenderer>().SetPropertyBlock(resourceVisibility);
         }
 
@@ -521,9 +521,9 @@ namespace Strategy.Client
                 // resources that are absent from the state show at half cyan.
                 for (int i = 0; i < minimapPixels.Length; i++) minimapPixels[i] = CellColor(i, perspective);
                 foreach (var entity in state.Entities) if (Visible(state, entity, perspective))
-                        minimapPixels[map.Index(entity.X / 256, entity.Y / 256)] = entity.Owner < 0 ? Color.cyan : PlayerColors[entity.Owner % PlayerColors.Length];
+                        minimapPixels[map.Index(entity.X / Coordinates.Unit, entity.Y / Coordinates.Unit)] = entity.Owner < 0 ? Color.cyan : PlayerColors[entity.Owner % PlayerColors.Length];
                 foreach (var entity in knownResources.Values) if (!present.Contains(entity.Id))
-                        minimapPixels[map.Index(entity.X/256,entity.Y/256)] = Color.cyan*.5f;
+                        minimapPixels[map.Index(entity.X/Coordinates.Unit,entity.Y/Coordinates.Unit)] = Color.cyan*.5f;
                 minimap.SetPixels(minimapPixels); minimap.Apply(false);
             }
             feedback.Draw(state, perspective, renderedPosition, audible, miningOrigin);

@@ -34,8 +34,8 @@ public static class AudioBudget
             // applies, important voices are never taken.
             if (!voice.Active || (overLimit && voice.Category != category) || (needsReserve && voice.Category == AudioCategory.Important)) continue;
             // Interface and important cues may also replace a cue of equal priority.
-            bool sameCautious = voice.Priority == priority && (category == AudioCategory.Interface || category == AudioCategory.Important);
-            if (voice.Priority >= priority && !sameCautious) continue;
+            bool replacesEqual = voice.Priority == priority && (category == AudioCategory.Interface || category == AudioCategory.Important);
+            if (voice.Priority >= priority && !replacesEqual) continue;
             // Among candidates, the lowest priority wins and ties go to the smallest serial,
             // meaning the oldest.
             if (replace < 0 || voice.Priority < voices[replace].Priority || (voice.Priority == voices[replace].Priority && voice.Serial < voices[replace].Serial)) replace = i;
