@@ -163,16 +163,16 @@ namespace Strategy.Client
             // Capped at one second of backlog so a long frame cannot trigger an unbounded burst of
             // catch-up turns.
             accumulator = Math.Min(accumulator + elapsed * (IsReplay ? ReplaySpeed : 1), 1);
-            int ticks = 0;
+            int appliedTurns = 0;
             Stalled = false;
             // At most 12 turns per call; any remaining time stays in the accumulator for the next
             // call.
-            while (accumulator >= 1.0 / Config.TurnRate && ticks++ < 12 && !Game.Simulation.State.Finished)
+            while (accumulator >= 1.0 / Config.TurnRate && appliedTurns++ < 12 && !Game.Simulation.State.Finished)
             {
                 // Without a received turn the simulation waits instead of guessing input; Stalled
                 // reports this and the accumulator is kept.
                 if (!IsReplay && turns.Count == 0) { Stalled = true; return; }
-                long stopwatch = Stopwatch.GetTimestamp();
+                long started = Stopwatch.GetTimestamp();
                 BeforeTurn?.Invoke();
                 try
                 {
@@ -221,7 +221,7 @@ namespace Strategy.Client
                     // Uses the TurnRate of the turn just applied, since Config may have changed
                     // during it; never goes below 0.
                     accumulator = Math.Max(0, accumulator - 1.0 / Config.TurnRate);
-                    LastTurnMilliseconds = (Stopwatch.GetTimestamp() - stopwatch) * 1000.0 / Stopwatch.Frequency;
+                    LastTurnMilliseconds = (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency;
                 }
                 catch (Exception e)
                 {

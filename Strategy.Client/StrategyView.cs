@@ -140,7 +140,6 @@ namespace Strategy.Client
         }
         public Vector3 Position(EntityState entity)
         {
-            var x = Rules.Clamp(entity.X / Coordinates.Unit, 0, map.Width - 1); var y = Rules.Clamp(entity.Y / Coordinates.Unit, 0, map.Height - 1);
             var height = TerrainWorld.HeightAt(map, entity.X / 256f, entity.Y / 256f);
             var definition = Catalog.Get(entity.DefinitionId);
             // Even-footprint buildings have their anchor on a cell corner. Shifting by half a cell
@@ -375,8 +374,8 @@ namespace Strategy.Client
                 var target = Position(entity);
                 instance.transform.position = previous.TryGetValue(entity.Id, out var start) ?
                     Vector3.Lerp(start, target, interpolation) : target;
-                var movementDefinition = Catalog.Get(entity.DefinitionId);
-                if (movementDefinition.Role == EntityRole.Resource && instance.activeSelf)
+                var entityDefinition = Catalog.Get(entity.DefinitionId);
+                if (entityDefinition.Role == EntityRole.Resource && instance.activeSelf)
                 {
                     // Only current sight may replace a remembered estimate.
                     bool currentlyVisible = CurrentVision(entity, perspective);
@@ -390,12 +389,12 @@ namespace Strategy.Client
                     }
                     TintResource(entity.Id, entity);
                 }
-                if (movementDefinition.IsBuilding)
+                if (entityDefinition.IsBuilding)
                 {
                     var scale = instance.transform.localScale;
                     // Construction grows the building from 25% to full height. With TrainTicks 100
                     // and 25 ticks left, y = lerp(.25, 1, .75) = .8125.
-                    scale.y = entity.ConstructionTicks > 0 ? Mathf.Lerp(.25f,1,1 - (float)entity.ConstructionTicks / movementDefinition.TrainTicks) : 1;
+                    scale.y = entity.ConstructionTicks > 0 ? Mathf.Lerp(.25f,1,1 - (float)entity.ConstructionTicks / entityDefinition.TrainTicks) : 1;
                     instance.transform.localScale = scale;
                 }
                 else if (previous.TryGetValue(entity.Id, out var before))
@@ -411,15 +410,15 @@ namespace Strategy.Client
                     tracerRenderer.enabled = false;
                     // Tracer lifetimes are in ticks per faction. The non-negative check excludes
                     // attack ticks ahead of the drawn state.
-                    int tracerDuration = movementDefinition.Faction == Faction.Frontier ? 3 : movementDefinition.Faction == Faction.Aegis ? 9 : 5;
-                    if (instance.activeSelf && movementDefinition.Range > 1 && state.Tick - entity.LastAttackTick >= 0 && state.Tick - entity.LastAttackTick < tracerDuration)
+                    int tracerDuration = entityDefinition.Faction == Faction.Frontier ? 3 : entityDefinition.Faction == Faction.Aegis ? 9 : 5;
+                    if (instance.activeSelf && entityDefinition.Range > 1 && state.Tick - entity.LastAttackTick >= 0 && state.Tick - entity.LastAttackTick < tracerDuration)
                     {
                         var height = TerrainWorld.HeightAt(map, entity.LastAttackX / 256f, entity.LastAttackY / 256f);
                         var point = new Vector3(entity.LastAttackX / 256f, height + .6f, entity.LastAttackY / 256f);
                         tracerRenderer.enabled = true;
                         tracerRenderer.SetPosition(0, instance.transform.position + Vector3.up * .75f);
                         tracerRenderer.SetPosition(1, point);
-                        if (!movementDefinition.IsBuilding)
+                        if (!entityDefinition.IsBuilding)
                         {
                             var aim = point - instance.transform.position; aim.y = 0;
                             if (aim.sqrMagnitude > .001f) instance.transform.rotation = Quaternion.LookRotation(-aim);
@@ -437,7 +436,7 @@ namespace Strategy.Client
                     worker.Draw(entity, seconds, previous.TryGetValue(entity.Id, out var before) &&
                         (target - before).sqrMagnitude > .00001f);
                 }
-                if (movementDefinition.ResourceKind == ResourceKind.Gas && movementDefinition.Role == EntityRole.Resource)
+                if (entityDefinition.ResourceKind == ResourceKind.Gas && entityDefinition.Role == EntityRole.Resource)
                 {
                     bool visible = instance.activeSelf && CurrentVision(entity, perspective);
                     if (visible) environment.Steam(instance, entity.Id, seconds, Camera);
@@ -446,16 +445,16 @@ namespace Strategy.Client
                 if (ring.enabled)
                 {
                     var center = instance.transform.position;
-                    float halfSize = movementDefinition.IsBuilding ? movementDefinition.Footprint * .5f + .12f : Mathf.Max(.48f, instance.GetComponent<MeshFilter>().sharedMesh.bounds.extents.x + .12f);
+                    float halfSize = entityDefinition.IsBuilding ? entityDefinition.Footprint * .5f + .12f : Mathf.Max(.48f, instance.GetComponent<MeshFilter>().sharedMesh.bounds.extents.x + .12f);
                     // Rings are drawn without looping. A building uses 5 corners, with the fifth
                     // repeating the first to close the square; a unit uses 33 points over 32
                     // segments, with the last equal to the first.
-                    int count = movementDefinition.IsBuilding ? 5 : 33;
+                    int count = entityDefinition.IsBuilding ? 5 : 33;
                     ring.positionCount = count;
                     for (int i = 0; i < count; i++)
                     {
                         float localX, localZ;
-                        if (movementDefinition.IsBuilding)
+                        if (entityDefinition.IsBuilding)
                         {
                             localX = i == 0 || i == 3 || i == 4 ? -halfSize : halfSize;
                             localZ = i < 2 || i == 4 ? -halfSize : halfSize;
