@@ -26,11 +26,11 @@ namespace Strategy.Client
                 var tip = Corner(x, y, corner);
                 // Returns on the first cut corner that contains the point, so with overlapping
                 // cuts the lowest-numbered corner wins.
-                if (Mathf.Abs(px - tip.x) + Mathf.Abs(py - tip.y) < size - .00001f) return CliffLayout.Lower(map, x, y, corner) * 1.05f;
+                if (Mathf.Abs(px - tip.x) + Mathf.Abs(py - tip.y) < size - .00001f) return CliffLayout.Lower(map, x, y, corner) * TerrainWorld.LevelHeight;
             }
             // Elevation is scaled by 1.05 here and in Build, so sampled heights and built meshes
             // agree.
-            return map.Elevation[map.Index(x, y)] * 1.05f;
+            return map.Elevation[map.Index(x, y)] * TerrainWorld.LevelHeight;
         }
         /// <summary>
         /// Only a full-size cut (CutSize 1) reaches across a whole cell side. Each mask pairs the
@@ -97,7 +97,7 @@ namespace Strategy.Client
         public static void Build(EnvironmentModels.Builder mesh, MapState map, int x, int y, int cuts)
         {
             Vector3 V(Vector2 v, float h) { return new Vector3(v.x, h, v.y); }
-            var height = map.Elevation[map.Index(x, y)] * 1.05f;
+            var height = map.Elevation[map.Index(x, y)] * TerrainWorld.LevelHeight;
             var size = CliffLayout.CutSize(cuts);
             var cell = new List<Vector2>
             {
@@ -126,7 +126,7 @@ namespace Strategy.Client
                 cell = clipped;
                 var second = tip + new Vector2(corner == 0 || corner == 3 ? size : -size, 0);
                 var third = tip + new Vector2(0, corner < 2 ? size : -size);
-                var lower = CliffLayout.Lower(map, x, y, corner) * 1.05f;
+                var lower = CliffLayout.Lower(map, x, y, corner) * TerrainWorld.LevelHeight;
                 // For corners 0 and 2 the second and third points are swapped so the lowered
                 // triangle has the same winding as for corners 1 and 3.
                 if (corner == 0 || corner == 2)

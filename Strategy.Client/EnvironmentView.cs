@@ -204,7 +204,7 @@ public sealed class EnvironmentView : System.IDisposable
                     float px = dx == 0 ? x + t : x + (dx > 0 ? 1 : 0), py = dy == 0 ? y + t : y + (dy > 0 ? 1 : 0);
                     // Fluid neighbours count as their elevation scaled by 1.05 instead of the
                     // ground height, so walls reach the fluid surface.
-                    return FluidGeometry.IsFluid(map.Terrain[owner]) ? map.Elevation[owner] * 1.05f : TerrainWorld.HeightAt(map,
+                    return FluidGeometry.IsFluid(map.Terrain[owner]) ? map.Elevation[owner] * TerrainWorld.LevelHeight : TerrainWorld.HeightAt(map,
                         Mathf.Clamp(px, ox + .0001f, ox + .9999f), Mathf.Clamp(py, oy + .0001f, oy + .9999f));
                 }
                 // A wall is built only from the higher side, and the 0.002 margin stops walls
@@ -260,19 +260,19 @@ public sealed class EnvironmentView : System.IDisposable
         foreach (var old in props) { old.SetActive(false); UnityLifetime.Release(old); } props.Clear();
         foreach (var prop in map.Props)
         {
-            GameObject go = new(Strategy.Core.MapTypes.PropNames[(int)prop.Kind]);
+            GameObject go = new(MapTypes.PropNames[(int)prop.Kind]);
             go.transform.SetParent(terrainRoot.transform);
-            Strategy.Core.MapTypes.Footprint(prop, out int depth, out int width);
-            // The prop is centred on its footprint; integer division matters, so a depth of 3 at
+            MapTypes.Footprint(prop, out int width, out int height);
+            // The prop is centred on its footprint; integer division matters, so a width of 3 at
             // X=10 gives 10 - 1 + 1.5 = 10.5.
-            float x = prop.X - depth / 2 + depth * .5f, z = prop.Y - width / 2 + width * .5f;
+            float x = prop.X - width / 2 + width * .5f, z = prop.Y - height / 2 + height * .5f;
             bool artwork = prop.Kind is PropKind.AlienTree or PropKind.DeadTree or PropKind.IndustrialRuins;
             go.transform.position = new(x, TerrainWorld.HeightAt(map, x, z), z);
             // Artwork props are turned 45 degrees on top of the quarter-turn rotation, and are
             // then scaled to fit the footprint.
             go.transform.rotation = Quaternion.Euler(0, prop.Rotation * 90 + (artwork ? 45 : 0), 0);
             Mesh mesh = Model(prop.Kind);
-            if (artwork) go.transform.localScale = TerrainWorld.FitArtwork(mesh, go.transform.rotation, depth, width);
+            if (artwork) go.transform.localScale = TerrainWorld.FitArtwork(mesh, go.transform.rotation, width, height);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterials = Surfaces; props.Add(go);
         }

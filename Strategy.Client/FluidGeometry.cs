@@ -14,7 +14,7 @@ namespace Strategy.Client
 
         public static float SurfaceHeight(MapState map, int cell)
         {
-            return map.Elevation[cell] * 1.05f - (map.Terrain[cell] == (int)TerrainKind.Water ? 0.45f : 0.08f);
+            return map.Elevation[cell] * TerrainWorld.LevelHeight - (map.Terrain[cell] == (int)TerrainKind.Water ? 0.45f : 0.08f);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Strategy.Client
             float core = Mathf.Sin(Mathf.PI * Mathf.Clamp01(contour / (lava ? 0.46f : 0.32f)));
             core *= core;
             float depth = (lava ? 0.14f : 0.065f) * (0.3f + 0.7f * (0.5f + 0.5f * Mathf.Sin(x * 3.2f + y * 2.7f))) * core;
-            return level * 1.05f - slope * shore + shorePotential + depth;
+            return level * TerrainWorld.LevelHeight - slope * shore + shorePotential + depth;
         }
 
         private struct Sample { public Vector3 Point; public float Depth; }

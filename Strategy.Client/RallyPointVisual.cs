@@ -74,7 +74,7 @@ namespace Strategy.Client
         {
             return new Vector3(x / 256f, TerrainWorld.HeightAt(map, x / 256f, y / 256f) + .13f, y / 256f);
         }
-        public void DrawRoute(Vector3 origin, Strategy.Core.EntityState building, MapState map, Camera camera)
+        public void DrawRoute(Vector3 origin, EntityState building, MapState map, Camera camera)
         {
             var point = Point(map, building.RallyX, building.RallyY);
             Draw(origin, point, camera);

@@ -191,7 +191,7 @@ namespace Strategy.Client
                 Ray ray = view.ViewportRay(corner % 2, corner / 2);
                 if (surface.Raycast(ray, out float distance)) { var point = ray.GetPoint(distance); min = Vector2.Min(min, new Vector2(point.x, point.z)); max = Vector2.Max(max, new Vector2(point.x, point.z)); }
             }
-            float lift = map.HeightLevels * 1.05f / Mathf.Max(.1f, Mathf.Abs(view.Camera.transform.forward.y)) + 2f;
+            float lift = map.HeightLevels * TerrainWorld.LevelHeight / Mathf.Max(.1f, Mathf.Abs(view.Camera.transform.forward.y)) + 2f;
             int minX = Mathf.Clamp(Mathf.FloorToInt(min.x - lift), 0, map.Width - 1), maxX = Mathf.Clamp(Mathf.CeilToInt(max.x + lift), 0, map.Width - 1);
             int minY = Mathf.Clamp(Mathf.FloorToInt(min.y - lift), 0, map.Height - 1), maxY = Mathf.Clamp(Mathf.CeilToInt(max.y + lift), 0, map.Height - 1);
             if (showPassability)

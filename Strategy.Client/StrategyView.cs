@@ -193,7 +193,7 @@ namespace Strategy.Client
             var focus = new Vector3(Center.x - horizontal, 0, Center.y - vertical);
             // Sets the camera back far enough to stay above the tallest terrain level and the
             // view's own depth. It is never closer than 50.
-            float distance = Mathf.Max(50, span * pitchCosine + map.HeightLevels * 1.05f + 12);
+            float distance = Mathf.Max(50, span * pitchCosine + map.HeightLevels * TerrainWorld.LevelHeight + 12);
             Camera.transform.position = focus + new Vector3(0, pitchSine, -pitchCosine) * distance;
             Camera.transform.LookAt(focus);
             // The vertical extent is scaled by the pitch sine, so ground cells keep equal width
