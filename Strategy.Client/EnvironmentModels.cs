@@ -61,17 +61,17 @@ namespace Strategy.Client
             var rock = new Color(.55f, .55f, .51f);
             var wood = new Color(.36f, .28f, .19f);
             var parchment = new Color(.66f, .62f, .5f);
-            // Relies on the tree kinds being ordered at or below Dry in PropKind.
+            // Relies on the tree kinds being ordered at or below AlienTree in PropKind.
             if (kind <= PropKind.AlienTree)
             {
-                var willow = kind == PropKind.Birch;
-                var palm = kind == PropKind.DeadTree;
-                var conifer = kind == PropKind.Pine;
-                var dry = kind == PropKind.AlienTree;
-                var trunkHeight = willow ? 3.4f : conifer ? 2.9f : 2.5f;
+                var birch = kind == PropKind.Birch;
+                var deadTree = kind == PropKind.DeadTree;
+                var pine = kind == PropKind.Pine;
+                var alienTree = kind == PropKind.AlienTree;
+                var trunkHeight = birch ? 3.4f : pine ? 2.9f : 2.5f;
                 var trunkTop = kind == PropKind.Oak ? .22f : .13f;
-                if (conifer) wood = new Color(.74f, .72f, .63f);
-                if (dry) wood = new Color(.37f, .37f, .29f);
+                if (pine) wood = new Color(.74f, .72f, .63f);
+                if (alienTree) wood = new Color(.37f, .37f, .29f);
                 b.Tube(Vector3.zero, new Vector3(.08f, trunkHeight, 0), trunkTop, .035f, wood);
                 for (var r = 0; r < 5; r++)
                 {
@@ -87,21 +87,21 @@ namespace Strategy.Client
                     // vertically.
                     var az = ring * 2.4f;
                     var h = .7f + ring * .14f;
-                    // Willow reach shrinks with height, from 0.975 at the lowest branch (h = .7)
+                    // Birch reach shrinks with height, from 0.975 at the lowest branch (h = .7)
                     // to about 0.6 at the top (h = 2.38), giving a drooping outline.
-                    var reach = willow ? 1.15f - h * .25f : dry ? .72f : .6f;
+                    var reach = birch ? 1.15f - h * .25f : alienTree ? .72f : .6f;
                     var p0 = new Vector3(0, h, 0);
                     var p1 = new Vector3(Mathf.Cos(az) * reach, h + .38f, Mathf.Sin(az) * reach);
                     b.Tube(p0, p1, .065f, .015f, wood);
-                    // Palms keep only the bare fronds and get no leaf cards.
-                    if (palm) continue;
-                    var bloom = dry ? new Color(.72f, .88f, .83f) : Color.white;
+                    // Dead trees keep only the bare branches and get no leaf cards.
+                    if (deadTree) continue;
+                    var bloom = alienTree ? new Color(.72f, .88f, .83f) : Color.white;
                     for (var k = 0; k < 4; k++)
                     {
                         var spread = az + k * .9f;
                         var centre = p1 + new Vector3(Mathf.Cos(spread) * .22f, k * .12f - .1f, Mathf.Sin(spread) * .22f);
-                        b.Foliage(centre, willow ? 1.15f : 1.04f, spread * Mathf.Rad2Deg, bloom, willow ? 1 : conifer ? 2 : 0);
-                        b.Foliage(centre, .9f, spread * Mathf.Rad2Deg + 80, bloom, willow ? 1 : conifer ? 2 : 0);
+                        b.Foliage(centre, birch ? 1.15f : 1.04f, spread * Mathf.Rad2Deg, bloom, birch ? 1 : pine ? 2 : 0);
+                        b.Foliage(centre, .9f, spread * Mathf.Rad2Deg + 80, bloom, birch ? 1 : pine ? 2 : 0);
                     }
                 }
             }

@@ -6,7 +6,7 @@ namespace Strategy.Client
 {
     public sealed class FeedbackAudio : IDisposable
     {
-        private const int VoiceCount = 10;
+        private const int VoiceCount = AudioBudget.TotalVoices;
         private const int Rate = 22050;
 
         public float Volume

@@ -188,7 +188,7 @@ if(audible&&InView(point))
 {
 // Destruction cues start at 17 and attack cues at 9, offset by the faction value, so the cue enum
 // order has to follow the faction order.
-AudioCue cue=(AudioCue)(17+(int)Catalog.Get(entity.DefinitionId).Faction);
+AudioCue cue=AudioCue.DestroyHuman+(int)Catalog.Get(entity.DefinitionId).Faction;
 // Pan maps viewport x 0..1 to -0.6..0.6, for example x=0.75 gives 0.3.
 Audio.Play(cue,(camera.WorldToViewportPoint(point).x-0.5f)*1.2f);
 }
@@ -278,7 +278,7 @@ float targetRadius=Catalog.Get(entity.LastAttackTargetDefinitionId).IsBuilding?1
 combat.Emit(entity,impact+direction.normalized*targetRadius+Vector3.up*0.7f,entity.LastAttackTick);
 }
 if(audible&&!rewindOrReset&&visible&&InView(origin)&&sinceAttack<18)
-Audio.Play((AudioCue)(9+(int)Catalog.Get(entity.DefinitionId).Faction),(camera.WorldToViewportPoint(origin).x-0.5f)*1.2f);
+Audio.Play(AudioCue.AttackHuman+(int)Catalog.Get(entity.DefinitionId).Faction,(camera.WorldToViewportPoint(origin).x-0.5f)*1.2f);
 // Heard marks advance even when no sound or effect plays, so each attack is handled once.
 effect.HeardAttack=entity.LastAttackTick;
 }
