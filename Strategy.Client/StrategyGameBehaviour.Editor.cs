@@ -124,7 +124,7 @@ namespace Strategy.Client
             {
                 RememberMap();
                 editMap = ShowcaseMap.Create();
-                mapFile = "world-showcase-128.map.json";
+                mapFile = ShowcaseMap.FileName;
                 editorDirty = true;
                 RefreshEditor();
                 view.SetCenter(new Vector2(64f, 64f));

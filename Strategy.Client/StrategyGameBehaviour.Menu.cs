@@ -83,7 +83,7 @@ namespace Strategy.Client
             if(WideMenu) GUILayout.BeginHorizontal();
             // Map choices are compared by reference. The showcase map is
             // built once and reused, so its identity matches on later frames and when saving.
-            if(UiToggle(useCustomMap&&selectedMap==showcaseMenuMap,MenuAction("World showcase","128 × 128 · všechny terény a objekty"),menuChoice,GUILayout.Height(58))){showcaseMenuMap= showcaseMenuMap ?? ShowcaseMap.Create();selectedMap=showcaseMenuMap;useCustomMap=true;mapFile="world-showcase-128.map.json";}if(WideMenu)GUILayout.Space(8);
+            if(UiToggle(useCustomMap&&selectedMap==showcaseMenuMap,MenuAction("World showcase","128 × 128 · všechny terény a objekty"),menuChoice,GUILayout.Height(58))){showcaseMenuMap= showcaseMenuMap ?? ShowcaseMap.Create();selectedMap=showcaseMenuMap;useCustomMap=true;mapFile=ShowcaseMap.FileName;}if(WideMenu)GUILayout.Space(8);
             if(UiToggle(!useCustomMap&&fourFrontiers,MenuAction("Four Frontiers","64 × 64 · čtyři rohové základny"),menuChoice,GUILayout.Height(58))){fourFrontiers=true;useCustomMap=false;}if(WideMenu)GUILayout.Space(8);
             if(UiToggle(!useCustomMap&&!fourFrontiers,MenuAction("Terraces","48 × 48 · jednoduchá testovací mapa"),menuChoice,GUILayout.Height(58))){fourFrontiers=false;useCustomMap=false;}
             if(WideMenu) GUILayout.EndHorizontal();

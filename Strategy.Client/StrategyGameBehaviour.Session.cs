@@ -131,9 +131,9 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
    simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Attack,EntityIds=new[]{attacker.Id},TargetId=target.Id});
   }
   var worker=simulation.State.Entities.First(e=>e.Owner==0&&e.DefinitionId==0);
-  var gas=simulation.State.Entities.First(e=>e.DefinitionId==100);
-  worker.X=gas.X;worker.Y=gas.Y;
-  simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Gather,EntityIds=new[]{worker.Id},TargetId=gas.Id});
+  var patch=simulation.State.Entities.First(e=>e.DefinitionId==100);
+  worker.X=patch.X;worker.Y=patch.Y;
+  simulation.Apply(new GameCommand{PlayerId=0,Kind=CommandKind.Gather,EntityIds=new[]{worker.Id},TargetId=patch.Id});
   view.SetCenter(new Vector2(11,10));
  }
  void PrepareRallySmoke() {
@@ -183,13 +183,13 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
   var simulation=session.Game.Simulation;selection.Clear();
   for(int i=0;i<3;i++) {
    int y=(9+i*3)*Coordinates.Unit+Coordinates.Half;
-   var gas=simulation.AddEntity(-1,100,3968,y);
+   var patch=simulation.AddEntity(-1,100,3968,y);
    // The cast of i to Faction assumes factions 0 to 2 exist, one per row.
-   var miner=simulation.AddEntity(0,Catalog.Id((Faction)i,EntityRole.Worker),gas.X,gas.Y-180);
+   var miner=simulation.AddEntity(0,Catalog.Id((Faction)i,EntityRole.Worker),patch.X,patch.Y-180);
    // WorkTicks of 1 puts the miner straight into the working animation state.
-   miner.Order=OrderKind.Gather;miner.TargetId=gas.Id;miner.HarvestX=gas.X;miner.HarvestY=gas.Y;miner.WorkTicks=1;
+   miner.Order=OrderKind.Gather;miner.TargetId=patch.Id;miner.HarvestX=patch.X;miner.HarvestY=patch.Y;miner.WorkTicks=1;
    var carrier=simulation.AddEntity(0,miner.DefinitionId,4992,y);
-   carrier.Cargo=8;carrier.Order=OrderKind.ReturnCargo;carrier.TargetId=gas.Id;carrier.HarvestX=gas.X;carrier.HarvestY=gas.Y;
+   carrier.Cargo=8;carrier.Order=OrderKind.ReturnCargo;carrier.TargetId=patch.Id;carrier.HarvestX=patch.X;carrier.HarvestY=patch.Y;
    selection.Add(miner.Id);selection.Add(carrier.Id);
   }
   view.SetCenter(new Vector2(14,12));view.Zoom(-2);
@@ -243,9 +243,9 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour {
    // Map +X is screen-right with +Y screen-up. Require equal world/screen
    // scale and zero off-axis movement for both map directions simultaneously.
    Vector3 center=camera.WorldToScreenPoint(new Vector3(view.Center.x,0,view.Center.y));
-   Vector3 worldPosX=camera.WorldToScreenPoint(new Vector3(view.Center.x+1,0,view.Center.y))-center;
-   Vector3 worldPosY=camera.WorldToScreenPoint(new Vector3(view.Center.x,0,view.Center.y+1))-center;
-   if(Mathf.Abs(worldPosX.y)>.01f||Mathf.Abs(worldPosY.x)>.01f||Mathf.Abs(worldPosX.x-worldPosY.y)>.01f) throw new System.Exception("Native square camera aspect mismatch.");
+   Vector3 stepX=camera.WorldToScreenPoint(new Vector3(view.Center.x+1,0,view.Center.y))-center;
+   Vector3 stepZ=camera.WorldToScreenPoint(new Vector3(view.Center.x,0,view.Center.y+1))-center;
+   if(Mathf.Abs(stepX.y)>.01f||Mathf.Abs(stepZ.x)>.01f||Mathf.Abs(stepX.x-stepZ.y)>.01f) throw new System.Exception("Native square camera aspect mismatch.");
    // Verify all four viewport corners stay inside the map bounds.
    for(int i=0;i<4;i++) {
     // i%2 and i/2 give the viewport corners (0,0), (1,0), (0,1) and (1,1).

@@ -326,10 +326,10 @@ namespace Strategy.Client
             // Runs from 0 at 1.5 s before expiry to 1 at expiry. For example, 0.75 s left gives
             // 0.5, so the radius is 7.5 and the alpha is 0.5: the ring grows from 4 to 11 while
             // fading out.
-            float timeLeft=Mathf.Clamp01((float)((Time.realtimeSinceStartupAsDouble - markerUntil + 1.5) / 1.5));
-            float radius=Mathf.Lerp(4,11,timeLeft);
+            float progress=Mathf.Clamp01((float)((Time.realtimeSinceStartupAsDouble - markerUntil + 1.5) / 1.5));
+            float radius=Mathf.Lerp(4,11,progress);
             var color = markerKind == CommandKind.Attack || markerKind == CommandKind.AttackMove ? new Color(1, .30f, .2f) : markerKind == CommandKind.Gather ? Color.green : Color.cyan;
-            color.a = 1 - timeLeft;
+            color.a = 1 - progress;
             GUI.BeginGroup(mini);
             for (int i = 0; i < 16; i++)
             {
@@ -373,7 +373,7 @@ namespace Strategy.Client
             workerSmoke = args.Contains("--worker-smoke");
             // Normal runs, and the showcase smoke run, start with the showcase map chosen as the
             // custom map.
-            if(!smoke || args.Contains("--showcase-smoke")) { selectedMap=ShowcaseMap.Create(); showcaseMenuMap=selectedMap; useCustomMap=true; mapFile="world-showcase-128.map.json"; }
+            if(!smoke || args.Contains("--showcase-smoke")) { selectedMap=ShowcaseMap.Create(); showcaseMenuMap=selectedMap; useCustomMap=true; mapFile=ShowcaseMap.FileName; }
             // Saved preferences are skipped in smoke runs, so checks start from the built-in
             // values.
             if(!smoke) LoadPreferences();
