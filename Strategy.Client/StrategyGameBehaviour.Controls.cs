@@ -201,7 +201,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
         // Clamping keeps the combined key and edge pan at unit length. Diagonal panning is then no
         // faster than straight panning, at 18 world units per second of unscaled time.
         pan = Vector2.ClampMagnitude(pan, 1);
-        view.Pan(pan * Time.unscaledDeltaTime * 18);
+        view.Pan(pan * Time.unscaledDeltaTime * CameraNavigation.Speed);
         if (UnityInput.GetMouseButton(2) && Application.isFocused)
         {
             view.Pan(CameraNavigation.DragDelta(new Vector2(UnityInput.GetAxis("Mouse X"),

@@ -59,7 +59,7 @@ namespace Strategy.Client
                     GUI.color = Color.white;
                 }
                 if (hover)
-                    queueTooltip = Localization.T(definition.Name) + (slot == 0 ? Localization.T(" · vyrábí se") : Localization.T(" · čeká ve frontě")) + "\n" + definition.Cost + " M / " + definition.GasCost + " G · " + (definition.TrainTicks / 60) + " s" + (enabled ? Localization.T("\nKliknutím zrušíš a získáš zdroje zpět.") : "");
+                    queueTooltip = Localization.T(definition.Name) + (slot == 0 ? Localization.T(" · vyrábí se") : Localization.T(" · čeká ve frontě")) + "\n" + definition.Cost + " M / " + definition.GasCost + " G · " + (definition.TrainTicks / Rules.TickRate) + " s" + (enabled ? Localization.T("\nKliknutím zrušíš a získáš zdroje zpět.") : "");
                 if (enabled && GUI.Button(rect, GUIContent.none, GUIStyle.none))
                     session.Queue(new GameCommand { Kind = CommandKind.CancelProduction, EntityIds = new[] { building.Id }, DefinitionId = slot });
                 GUILayout.Space(4);
@@ -115,7 +115,7 @@ namespace Strategy.Client
             GUILayout.BeginArea(rect, panel);
             // A negative Winner is shown as a draw.
             GUILayout.Label(state.Winner == session.LocalPlayer ? Localization.T("Vítězství") : state.Winner < 0 ? Localization.T("Remíza") : Localization.T("Zápas skončil"), title);
-            GUILayout.Label(Localization.T("Výsledky · herní čas ") + (state.Tick / 60) + " s", subtitle);
+            GUILayout.Label(Localization.T("Výsledky · herní čas ") + (state.Tick / Rules.TickRate) + " s", subtitle);
             GUILayout.Space(12);
             GUILayout.Label(Localization.T("Hráč                            Zabití   Ztráty   Vyrobeno   Vytěženo   APM"), body);
             foreach (var player in state.Players)

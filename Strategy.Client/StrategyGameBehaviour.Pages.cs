@@ -165,11 +165,11 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
         var top = new Rect(0, 0, Screen.width, 52); uiRects.Add(top); GUI.Box(top, "", panel);
         GUI.Label(new Rect(18, 10, 160, 32), "STRATEGY", subtitle);
         // The tick count is read as 60 ticks per game second, then shown as mm:ss.
-        var seconds = state.Tick / 60; GUI.Label(new Rect(175, 14, 100, 25), $"{seconds/60:00}:{seconds%60:00}", body);
+        var seconds = state.Tick / Rules.TickRate; GUI.Label(new Rect(175, 14, 100, 25), $"{seconds/60:00}:{seconds%60:00}", body);
         var player = game.Player(session.LocalPlayer);
         // The population is shown against a fixed cap of 60; APM is shown both overall and over
         // the last 60 seconds.
-        if (player is not null) GUI.Label(new Rect(280, 14, 480, 25), $"M {player.Resources}   G {player.Gas}   Pop {game.Population(player.Id, false)}/60   APM {game.Apm(player.Id, false)} / 60s {game.Apm(player.Id, true)}", body);
+        if (player is not null) GUI.Label(new Rect(280, 14, 480, 25), $"M {player.Resources}   G {player.Gas}   Pop {game.Population(player.Id, false)}/{Rules.PopulationLimit}   APM {game.Apm(player.Id, false)} / 60s {game.Apm(player.Id, true)}", body);
         GUI.Label(new Rect(Screen.width - 360, 14, 250, 25), "TR " + session!.Config.TurnRate + " · delay " + session.Config.DelayMilliseconds + " ms · " + Mathf.RoundToInt(fps) + " FPS", small);
         // Offline games pause while the menu is open; online games keep running, since the other
         // players' simulation goes on.
@@ -248,7 +248,7 @@ public sealed partial class StrategyGameBehaviour : MonoBehaviour
         // For training, this replaces the check above with the production chooser's answer, so a
         // returned id of 0 means no selected building can take the order.
         if (!build) GUI.enabled = enabled && production.Choose(session.Game.Simulation, player.Id, selection, definition.Id) != 0;
-        if (UiButton(Localization.T(definition.Name) + " [" + hotkeys.Key(hotkey)+ "]\n" + definition.Cost + " M / " + definition.GasCost + " G · " + definition.TrainTicks / 60 + " s", button)) { if (build) Build(role); else Train(role); }
+        if (UiButton(Localization.T(definition.Name) + " [" + hotkeys.Key(hotkey)+ "]\n" + definition.Cost + " M / " + definition.GasCost + " G · " + definition.TrainTicks / Rules.TickRate + " s", button)) { if (build) Build(role); else Train(role); }
         // Restores the caller's GUI.enabled so disabling this button does not grey out the
         // controls drawn after it.
         GUI.enabled = enabled;
