@@ -206,7 +206,7 @@ namespace Strategy.Client
             for (int i = 0; i < editMap.Starts.Count; i++)
             {
                 var start = editMap.Starts[i];
-                Outline(start.X, start.Y, 3, 3, StrategyView.PlayerColors[i % 8]);
+                Outline(start.X, start.Y, 3, 3, StrategyView.PlayerColors[i % StrategyView.PlayerColors.Length]);
                 Vector3 point = view.Camera.WorldToScreenPoint(new Vector3(start.X + .5f, TerrainWorld.HeightAt(map, start.X + .5f, start.Y + .5f) + .3f, start.Y + .5f));
                 GUI.Label(new Rect(point.x - sidebar - 45f, Screen.height - point.y - 24f, 90f, 24f), "Start " + (i + 1), body);
             }

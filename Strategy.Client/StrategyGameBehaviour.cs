@@ -320,7 +320,7 @@ namespace Strategy.Client
             UpdateWorldViewport(true);
             if (smoke && screenshotAt > 0 && Time.realtimeSinceStartupAsDouble >= screenshotAt)
             {
-                CaptureWorldPreview(screenshotPath); screenshotAt = -1; StartCoroutine(CaptureEditorUi()); Invoke("QuitSmoke", 2f);
+                CaptureWorldPreview(screenshotPath); screenshotAt = -1; StartCoroutine(CaptureEditorUi()); Invoke(nameof(QuitSmoke), 2f);
             }
             // While a confirmation is open it captures input, and Escape cancels it.
             if (confirmedAction != null)
@@ -336,7 +336,7 @@ namespace Strategy.Client
             Vector2 direction = Vector2.zero;
             if (Input.GetKey(KeyCode.LeftArrow)) direction.x -= 1; if (Input.GetKey(KeyCode.RightArrow)) direction.x += 1; if (Input.GetKey(KeyCode.UpArrow)) direction.y += 1; if (Input.GetKey(KeyCode.DownArrow)) direction.y -= 1;
             direction += CameraNavigation.EdgeDirection(Input.mousePosition, new Vector2(Screen.width, Screen.height), edgeScroll, Application.isFocused, Input.GetMouseButton(2));
-            view.Pan(Vector2.ClampMagnitude(direction, 1) * Time.unscaledDeltaTime * 18);
+            view.Pan(Vector2.ClampMagnitude(direction, 1) * Time.unscaledDeltaTime * CameraNavigation.Speed);
             if (Input.GetMouseButton(2) && Application.isFocused) view.Pan(CameraNavigation.DragDelta(new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")), invertMouseDrag));
             if (!OverUi(Input.mousePosition)) view.Zoom(-Input.mouseScrollDelta.y);
             // A snapshot is taken once per stroke at mouse-down, so an entire drag undoes as a
@@ -453,7 +453,7 @@ namespace Strategy.Client
         {
             // Files larger than 2 MiB are refused before reading. This throws to the caller rather
             // than being reported as a notification.
-            if (new FileInfo(path).Length > 2097152L) throw new InvalidDataException(Localization.T("Mapa je příliš velká."));
+            if (new FileInfo(path).Length > MapFileCodec.MaximumBytes) throw new InvalidDataException(Localization.T("Mapa je příliš velká."));
             OnMapUpload(MapFileCodec.Decode(File.ReadAllBytes(path)));
         }
     }
