@@ -10,7 +10,7 @@ namespace Strategy.Client
     {
         public const int Subdivisions = 8;
 
-        public static bool IsFluid(int kind) { return kind == (int)TerrainKind.Water || kind == (int)TerrainKind.Lava; }
+        public static bool IsFluid(int kind) { return MapTypes.Liquid(kind); }
 
         public static float SurfaceHeight(MapState map, int cell)
         {
